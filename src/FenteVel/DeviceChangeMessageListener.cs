@@ -1,0 +1,129 @@
+using System;
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.Threading;
+
+namespace FenteVel
+{
+    /// <summary>
+    /// Class that registers for and listens to Windows Device Change messages
+    /// </summary>
+    class DeviceChangeMessageListener : IDisposable
+    {
+        private DeviceMessageWindow window;
+        private IntPtr windowHandle;
+        private IntPtr deviceNotificationHandle;
+
+        /// <summary>
+        /// Event raised when a device is added or removed
+        /// </summary>
+        public event EventHandler DeviceAdded;
+        public event EventHandler DeviceRemoved;
+
+        /// <summary>
+        /// Initializes this instance.
+        /// </summary>
+        public void Initialize() {
+            // The window must be created on the same thread that later runs Application.Run,
+            // because a NativeWindow only receives messages on the thread that owns its handle.
+            Thread th_message_loop = new Thread(() => {
+                window = new DeviceMessageWindow();
+                windowHandle = window.Handle;
+
+                // Route the window messages to this class
+                window.DeviceAdded += new EventHandler(OnDeviceAdded);
+                window.DeviceRemoved += new EventHandler(OnDeviceRemoved);
+
+                // Register for device change messages for all device interface classes
+                deviceNotificationHandle = NativeMethods.RegisterForDeviceNotifications(windowHandle);
+
+                // Run an application message pump to receive window messages
+                Application.Run();
+            });
+            th_message_loop.Name = "MessagePumpThread";
+            // As a background thread, the pump never keeps the process alive after the main form
+            // closes.
+            th_message_loop.IsBackground = true;
+            th_message_loop.Start();
+        }
+
+        #region IDisposable Members
+
+        /// <summary>
+        /// Dispose assumes the message thread has already created the window; if called too soon
+        /// after Initialize, window and the notification handle may still be unset.
+        /// </summary>
+        public void Dispose() {
+            //cleanup resources
+            NativeMethods.UnregisterDeviceNotification(deviceNotificationHandle);
+            window.DestroyHandle();
+        }
+
+        #endregion
+
+        public void OnDeviceAdded(object sender, EventArgs args) {
+            if (DeviceAdded != null) {
+                // Listeners receive a fresh EventArgs, not the one passed in, while the removal
+                // path forwards its args unchanged.
+                DeviceAdded(sender, new EventArgs());
+            }
+        }
+
+        public void OnDeviceRemoved(object sender, EventArgs args) {
+            if (DeviceRemoved != null) {
+                DeviceRemoved(sender, args);
+            }
+        }
+
+        /// <summary>
+        /// Nested Class that allows the listener to access the hidden window.Handle and WndProc function.
+        /// </summary>
+        private class DeviceMessageWindow : NativeWindow
+        {
+            public event EventHandler DeviceAdded;
+            public event EventHandler DeviceRemoved;
+            public DeviceMessageWindow() {
+                // Create the actual window
+                CreateParams createParams = new CreateParams();
+                createParams.Caption = "USB Device Message Window";
+                createParams.X = 200;
+                createParams.Y = 50;
+                createParams.Width = 100;
+                createParams.Height = 100;
+                // WS_CAPTION | WS_THICKFRAME
+                createParams.Style = 0x00C40000;
+                    
+                CreateHandle(createParams);
+            }
+            protected override void WndProc(ref Message m) {
+                // Listen for operating system messages
+                switch (m.Msg) {
+                    case (int)WM.DEVICECHANGE:
+                        // WParam carries the DBT event code; only arrival and remove-complete
+                        // raise events, and every other code is ignored.
+                        switch ((int)m.WParam) {
+                            case (int)DBT.DEVICEARRIVAL:
+                                Trace.WriteLine("WM_DEVICECHANGE - DBT_DEVICEARRIVAL");
+                                if (DeviceAdded != null) {
+                                    DeviceAdded(this, new EventArgs());
+                                }
+                                break;
+                            case (int)DBT.DEVICEREMOVECOMPLETE:
+                                Trace.WriteLine("WM_DEVICECHANGE - DBT_DEVICEREMOVECOMPLETE");
+                                if (DeviceRemoved != null) {
+                                    DeviceRemoved(this, new EventArgs());
+                                }
+                                break;
+                            default:
+                                break;
+                        }
+                        break;
+                }
+                // Every message, handled or not, must still reach the base handler so the window
+                // keeps its default behaviour.
+                base.WndProc(ref m);
+            }
+        } 
+    }
+
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Diagnostics;
+
+using Ionic.Zip;
+
+public static class ZipExtractor
+{
+    /// <summary>
+    /// Files already in the target folder are overwritten. Any failure, such as a missing or
+    /// corrupt archive, is only traced, so the caller cannot tell that extraction failed.
+    /// </summary>
+    public static void ExtractZip(string zipToUnpack, string unpackDirectory)
+    {
+        try
+        {
+            using (ZipFile zip1 = ZipFile.Read(zipToUnpack))
+            {
+                zip1.ExtractAll(unpackDirectory, ExtractExistingFileAction.OverwriteSilently);
+            }
+        }
+        catch (Exception ex1)
+        {
+            Trace.WriteLine(@"exception: UnZipFiles: " + ex1.Message);
+        }
+    }
+}

@@ -207,13 +207,13 @@ namespace FenteVel
 			Trace.WriteLine("OnCsrDfuProgress: state: " + state + ", result: " + result + ", operation: " + operation + ", percent: " + percent);
 			owner.Invoke(new MethodInvoker(delegate
 			{
-				if (operation == DfuOperation.OK_TO_CHECK_FW)
+				if (operation == DfuOperation.SAVING_TO_FLASH)
 				{
 					labelStatus.Text = Resources.VerifyingDownload;
 					progressBarCurrentOperation.Value = progressBarCurrentOperation.Maximum;
 					progressBarCurrentOperation.Style = ProgressBarStyle.Marquee;
 				}
-				else if (operation == DfuOperation.RESTART && currentCsrDfuState == CsrDfuState.StartDownload && bytesTotal != 0)
+				else if (operation == DfuOperation.SENDING_DATA && currentCsrDfuState == CsrDfuState.StartDownload && bytesTotal != 0)
 				{
 					labelStatus.Text = String.Format(Resources.BytesDoneProgress, bytesDone, bytesTotal);
 					// Integer percent, for example 3000 of 12000 bytes gives 25. The bytesTotal
@@ -237,7 +237,7 @@ namespace FenteVel
 			progressBarCurrentOperation.Style = ProgressBarStyle.Blocks;
 			progressBarCurrentOperation.Value = progressBarCurrentOperation.Maximum;
 
-			if (result == DfuResultCode.OK)
+			if (result == DfuResultCode.DFU_SUCCESS)
 			{
 				switch (currentCsrDfuState)
 				{
@@ -382,7 +382,7 @@ namespace FenteVel
         {
             // Without the continuous flag this only resets the system idle timer once. It is
             // repeated at every target so the PC stays awake for the whole run.
-            NativeMethods.SetThreadExecutionState((uint)NativeMethods.ES.SYSTEM_REQUIRED);
+            NativeMethods.SetThreadExecutionState(NativeMethods.ES_SYSTEM_REQUIRED);
             int downloadCount = GetRemainingDownloads();
 
             // Each flag is cleared only after its update starts, so a flag that fails to start

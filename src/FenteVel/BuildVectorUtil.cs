@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Globalization;
 using System.Xml;
-using TelraVia;
+using GNLibrary;
 
 namespace FenteVel {
 
@@ -59,7 +59,7 @@ namespace FenteVel {
             }
             Directory.CreateDirectory(unpackDir);
 
-            ZipTool.Unzip(zipFile, unpackDir);
+            ZipExtractor.ExtractZip(zipFile, unpackDir);
 
             string buildVector = Path.Combine(unpackDir, "info.xml");
             if (File.Exists(buildVector) == false) {

@@ -56,7 +56,13 @@ namespace FenteVel
         public void Dispose() {
             //cleanup resources
             NativeMethods.UnregisterDeviceNotification(deviceNotificationHandle);
-            window.DestroyHandle();
+            try {
+                window.DestroyHandle();
+            }
+            catch (InvalidCastException) {
+                // Mono cannot destroy a plain NativeWindow; the window ends with its background
+                // message thread.
+            }
         }
 
         #endregion
@@ -98,17 +104,17 @@ namespace FenteVel
             protected override void WndProc(ref Message m) {
                 // Listen for operating system messages
                 switch (m.Msg) {
-                    case (int)WM.DEVICECHANGE:
+                    case NativeMethods.WM_DEVICECHANGE:
                         // WParam carries the DBT event code; only arrival and remove-complete
                         // raise events, and every other code is ignored.
                         switch ((int)m.WParam) {
-                            case (int)DBT.DEVICEARRIVAL:
+                            case NativeMethods.DBT_DEVICEARRIVAL:
                                 Trace.WriteLine("WM_DEVICECHANGE - DBT_DEVICEARRIVAL");
                                 if (DeviceAdded != null) {
                                     DeviceAdded(this, new EventArgs());
                                 }
                                 break;
-                            case (int)DBT.DEVICEREMOVECOMPLETE:
+                            case NativeMethods.DBT_DEVICEREMOVECOMPLETE:
                                 Trace.WriteLine("WM_DEVICECHANGE - DBT_DEVICEREMOVECOMPLETE");
                                 if (DeviceRemoved != null) {
                                     DeviceRemoved(this, new EventArgs());

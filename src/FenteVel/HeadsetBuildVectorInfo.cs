@@ -59,7 +59,7 @@ namespace FenteVel {
             }
             // Recreate extraction directory
             System.IO.Directory.CreateDirectory(unpackDir);
-            ZipTool.Unzip(zipFile, unpackDir);
+            ZipExtractor.ExtractZip(zipFile, unpackDir);
 
             String infoXmlFile = System.IO.Path.Combine(unpackDir, "info.xml");
             if (!System.IO.File.Exists(infoXmlFile)) {

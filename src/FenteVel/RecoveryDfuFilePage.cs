@@ -202,7 +202,7 @@ namespace FenteVel
                             FileUtilities.DeleteFolder(owner.BuildVectorTempFolder);
                         }
                         DirectoryInfo tempDirectory = Directory.CreateDirectory(owner.BuildVectorTempFolder);
-                        ZipTool.Unzip(openFileDialog.FileName, owner.BuildVectorTempFolder);
+                        ZipExtractor.ExtractZip(openFileDialog.FileName, owner.BuildVectorTempFolder);
                         FileInfo[] files = tempDirectory.GetFiles("*.dfu");
                         // Zero or several .dfu files both reject the archive. Only the top level
                         // of the folder is searched.

@@ -81,6 +81,75 @@ namespace FenteVel.Tests
             }
         }
 
+        private static void Select(Wizard wizard, string name)
+        {
+            var combo = wizard.Control<ComboBox>("comboBoxDevices");
+            wizard.WaitFor(() => Items(wizard).Contains(name));
+            wizard.Ui(() => combo.SelectedItem = combo.Items.Cast<object>().First(o => o.ToString() == name));
+        }
+
+        [Fact]
+        public void SystemMenuShowsAboutAndTogglesTheLogFile()
+        {
+            using (var wizard = Wizard.Start())
+            {
+                var filter = (IMessageFilter)Activator.CreateInstance(typeof(MainForm).GetNestedType("MessageFilter", BindingFlags.NonPublic), wizard.Form);
+                Func<int, Message> command = id => Message.Create(wizard.Form.Handle, 0x112, (IntPtr)id, IntPtr.Zero);
+
+                wizard.Ui(() => { var m = command(0x101); filter.PreFilterMessage(ref m); });
+                Assert.True(wizard.Form.CreateLogFile);
+                Trace.WriteLine("traced while logging");
+                wizard.Ui(() => { var m = command(0x101); filter.PreFilterMessage(ref m); });
+                Assert.False(wizard.Form.CreateLogFile);
+                string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fenlario", "FirmwareUpdateLog.txt");
+                Assert.Contains("traced while logging", File.ReadAllText(log));
+                Assert.Contains("Logging stopped", File.ReadAllText(log));
+
+                wizard.Post(() => { var m = command(0x100); filter.PreFilterMessage(ref m); });
+                Form about = wizard.WaitForForm(f => f is AboutBox);
+                wizard.Ui(() => about.Close());
+            }
+        }
+
+        [Fact]
+        public void ClosingWhereThePageRefusesAsksAndStaysOnNo()
+        {
+            Wizard wizard = Wizard.Start();
+            string tempFolder = wizard.Form.BuildVectorTempFolder;
+            using (wizard)
+            {
+                Select(wizard, "Fenlario LINK 220");
+                wizard.Next();
+                wizard.WaitForPage<RecoveryDfuFilePage>();
+                wizard.Click("buttonBrowse");
+                wizard.ChooseFile(TestFiles.DfuFile("link220.dfu", 0x090D, "1.20"));
+                wizard.Next();
+                wizard.Answer(DialogResult.OK);
+                wizard.WaitForPage<CsrDfuDownloadPage>();
+                Directory.CreateDirectory(tempFolder);
+
+                wizard.Post(() => wizard.Form.Close());
+                Assert.Contains("not safe", wizard.Answer(DialogResult.No));
+                Assert.IsType<CsrDfuDownloadPage>(wizard.Page);
+            }
+            Assert.False(Directory.Exists(tempFolder));
+        }
+
+        [Fact]
+        public void DirectVariantGivesTheDirectTitle()
+        {
+            Properties.Settings.Default["FwUpdaterVariant"] = "direct";
+            try
+            {
+                using (var wizard = Wizard.Start())
+                    Assert.Equal(Properties.Resources.AppTitleDirect, wizard.Ui(() => wizard.Form.Text));
+            }
+            finally
+            {
+                Properties.Settings.Default.Reload();
+            }
+        }
+
         private static readonly Type Program = typeof(MainForm).Assembly.GetType("FenteVel.Program");
 
         private static void RunMain(params string[] args)

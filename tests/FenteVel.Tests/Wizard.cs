@@ -63,9 +63,17 @@ namespace FenteVel.Tests
             Form.BeginInvoke(a);
         }
 
+        /// <summary>
+        /// Reads a field, private ones of base classes too.
+        /// </summary>
         public T Field<T>(object target, string name)
         {
-            return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+            for (Type type = target.GetType(); ; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return (T)field.GetValue(target);
+            }
         }
 
         public int PageIndex
@@ -145,7 +153,7 @@ namespace FenteVel.Tests
             Form dialog = WaitForForm(f => f.GetType().Name == "DialogForm", timeoutMs);
             Ui(() =>
             {
-                var fileDialog = (FileDialog)dialog.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                var fileDialog = Field<FileDialog>(dialog, "owner");
                 Field<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
                 Field<Button>(fileDialog, "openSaveButton").PerformClick();
             });

@@ -146,8 +146,9 @@ namespace FenteVel.Tests
             Ui(() =>
             {
                 var fileDialog = (FileDialog)dialog.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
-                Field<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
-                Field<Button>(fileDialog, "openSaveButton").PerformClick();
+                // The controls are private fields of FileDialog, the base of OpenFileDialog.
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fileDialog)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fileDialog)).PerformClick();
             });
         }
 

@@ -1,47 +1,22 @@
-using System.Windows.Forms;
+using System;
 
-namespace FenteVel
-{
+namespace FenteVel {
     /// <summary>
-    /// Placeholder until this page's issue is done.
+    /// Wizard page for choosing the firmware package to recover a GO 6400 headset (update mode
+    /// pid 0x1000): the page of ApacheDongleBuildVectorSelectionPage, taking the package's headset
+    /// firmware.
     /// </summary>
-    public class ApacheHsBuildVectorSelectionPage : Form, IWizardPage
-    {
-        private MainForm owner;
-        private Panel panel1 = new Panel();
-
-        public ApacheHsBuildVectorSelectionPage(MainForm parent)
-        {
-            owner = parent;
+    public class ApacheHsBuildVectorSelectionPage : ApacheDongleBuildVectorSelectionPage {
+        public ApacheHsBuildVectorSelectionPage(MainForm parent) : base(parent) {
         }
 
-        public Panel MainPanel
-        {
-            get { return panel1; }
-        }
-
-        public void OnVisible()
-        {
-        }
-
-        public bool OnNext()
-        {
-            return false;
-        }
-
-        public bool OnBack()
-        {
-            return true;
-        }
-
-        public bool OnCancel()
-        {
-            return true;
-        }
-
-        public string OnHelp()
-        {
-            return null;
+        protected override string LoadFirmwareFile(string filename) {
+            if (!BuildVectorUtil.ExtractBuildVectorInfo(buildVectorInfo, filename, owner.BuildVectorTempFolder,
+                owner.FirmwareUpdateModeUsbProductId)) {
+                return null;
+            }
+            labelNewFirmwareVersionValue.Text = String.Format("{0}", buildVectorInfo.NewHeadsetFirmwareVersion);
+            return buildVectorInfo.HeadsetFirmwareFilename;
         }
     }
 }

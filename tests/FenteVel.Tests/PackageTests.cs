@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
+using FenteVel.Properties;
 using GNDeviceManager;
 using Xunit;
 
@@ -43,6 +44,13 @@ namespace FenteVel.Tests
 
         private static readonly string Apache = Package("apache.zip", new[] { 0x1000, 0xA341 },
             Tuple.Create(0x1000, "headset", "3.4"), Tuple.Create(0xA341, "dongle", "2.7"));
+        private static readonly string Link360 = Package("link360.zip", new[] { 0xA347 }, Tuple.Create(0xA347, "dongle", "1.9"));
+
+        /// <summary>Supreme headset firmware in two languages; the build of the version tells the language.</summary>
+        private static readonly string Supreme = TestFiles.Package("supreme.zip", "<buildVector version=\"1.6.0\"><targetUsbPids><usbPid>0x093A</usbPid></targetUsbPids><files>"
+            + "<file name=\"en.dfu\"><content>firmware</content><target>headset</target><version>1.6.0</version><language id=\"0x0409\">English</language></file>"
+            + "<file name=\"de.dfu\"><content>firmware</content><target>headset</target><version>1.6.2</version><language id=\"0x0407\">Deutsch</language></file></files></buildVector>",
+            Tuple.Create("en.dfu", TestFiles.Dfu(0x093A, "1.6")), Tuple.Create("de.dfu", TestFiles.Dfu(0x093A, "1.6")));
 
         /// <summary>Chooses the device without the update check, goes on to its package page and opens the file there.</summary>
         private static void Choose(Wizard wizard, string device, string file)
@@ -59,14 +67,21 @@ namespace FenteVel.Tests
         }
 
         /// <summary>
-        /// Next from the package page of a device to recover: confirm, download; the device,
-        /// unplugged when the download page asks for it (not the GO 6400 headset), comes back with the version.
+        /// Next from the package page (and DfuModePage in normal mode), confirm, download; the
+        /// device, unplugged when the download page asks for it (not the GO 6400 headset), comes
+        /// back with the version.
         /// </summary>
-        private static void Recover(Wizard wizard, string device, int pid, string version)
+        private static void Download(Wizard wizard, string device, int pid, string version)
         {
             wizard.WaitFor(() => wizard.Button("buttonNext").Enabled);
             wizard.Next();
-            Assert.Contains("Do you want to continue?", wizard.Answer());
+            if (wizard.PageTypes.Contains(typeof(DfuModePage)))
+            {
+                wizard.WaitForPage<DfuModePage>();
+                wizard.WaitFor(() => wizard.Text("labelBottomStatusLine") == Resources.done___please_proceed);
+                wizard.Next();
+            }
+            Assert.Equal(Resources.ConfirmDfu.Replace('|', '\n'), wizard.Answer());
             wizard.WaitForPage<CsrDfuDownloadPage>();
             if (pid != 0x1000)
             {
@@ -75,19 +90,49 @@ namespace FenteVel.Tests
                 Assert.Contains("unplug the device", wizard.Answer());
                 SimulatedUsb.PlugIn(0x0B0E, pid);
             }
-            wizard.WaitFor(() => wizard.Text("labelStatus") == "The firmware update has completed." && wizard.Button("buttonNext").Enabled);
-            wizard.WaitFor(() => wizard.Ui(() => wizard.Form.DeviceManager.GetAttachedDevices().Any(d => d.ProductName == device && d.FirmwareVersion == version)));
+            wizard.WaitFor(() => wizard.Text("labelStatus") == Resources.FirmwareUpdateCompleted && wizard.Button("buttonNext").Enabled);
+            wizard.WaitFor(() => wizard.Form.GetAvailableDevices().Any(d => d.ProductName == device && d.FirmwareVersion == version));
+        }
+
+        [Fact]
+        public void SupremeUpdateFromAPackageWithTheHeadsetsLanguagePreselected()
+        {
+            using (var wizard = Wizard.Start(Set(false, "Fenlario SUPREME").Replace("firmwareVersion=\"1.3.0\"", "firmwareVersion=\"1.3.2\"")))
+            {
+                Choose(wizard, "Fenlario SUPREME", Supreme);
+                wizard.WaitFor(() => wizard.Text("labelNewFirmwareVersionValue") == "1.6.0");
+                Assert.Equal("1.3.2", wizard.Text("labelCurrentFirmwareVersionValue"));
+                Assert.Equal("Deutsch", wizard.Text("comboBoxLanguage"));
+                Download(wizard, "Fenlario SUPREME", 0x093A, "1.6.2");
+            }
+        }
+
+        [Fact]
+        public void Link350FromItsPackageAndLink360FromADfuFileAndFromAPackage()
+        {
+            var jobs = new[] {
+                Tuple.Create("Fenlario LINK 350", 0xA341, Apache, "2.7"),
+                Tuple.Create("Fenlario LINK 360", 0xA347, TestFiles.DfuFile("link360.dfu", 0xA347, "2.1"), "2.1"),
+                Tuple.Create("Fenlario LINK 360", 0xA347, Link360, "1.9") };
+            foreach (var job in jobs)
+            {
+                using (var wizard = Wizard.Start(Set(false, job.Item1)))
+                {
+                    Choose(wizard, job.Item1, job.Item3);
+                    wizard.WaitFor(() => wizard.Text("labelNewFirmwareVersionValue") == job.Item4);
+                    Assert.Equal(job.Item1 == "Fenlario LINK 350" ? "1.2" : "1.4", wizard.Text("labelCurrentFirmwareVersionValue"));
+                    Download(wizard, job.Item1, job.Item2, job.Item4);
+                }
+            }
         }
 
         [Fact]
         public void RecoveryOfSupremeLink350Link360AndGo6400HeadsetFromTheirPackages()
         {
             var jobs = new[] {
-                Tuple.Create("Fenlario SUPREME", 0x093A, TestFiles.Package("supreme.zip", "<buildVector version=\"1.6.0\"><targetUsbPids><usbPid>0x093A</usbPid></targetUsbPids><files>"
-                    + "<file name=\"en.dfu\"><content>firmware</content><target>headset</target><version>1.6.0</version><language id=\"0x0409\">English</language></file></files></buildVector>",
-                    Tuple.Create("en.dfu", TestFiles.Dfu(0x093A, "1.6"))), "1.6.0"),
+                Tuple.Create("Fenlario SUPREME", 0x093A, Supreme, "1.6.0"),
                 Tuple.Create("Fenlario LINK 350", 0xA341, Apache, "2.7"),
-                Tuple.Create("Fenlario LINK 360", 0xA347, Package("link360.zip", new[] { 0xA347 }, Tuple.Create(0xA347, "dongle", "1.9")), "1.9"),
+                Tuple.Create("Fenlario LINK 360", 0xA347, Link360, "1.9"),
                 Tuple.Create("Fenlario GO 6400", 0x1000, Apache, "3.4") };
             foreach (var job in jobs)
             {
@@ -96,7 +141,7 @@ namespace FenteVel.Tests
                     Choose(wizard, job.Item1, job.Item3);
                     wizard.WaitFor(() => wizard.Text("labelNewFirmwareVersionValue") == job.Item4);
                     Assert.Equal("Not available", wizard.Text("labelCurrentFirmwareVersionValue"));
-                    Recover(wizard, job.Item1, job.Item2, job.Item4);
+                    Download(wizard, job.Item1, job.Item2, job.Item4);
                 }
             }
         }

@@ -406,6 +406,8 @@ namespace FenteVel
                 // Failed to retrieve info from web server
                 labelUpdateAdvise.Visible = false;
                 labelFirmwareStatus.Text = "Unable to retrieve firmware info from web server";
+                radioButtonManual.Checked = true;
+                owner.EnableNextButton(true);
                 if (webFwVersionInfo != null)
                 {
                     MessageBox.Show(webFwVersionInfo.ErrorMessage, FenteVel.Properties.Resources.MessageBoxTitle,

@@ -1,0 +1,135 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
+using GNDeviceManager;
+using Xunit;
+
+namespace FenteVel.Tests
+{
+    /// <summary>
+    /// The online update check against a copy of stubs/server, served by python's http.server on
+    /// a free port that the device set's URLs name.
+    /// </summary>
+    public class OnlineTests : IDisposable
+    {
+        private readonly string root = Path.Combine(TestFiles.Dir, "server");
+        private readonly int port;
+        private readonly Process server;
+        // Mono posts the async events of BackgroundWorker and WebClient to one static control,
+        // made on the first UI thread of the process; each wizard here gets them on its own.
+        private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+        private object firstUiControl;
+
+        public OnlineTests()
+        {
+            string shipped = TestFiles.OutputDir;
+            while (!Directory.Exists(Path.Combine(shipped, "stubs", "server")))
+                shipped = Path.GetDirectoryName(shipped);
+            Directory.CreateDirectory(root);
+            foreach (string file in Directory.GetFiles(Path.Combine(shipped, "stubs", "server")))
+                File.Copy(file, Path.Combine(root, Path.GetFileName(file)), true);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            server = Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory \"" + root + "\"") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !Listening(); i++)
+                System.Threading.Thread.Sleep(100);
+        }
+
+        private bool Listening()
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; }
+        }
+
+        public void Dispose()
+        {
+            if (firstUiControl != null)
+                InvokeControl.SetValue(null, firstUiControl);
+            if (!server.HasExited)
+                server.Kill();
+        }
+
+        private Wizard Start(string device, string extraDevices = "")
+        {
+            var wizard = Wizard.Start(File.ReadAllText(Path.Combine(TestFiles.OutputDir, "devices.xml"))
+                .Replace("127.0.0.1:8765", "127.0.0.1:" + port).Replace("</deviceSet>", extraDevices + "</deviceSet>"));
+            firstUiControl = InvokeControl.GetValue(null);
+            wizard.Ui(() => InvokeControl.SetValue(null, wizard.Form));
+            var combo = wizard.Control<ComboBox>("comboBoxDevices");
+            wizard.WaitFor(() => wizard.Ui(() => combo.Items.Cast<object>().Any(o => o.ToString() == device)));
+            wizard.Ui(() => combo.SelectedItem = combo.Items.Cast<object>().First(o => o.ToString() == device));
+            wizard.Next();
+            wizard.WaitForPage<CheckForUpdatesPage>();
+            return wizard;
+        }
+
+        [Fact]
+        public void ShowsLatestVersionReleaseDateAndWhetherUpToDate()
+        {
+            using (var wizard = Start("Fenlario LINK 280"))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.20");
+                Assert.Equal("1.10", wizard.Text("labelCurrentFirmwareVersion"));
+                Assert.Equal("2024-05-01", wizard.Text("labelReleaseDate"));
+                Assert.Equal("Your device firmware is not up-to-date.", wizard.Text("labelUpdateAdvise"));
+            }
+        }
+
+        [Fact]
+        public void ManualGoesOnToChooseAFile()
+        {
+            using (var wizard = Start("Fenlario LINK 280"))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.20");
+                Assert.False(wizard.Button("buttonNext").Enabled);
+                wizard.Click("radioButtonManual");
+                wizard.WaitFor(() => wizard.Button("buttonNext").Enabled);
+                wizard.Next();
+                wizard.WaitForPage<DfuFileSelectionPage>();
+                Assert.False(wizard.Form.SkipFileSelectionPage);
+                Assert.Null(wizard.Form.DfuFilename);
+            }
+        }
+
+        [Fact]
+        public void MissingFileAndStoppedServerLeaveTheManualWay()
+        {
+            File.WriteAllText(Path.Combine(root, "GN0910.xml"), File.ReadAllText(Path.Combine(root, "GN0910.xml")).Replace("GN0910_1.20.dfu", "missing.dfu"));
+            using (var wizard = Start("Fenlario LINK 280"))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.20");
+                wizard.Click("buttonDownloadOrAbort");
+                wizard.WaitFor(() => wizard.Text("labelDownloadStatus") == "File not found on web server");
+                wizard.Click("radioButtonManual");
+                wizard.WaitFor(() => wizard.Button("buttonNext").Enabled);
+
+                server.Kill();
+                server.WaitForExit();
+                wizard.Back();
+                wizard.WaitFor(() => wizard.PageIndex == 0);
+                wizard.Next();
+                Assert.Contains("Unable to read firmware information from http://127.0.0.1:" + port + "/GN0910.xml", wizard.Answer());
+                Assert.Equal("Unable to retrieve firmware info from web server", wizard.Text("labelFirmwareStatus"));
+                wizard.Next();
+                wizard.WaitForPage<DfuFileSelectionPage>();
+            }
+        }
+
+        [Fact]
+        public void GoHeadsetInRecoveryChecksWithItsProductDefaultUrl()
+        {
+            using (var wizard = Start("Fenlario GO 6400", "<device name=\"GO 6400 headset\" vendorId=\"0x0B0E\" usbProductId=\"0x1004\" " +
+                "protocol=\"CSR_DFU\" updatePid=\"0x1000\" firmwareVersion=\"1.0\" startsInUpdateMode=\"true\"/>"))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.3.0");
+                Assert.Equal("N/A", wizard.Text("labelCurrentFirmwareVersion"));
+            }
+        }
+    }
+}

@@ -82,6 +82,33 @@ namespace FenteVel.Tests
         }
 
         [Fact]
+        public void AutomaticDownloadsAndTheNextPageUsesTheFile()
+        {
+            using (var wizard = Start("Fenlario SUPREME"))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.4.0");
+                wizard.Click("buttonDownloadOrAbort");
+                wizard.WaitFor(() => wizard.Text("labelDownloadStatus") == "Download complete");
+                string saved = Path.Combine(wizard.Form.FirmwareDownloadFolder, "GN0939_1.4.0.zip");
+                Assert.Equal(File.ReadAllBytes(Path.Combine(root, "GN0939_1.4.0.zip")), File.ReadAllBytes(saved));
+                wizard.Next();
+                wizard.WaitForPage<SupremeBuildVectorSelectionPage>();
+                wizard.WaitFor(() => wizard.Text("textBoxFirmwareFile") == saved);
+                Assert.Equal("1.4.0", wizard.Text("labelNewFirmwareVersionValue"));
+            }
+
+            using (var wizard = Start("Fenlario LINK 280"))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.20");
+                wizard.Click("buttonDownloadOrAbort");
+                wizard.WaitFor(() => wizard.Text("labelDownloadStatus") == "Download complete");
+                Assert.Equal(Path.Combine(wizard.Form.FirmwareDownloadFolder, "GN0910_1.20.dfu"), wizard.Form.DfuFilename);
+                wizard.Next();
+                wizard.WaitForPage<DfuModePage>();
+            }
+        }
+
+        [Fact]
         public void ManualGoesOnToChooseAFile()
         {
             using (var wizard = Start("Fenlario LINK 280"))

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
-using GNDeviceManager;
 using Xunit;
 
 namespace FenteVel.Tests
@@ -59,7 +58,7 @@ namespace FenteVel.Tests
         {
             var wizard = Wizard.Start(File.ReadAllText(Path.Combine(TestFiles.OutputDir, "devices.xml"))
                 .Replace("127.0.0.1:8765", "127.0.0.1:" + port).Replace("</deviceSet>", extraDevices + "</deviceSet>"));
-            firstUiControl = InvokeControl.GetValue(null);
+            firstUiControl = firstUiControl ?? InvokeControl.GetValue(null);
             wizard.Ui(() => InvokeControl.SetValue(null, wizard.Form));
             var combo = wizard.Control<ComboBox>("comboBoxDevices");
             wizard.WaitFor(() => wizard.Ui(() => combo.Items.Cast<object>().Any(o => o.ToString() == device)));
@@ -102,9 +101,9 @@ namespace FenteVel.Tests
                 wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.20");
                 wizard.Click("buttonDownloadOrAbort");
                 wizard.WaitFor(() => wizard.Text("labelDownloadStatus") == "Download complete");
-                Assert.Equal(Path.Combine(wizard.Form.FirmwareDownloadFolder, "GN0910_1.20.dfu"), wizard.Form.DfuFilename);
                 wizard.Next();
                 wizard.WaitForPage<DfuModePage>();
+                Assert.Equal(Path.Combine(wizard.Form.FirmwareDownloadFolder, "GN0910_1.20.dfu"), wizard.Form.DfuFilename);
             }
         }
 

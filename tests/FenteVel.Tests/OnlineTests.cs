@@ -19,10 +19,6 @@ namespace FenteVel.Tests
         private readonly string root = Path.Combine(TestFiles.Dir, "server");
         private readonly int port;
         private readonly Process server;
-        // Mono posts the async events of BackgroundWorker and WebClient to one static control,
-        // made on the first UI thread of the process; each wizard here gets them on its own.
-        private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-        private object firstUiControl;
 
         public OnlineTests()
         {
@@ -48,8 +44,6 @@ namespace FenteVel.Tests
 
         public void Dispose()
         {
-            if (firstUiControl != null)
-                InvokeControl.SetValue(null, firstUiControl);
             if (!server.HasExited)
                 server.Kill();
         }
@@ -58,8 +52,6 @@ namespace FenteVel.Tests
         {
             var wizard = Wizard.Start(File.ReadAllText(Path.Combine(TestFiles.OutputDir, "devices.xml"))
                 .Replace("127.0.0.1:8765", "127.0.0.1:" + port).Replace("</deviceSet>", extraDevices + "</deviceSet>"));
-            firstUiControl = firstUiControl ?? InvokeControl.GetValue(null);
-            wizard.Ui(() => InvokeControl.SetValue(null, wizard.Form));
             var combo = wizard.Control<ComboBox>("comboBoxDevices");
             wizard.WaitFor(() => wizard.Ui(() => combo.Items.Cast<object>().Any(o => o.ToString() == device)));
             wizard.Ui(() => combo.SelectedItem = combo.Items.Cast<object>().First(o => o.ToString() == device));

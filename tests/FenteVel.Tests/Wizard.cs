@@ -14,6 +14,8 @@ namespace FenteVel.Tests
     /// </summary>
     internal sealed class Wizard : IDisposable
     {
+        private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+
         public MainForm Form { get; private set; }
         private readonly Thread uiThread;
 
@@ -40,6 +42,9 @@ namespace FenteVel.Tests
         {
             TestFiles.LoadDeviceSet(deviceSet);
             var wizard = new Wizard(() => new MainForm(skipVersionCheck, allowNoHeadset));
+            // Mono posts the events of BackgroundWorker and WebClient to one static control, made
+            // on the first UI thread of the process; each wizard gets them on its own thread.
+            wizard.Ui(() => InvokeControl.SetValue(null, wizard.Form));
             wizard.WaitFor(() => wizard.PageIndex == 0);
             return wizard;
         }

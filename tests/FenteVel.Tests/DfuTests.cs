@@ -159,6 +159,7 @@ namespace FenteVel.Tests
         [Fact]
         public void StRecoveryBringsTheDeviceBackInNormalMode()
         {
+            Settings.Default.RecoveryProductId = 0;
             using (var wizard = Wizard.Start())
             {
                 Choose(wizard, "Fenlario LINK 850");

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using FenteVel.Properties;
 
-public sealed partial class TridentWaitForm : Form, IUpdateForm
+namespace FenteVel
+{
+public partial class TridentFwuModePage : Form, IWizardPage
 {
     /// <summary>
     /// Same polling scheme as the other wait forms: stop, check, restart only when nothing is
@@ -11,23 +13,24 @@ public sealed partial class TridentWaitForm : Form, IUpdateForm
     /// </summary>
     private void TimerTick(object sender, EventArgs e)
     {
-        this.timer.Stop();
+        this.timerDfuDeviceDetection.Stop();
         Trace.WriteLine("Disp.tick");
 
-        if (!this.Visible || !IsHandleCreated || !_toAddThis.IsActiveForm(this))
+        // The page shows only its panel, so the panel is what is visible, not the form.
+        if (!MainPanel.Visible || !MainPanel.IsHandleCreated || !owner.IsCurrentPage(this))
             return;
 
-        int tridentDevicesInFirmwareMode = TridentFwUpdate.TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(_toAddThis.VendorId(), _toAddThis.ProductId());
+        int tridentDevicesInFirmwareMode = TridentFwUpdate.TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(owner.DriverUsbVendorId, owner.FirmwareUpdateModeUsbProductId);
         // Any number of devices in update mode counts as ready; which one gets updated is not
         // chosen here.
         if (tridentDevicesInFirmwareMode > 0)
         {
-            this.TridentOem.Image = Messages.GreenCheckmark();
-            this.labelReady.Text = Resources.not_pressed_yet;
+            this.pictureBox1.Image = Resources.Check;
+            this.labelStatus.Text = Resources.not_pressed_yet;
 
-            _toAddThis.EndOperation();
-            _toAddThis.EnableNext(true);
-            this.finishedLabel.Text = Resources.done___please_proceed;
+            owner.RestoreCursor();
+            owner.EnableNextButton(true);
+            this.labelBottomStatusLine.Text = Resources.done___please_proceed;
         }
         else
         {
@@ -35,11 +38,12 @@ public sealed partial class TridentWaitForm : Form, IUpdateForm
             if (!_notFoundOnce && _notFoundCount >= 6)
             {
                 _notFoundOnce = true;
-                this.labelReady.Text = Resources.device_not_found_retrying;
+                this.labelStatus.Text = Resources.device_not_found_retrying;
             }
 
             // Start next timer
-            this.timer.Start();
+            this.timerDfuDeviceDetection.Start();
         }
     }
+}
 }

@@ -1,47 +1,196 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
 using System.Windows.Forms;
+using FenteVel.Properties;
+using ConexantFwUpdate;
 
-namespace FenteVel
-{
+namespace FenteVel {
     /// <summary>
-    /// Placeholder until this page's issue is done.
+    /// Wizard page that downloads the selected firmware to a Conexant device over its HID firmware
+    /// update interface on a background worker and shows progress.
     /// </summary>
-    public class ConexantDownloadPage : Form, IWizardPage
-    {
+    public class ConexantDownloadPage : Form, IWizardPage {
         private MainForm owner;
-        private Panel panel1 = new Panel();
+        private int hidUsagePage;
+        private bool allowCancel;
+        private ConexantFwUpdateApi.ProgressHandler progressCallback;
+        private UpdateProgressStatusDelegate updateProgressDelegate;
+        private IContainer components;
+        private System.Windows.Forms.Panel panel1;
+        private ProgressBar progressBar1;
+        private Label labelStatus;
+        private Label labelProgress;
+        private BackgroundWorker backgroundWorker1;
 
-        public ConexantDownloadPage(MainForm parent, int hidUsagePage)
-        {
+        private delegate void UpdateProgressStatusDelegate(int bytesTotal, int bytesDone, int percent);
+
+        public ConexantDownloadPage(MainForm parent, int hidUsagePage) {
             owner = parent;
+            this.hidUsagePage = hidUsagePage;
+            InitializeComponent();
+            this.progressCallback = new ConexantFwUpdateApi.ProgressHandler(OnConexantProgress);
+            updateProgressDelegate = new UpdateProgressStatusDelegate(UpdateProgressStatus);
         }
 
-        public Panel MainPanel
-        {
-            get { return panel1; }
+        public Panel MainPanel { get { return panel1; } }
+
+        public void OnVisible() {
+            // Reset the UI
+            this.labelProgress.Text = "";
+            this.progressBar1.Value = 0;
+            owner.EnableNextButton(false);
+            owner.ShowBackButton(false);
+            // Cancel stays refused until the download has finished or failed.
+            this.allowCancel = false;
+            this.labelStatus.Text = "Downloading firmware";
+            backgroundWorker1.RunWorkerAsync();
         }
 
-        public void OnVisible()
-        {
+        public bool OnNext() {
+            return true;
         }
 
-        public bool OnNext()
-        {
+        public bool OnBack() {
             return false;
         }
 
-        public bool OnBack()
-        {
-            return true;
+        public bool OnCancel() {
+            return this.allowCancel;
         }
 
-        public bool OnCancel()
-        {
-            return true;
-        }
-
-        public string OnHelp()
-        {
+        public string OnHelp() {
             return null;
+        }
+
+        /// <summary>
+        /// percent must lie within the progress bar's range, which is 0 to 100 by default.
+        /// </summary>
+        private void UpdateProgressStatus(int bytesDone, int bytesTotal, int percent) {
+            labelProgress.Text = String.Format(Resources.BytesDoneProgress, bytesDone, bytesTotal);
+            progressBar1.Value = percent;
+        }
+
+        private void OnConexantProgress(int bytesTotal, int bytesDone, int percent) {
+            // Runs on the worker thread, so the UI update is marshalled through Invoke, which
+            // waits for it to finish. Arguments go by position in UpdateProgressStatus's order,
+            // bytesDone first, whatever the delegate's parameter names say.
+            owner.Invoke(updateProgressDelegate, bytesDone, bytesTotal, percent);
+        }
+
+        private void ShowErrorAndAbort(string errorMsg) {
+            string msg = errorMsg;
+            msg += "\n\nTo recover the device follow these steps:\n"+
+                "1. Click Finish to close the Firmware Updater.\n"+
+                "2. Unplug the device from USB.\n" +
+                "3. Insert device into the same USB port again.\n" +
+                "4. Run the Firmware Updater again.";
+            MessageBox.Show(msg, Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            labelStatus.Text = errorMsg;
+            labelProgress.Text = "";
+            // Next and Cancel are enabled so the user can leave the wizard and follow the recovery
+            // steps.
+            owner.EnableNextButton(true);
+            allowCancel = true;
+        }
+
+        private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e) {
+            ReturnCode returnCode = ConexantFwUpdateApi.DownloadFirmware(owner.UsbVendorId,
+                    owner.FirmwareUpdateModeUsbProductId, hidUsagePage, owner.DfuFilename, this.progressCallback);
+            e.Result = returnCode;
+        }
+
+        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+            ReturnCode returnCode = (ReturnCode)e.Result;
+            bool hasError = (returnCode != ReturnCode.Success) || e.Cancelled;
+            if (hasError) {
+                ShowErrorAndAbort("Download failed");
+            }
+            else {
+                labelStatus.Text = "Download completed";
+                progressBar1.Value = 100;
+            }
+            // Leaving the page is allowed whether the download succeeded or failed.
+            allowCancel = true;
+            owner.EnableNextButton(true);
+        }
+
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent() {
+            this.panel1 = new System.Windows.Forms.Panel();
+            this.labelProgress = new System.Windows.Forms.Label();
+            this.progressBar1 = new System.Windows.Forms.ProgressBar();
+            this.labelStatus = new System.Windows.Forms.Label();
+            this.backgroundWorker1 = new System.ComponentModel.BackgroundWorker();
+            this.panel1.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // panel1
+            // 
+            this.panel1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+                        | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.panel1.Controls.Add(this.labelProgress);
+            this.panel1.Controls.Add(this.progressBar1);
+            this.panel1.Controls.Add(this.labelStatus);
+            this.panel1.Location = new System.Drawing.Point(12, 12);
+            this.panel1.Name = "panel1";
+            this.panel1.Size = new System.Drawing.Size(463, 282);
+            this.panel1.TabIndex = 0;
+            // 
+            // labelProgress
+            // 
+            this.labelProgress.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.labelProgress.Location = new System.Drawing.Point(4, 125);
+            this.labelProgress.Name = "labelProgress";
+            this.labelProgress.Size = new System.Drawing.Size(454, 43);
+            this.labelProgress.TabIndex = 2;
+            this.labelProgress.Text = "0 of 0 bytes done";
+            this.labelProgress.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            // 
+            // progressBar1
+            // 
+            this.progressBar1.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.progressBar1.Location = new System.Drawing.Point(6, 81);
+            this.progressBar1.Name = "progressBar1";
+            this.progressBar1.Size = new System.Drawing.Size(451, 23);
+            this.progressBar1.TabIndex = 1;
+            // 
+            // labelStatus
+            // 
+            this.labelStatus.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.labelStatus.Location = new System.Drawing.Point(3, 30);
+            this.labelStatus.Name = "labelStatus";
+            this.labelStatus.Size = new System.Drawing.Size(457, 37);
+            this.labelStatus.TabIndex = 0;
+            this.labelStatus.Text = "Downloading...";
+            this.labelStatus.TextAlign = System.Drawing.ContentAlignment.BottomCenter;
+            // 
+            // backgroundWorker1
+            // 
+            this.backgroundWorker1.WorkerSupportsCancellation = true;
+            this.backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
+            this.backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorker1_RunWorkerCompleted);
+            // 
+            // ConexantDownloadPage
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(487, 306);
+            this.Controls.Add(this.panel1);
+            this.Name = "ConexantDownloadPage";
+            this.Text = "DownloadPage";
+            this.panel1.ResumeLayout(false);
+            this.ResumeLayout(false);
         }
     }
 }

@@ -1,47 +1,250 @@
+using System;
+using System.ComponentModel;
 using System.Windows.Forms;
+using FenteVel.Properties;
 
-namespace FenteVel
-{
+namespace FenteVel {
     /// <summary>
-    /// Placeholder until this page's issue is done.
+    /// Wizard page for choosing the firmware package of a Trident or Conexant device. The headset
+    /// firmware file of the package becomes DfuFilename, which the download page sends.
     /// </summary>
-    public class ConexantTridentBuildVectorSelectionPage : Form, IWizardPage
-    {
+    public class ConexantTridentBuildVectorSelectionPage : Form, IWizardPage {
         private MainForm owner;
-        private Panel panel1 = new Panel();
+        // Has a valid firmware file been selected?
+        private bool validFirmwareFile;
+        private BuildVectorInfo buildVectorInfo = new BuildVectorInfo();
 
-        public ConexantTridentBuildVectorSelectionPage(MainForm parent)
-        {
+        private IContainer components;
+        private System.Windows.Forms.Panel panel1;
+        private Label label2;
+        private Button buttonBrowse;
+        private TextBox textBoxFirmwareFile;
+        private Label label1;
+        private Label labelFirmwareVersion;
+        private Label labelNewFirmwareVersionValue;
+        private Label labelCurrentFirmwareVersionValue;
+        private Label label3;
+        private Label labelBottomStatus;
+
+        public ConexantTridentBuildVectorSelectionPage(MainForm parent) {
             owner = parent;
+            InitializeComponent();
         }
 
-        public Panel MainPanel
-        {
-            get { return panel1; }
+        public Panel MainPanel { get { return panel1; } }
+
+        public void OnVisible() {
+            owner.EnableNextButton(validFirmwareFile);
+            labelBottomStatus.Visible = validFirmwareFile;
+
+            GNDeviceManager.Device selectedDevice = owner.GetSelectedDevice();
+            if (selectedDevice == null) {
+                labelCurrentFirmwareVersionValue.Text = "Not available";
+                if (owner.GetDeviceToRecover() == null) {
+                    MessageBox.Show(Resources.HeadsetConnectionNeeded, Resources.MessageBoxTitle,
+                                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    owner.GotoStartPage();
+                    return;
+                }
+            }
+            else if (selectedDevice.ProductId == "GN0520") {
+                // This device reports its version through the Conexant library only.
+                labelCurrentFirmwareVersionValue.Text = ConexantFwUpdate.ConexantFwUpdateApi.GetVersion(owner.FirmwareUpdateModeUsbProductId).ToString();
+            }
+            else {
+                labelCurrentFirmwareVersionValue.Text = selectedDevice.FirmwareVersion;
+            }
+
+            // A package chosen earlier, or downloaded by CheckForUpdatesPage, is loaded again
+            if (owner.BuildVectorFilename != null) {
+                LoadBuildVectorFile(owner.BuildVectorFilename);
+            }
         }
 
-        public void OnVisible()
-        {
-        }
-
-        public bool OnNext()
-        {
-            return false;
-        }
-
-        public bool OnBack()
-        {
+        public bool OnBack() {
             return true;
         }
 
-        public bool OnCancel()
-        {
+        public bool OnNext() {
+            return validFirmwareFile;
+        }
+
+        public bool OnCancel() {
             return true;
         }
 
-        public string OnHelp()
-        {
+        public string OnHelp() {
             return null;
+        }
+
+        /// <summary>
+        /// A package counts only when it is for this device and holds a headset firmware file; a
+        /// failed load clears every earlier selection, so Next cannot use a stale file.
+        /// </summary>
+        private void LoadBuildVectorFile(string filename) {
+            validFirmwareFile = BuildVectorUtil.ExtractBuildVectorInfo(buildVectorInfo, filename,
+                owner.BuildVectorTempFolder, owner.FirmwareUpdateModeUsbProductId);
+            if (validFirmwareFile && buildVectorInfo.HeadsetFirmwareFilename == null) {
+                MessageBox.Show("This is not a valid firmware file", Resources.MessageBoxTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                validFirmwareFile = false;
+            }
+
+            owner.BuildVectorFilename = validFirmwareFile ? filename : null;
+            owner.DfuFilename = validFirmwareFile ? buildVectorInfo.HeadsetFirmwareFilename : null;
+            textBoxFirmwareFile.Text = validFirmwareFile ? filename : "";
+            labelNewFirmwareVersionValue.Text = validFirmwareFile ? buildVectorInfo.MainVersion.ToString() : "";
+            labelFirmwareVersion.Visible = validFirmwareFile;
+            labelBottomStatus.Visible = validFirmwareFile;
+            owner.EnableNextButton(validFirmwareFile);
+        }
+
+        private void buttonBrowse_Click(object sender, EventArgs e) {
+            OpenFileDialog ofd = new OpenFileDialog();
+            ofd.CheckFileExists = true;
+            ofd.Title = "Open Firmware File";
+            ofd.Filter = String.Format("{0} (*.zip)|*.zip|{1} (*.*)|*.*", Resources.ZipFiles, Resources.AllFiles);
+            if (ofd.ShowDialog() == DialogResult.OK) {
+                LoadBuildVectorFile(ofd.FileName);
+            }
+
+            ofd.Dispose();
+        }
+
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent() {
+            this.panel1 = new System.Windows.Forms.Panel();
+            this.labelBottomStatus = new System.Windows.Forms.Label();
+            this.labelCurrentFirmwareVersionValue = new System.Windows.Forms.Label();
+            this.label3 = new System.Windows.Forms.Label();
+            this.labelNewFirmwareVersionValue = new System.Windows.Forms.Label();
+            this.labelFirmwareVersion = new System.Windows.Forms.Label();
+            this.label2 = new System.Windows.Forms.Label();
+            this.buttonBrowse = new System.Windows.Forms.Button();
+            this.textBoxFirmwareFile = new System.Windows.Forms.TextBox();
+            this.label1 = new System.Windows.Forms.Label();
+            this.panel1.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // panel1
+            // 
+            this.panel1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+                        | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.panel1.Controls.Add(this.labelBottomStatus);
+            this.panel1.Controls.Add(this.labelCurrentFirmwareVersionValue);
+            this.panel1.Controls.Add(this.label3);
+            this.panel1.Controls.Add(this.labelNewFirmwareVersionValue);
+            this.panel1.Controls.Add(this.labelFirmwareVersion);
+            this.panel1.Controls.Add(this.label2);
+            this.panel1.Controls.Add(this.buttonBrowse);
+            this.panel1.Controls.Add(this.textBoxFirmwareFile);
+            this.panel1.Controls.Add(this.label1);
+            this.panel1.Location = new System.Drawing.Point(12, 12);
+            this.panel1.Name = "panel1";
+            this.panel1.Size = new System.Drawing.Size(463, 306);
+            this.panel1.TabIndex = 0;
+            // 
+            // labelBottomStatus
+            // 
+            this.labelBottomStatus.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+            this.labelBottomStatus.AutoSize = true;
+            this.labelBottomStatus.Location = new System.Drawing.Point(5, 283);
+            this.labelBottomStatus.Name = "labelBottomStatus";
+            this.labelBottomStatus.Size = new System.Drawing.Size(264, 13);
+            this.labelBottomStatus.TabIndex = 33;
+            this.labelBottomStatus.Text = "Click Next to continue...";
+            this.labelBottomStatus.Visible = false;
+            // 
+            // labelCurrentFirmwareVersionValue
+            // 
+            this.labelCurrentFirmwareVersionValue.Location = new System.Drawing.Point(136, 13);
+            this.labelCurrentFirmwareVersionValue.Name = "labelCurrentFirmwareVersionValue";
+            this.labelCurrentFirmwareVersionValue.Size = new System.Drawing.Size(227, 13);
+            this.labelCurrentFirmwareVersionValue.TabIndex = 32;
+            // 
+            // label3
+            // 
+            this.label3.AutoSize = true;
+            this.label3.Location = new System.Drawing.Point(5, 13);
+            this.label3.Name = "label3";
+            this.label3.Size = new System.Drawing.Size(123, 13);
+            this.label3.TabIndex = 31;
+            this.label3.Text = "Current firmware version:";
+            // 
+            // labelNewFirmwareVersionValue
+            // 
+            this.labelNewFirmwareVersionValue.Location = new System.Drawing.Point(136, 36);
+            this.labelNewFirmwareVersionValue.Name = "labelNewFirmwareVersionValue";
+            this.labelNewFirmwareVersionValue.Size = new System.Drawing.Size(227, 13);
+            this.labelNewFirmwareVersionValue.TabIndex = 30;
+            // 
+            // labelFirmwareVersion
+            // 
+            this.labelFirmwareVersion.AutoSize = true;
+            this.labelFirmwareVersion.Location = new System.Drawing.Point(5, 36);
+            this.labelFirmwareVersion.Name = "labelFirmwareVersion";
+            this.labelFirmwareVersion.Size = new System.Drawing.Size(111, 13);
+            this.labelFirmwareVersion.TabIndex = 29;
+            this.labelFirmwareVersion.Text = "New firmware version:";
+            this.labelFirmwareVersion.Visible = false;
+            // 
+            // label2
+            // 
+            this.label2.AutoSize = true;
+            this.label2.Location = new System.Drawing.Point(5, 68);
+            this.label2.Name = "label2";
+            this.label2.Size = new System.Drawing.Size(299, 13);
+            this.label2.TabIndex = 28;
+            this.label2.Text = "Click the Browse button to select the firmware file to download";
+            // 
+            // buttonBrowse
+            // 
+            this.buttonBrowse.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.buttonBrowse.Location = new System.Drawing.Point(369, 94);
+            this.buttonBrowse.Name = "buttonBrowse";
+            this.buttonBrowse.Size = new System.Drawing.Size(81, 23);
+            this.buttonBrowse.TabIndex = 27;
+            this.buttonBrowse.Text = "Browse...";
+            this.buttonBrowse.UseVisualStyleBackColor = true;
+            this.buttonBrowse.Click += new System.EventHandler(this.buttonBrowse_Click);
+            // 
+            // textBoxFirmwareFile
+            // 
+            this.textBoxFirmwareFile.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left)
+                        | System.Windows.Forms.AnchorStyles.Right)));
+            this.textBoxFirmwareFile.Location = new System.Drawing.Point(79, 96);
+            this.textBoxFirmwareFile.Name = "textBoxFirmwareFile";
+            this.textBoxFirmwareFile.ReadOnly = true;
+            this.textBoxFirmwareFile.Size = new System.Drawing.Size(284, 20);
+            this.textBoxFirmwareFile.TabIndex = 26;
+            // 
+            // label1
+            // 
+            this.label1.AutoSize = true;
+            this.label1.Location = new System.Drawing.Point(5, 99);
+            this.label1.Name = "label1";
+            this.label1.Size = new System.Drawing.Size(68, 13);
+            this.label1.TabIndex = 25;
+            this.label1.Text = "Firmware file:";
+            // 
+            // ConexantTridentBuildVectorSelectionPage
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(487, 330);
+            this.Controls.Add(this.panel1);
+            this.Name = "ConexantTridentBuildVectorSelectionPage";
+            this.Text = "ConexantTridentBuildVectorSelectionPage";
+            this.panel1.ResumeLayout(false);
+            this.panel1.PerformLayout();
+            this.ResumeLayout(false);
         }
     }
 }

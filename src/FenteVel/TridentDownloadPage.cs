@@ -1,47 +1,10 @@
-using System.Windows.Forms;
-
-namespace FenteVel
-{
+namespace FenteVel {
     /// <summary>
-    /// Placeholder until this page's issue is done.
+    /// Download page of TRIDENT_UAC devices, after TridentDriverInstallPage has set
+    /// DriverUsbVendorId: the same download as NewTridentDownloadPage.
     /// </summary>
-    public class TridentDownloadPage : Form, IWizardPage
-    {
-        private MainForm owner;
-        private Panel panel1 = new Panel();
-
-        public TridentDownloadPage(MainForm parent)
-        {
-            owner = parent;
-        }
-
-        public Panel MainPanel
-        {
-            get { return panel1; }
-        }
-
-        public void OnVisible()
-        {
-        }
-
-        public bool OnNext()
-        {
-            return false;
-        }
-
-        public bool OnBack()
-        {
-            return true;
-        }
-
-        public bool OnCancel()
-        {
-            return true;
-        }
-
-        public string OnHelp()
-        {
-            return null;
+    public class TridentDownloadPage : NewTridentDownloadPage {
+        public TridentDownloadPage(MainForm parent) : base(parent) {
         }
     }
 }

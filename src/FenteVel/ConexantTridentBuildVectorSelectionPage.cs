@@ -48,7 +48,7 @@ namespace FenteVel {
                 }
             }
             else if (selectedDevice.ProductId == "GN0520") {
-                // This device reports its version through the Conexant library only.
+                // For this product the version is read through the Conexant library.
                 labelCurrentFirmwareVersionValue.Text = ConexantFwUpdate.ConexantFwUpdateApi.GetVersion(owner.FirmwareUpdateModeUsbProductId).ToString();
             }
             else {

@@ -156,9 +156,12 @@ namespace FenteVel.Tests
         public void ChooseFile(string path, int timeoutMs = 20000)
         {
             Form dialog = WaitForForm(f => f.GetType().Name == "DialogForm", timeoutMs);
-            Ui(() =>
+            Post(() =>
             {
                 var fileDialog = Field<FileDialog>(dialog, "owner");
+                // The dialog starts in the folder it remembers, which may be gone; it then refuses.
+                object view = Field<object>(fileDialog, "mwfFileView");
+                view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, System.IO.Path.GetDirectoryName(path) });
                 Field<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
                 Field<Button>(fileDialog, "openSaveButton").PerformClick();
             });

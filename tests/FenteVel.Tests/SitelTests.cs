@@ -45,10 +45,106 @@ namespace FenteVel.Tests
             return wizard.Ui(() => wizard.Form.GetAvailableDevices().Where(d => d.ProductName == device).Select(d => d.FirmwareVersion).FirstOrDefault());
         }
 
+        /// <summary>Waits for the page to have read the device, then chooses the package.</summary>
+        private static void Browse(Wizard wizard, string package)
+        {
+            wizard.WaitForPage<BuildVectorSelectionPage>();
+            wizard.WaitFor(() => wizard.Text("labelExistingVersion").Trim() != "");
+            wizard.Click("buttonBrowse");
+            wizard.ChooseFile(package);
+            wizard.WaitFor(() => wizard.Text("textBoxFirmwareFile") == package);
+        }
+
         [Theory]
-        [InlineData("Fenlario PRO 9450", 0x1020, "base/dect")]
-        [InlineData("Fenlario MOTION OFFICE", 0x1060, "base/bluecore")]
-        public void RecoveryReloadsTheStoredPackageAndUpdatesEveryPart(string device, int pid, string part)
+        [InlineData("Fenlario PRO 9450", 0x1020, "base/dect base/bluecore headset")]
+        [InlineData("Fenlario MOTION OFFICE", 0x1060, "base/bluecore base/arm headset/bluecore")]
+        public void GenericUpdaterUpdatesANewerPackage(string device, int pid, string parts)
+        {
+            using (var wizard = Choose(device))
+            {
+                // Motion Office refuses while another CSR device is in update mode.
+                GNDeviceManager.SimulatedUsb.Unplug(0x0B0E, 0x090D);
+                Browse(wizard, Package("new.zip", pid, "4.0.0", parts.Split(' ')));
+                wizard.Next();
+                wizard.WaitForPage<GenericDownloadPage>();
+                wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed");
+                wizard.WaitFor(() => Version(wizard, device) == "4.0.0");
+            }
+        }
+
+        [Fact]
+        public void PackageNotNewerGivesNothingToUpdateUnlessNoVersionCheck()
+        {
+            string package = Package("same.zip", 0x1020, "2.1.0", "base/dect");
+            using (var wizard = Choose("Fenlario PRO 9450"))
+            {
+                Browse(wizard, package);
+                wizard.Next();
+                Assert.Equal(Resources.NothingToUpdate.Replace('|', '\n'), wizard.Answer());
+                Assert.IsType<BuildVectorSelectionPage>(wizard.Page);
+            }
+            using (var wizard = Choose("Fenlario PRO 9450", skipVersionCheck: true))
+            {
+                Browse(wizard, package);
+                wizard.Next();
+                wizard.WaitForPage<GenericDownloadPage>();
+                wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed");
+            }
+        }
+
+        [Fact]
+        public void ManilaUpdatesThroughItsUpdateModeAndDownloadPages()
+        {
+            using (var wizard = Choose("Fenlario PRO 9470"))
+            {
+                Browse(wizard, Package("manila.zip", 0x1036, "4.0.0", "base/bluecore", "base/dect", "ps_keys/base", "ps_keys/headset", "headset/bluecore", "headset/arm"));
+                wizard.Next();
+                wizard.WaitForPage<ManilaDownloadPage>(30000);
+                wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed", 60000);
+                wizard.WaitFor(() => Version(wizard, "Fenlario PRO 9470") == "4.0.0");
+            }
+        }
+
+        private static string[] Details(Wizard wizard, string button)
+        {
+            wizard.Click(button);
+            var dlg = wizard.WaitForForm(f => f is VersionDetailsDlg);
+            var rows = wizard.Ui(() => wizard.Field<ListView>(dlg, "listViewVersions").Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[1].Text).ToArray());
+            wizard.Ui(() => { dlg.DialogResult = DialogResult.OK; });
+            return rows;
+        }
+
+        [Fact]
+        public void RegionAndVoiceChoiceAndVersionDetails()
+        {
+            string file = "<file name='{0}'><content>{1}</content><target>{2}</target><version>{3}</version>{4}</file>";
+            string package = TestFiles.Package("regions.zip", "<buildVector version='2.0.0'><targetUsbPids><usbPid>0x1001</usbPid></targetUsbPids><regions>" +
+                "<region id='1' name='EMEA'><language id='0x0409'/><language id='0x0407'/></region><region id='5' name='Korea'><language id='0x0412'/></region></regions><files>" +
+                string.Format(file, "lp1", "langpack", "base", "1.2", "<regionId>1</regionId>") + string.Format(file, "lp5", "langpack", "base", "1.3", "<regionId>5</regionId>") +
+                string.Format(file, "hs1", "firmware", "headset", "1.5.0", "<language id='0x0409'>English</language>") +
+                string.Format(file, "hs2", "firmware", "headset", "1.5.0", "<language id='0x0407'>Deutsch</language>") + "</files></buildVector>",
+                new[] { "lp1", "lp5", "hs1", "hs2" }.Select(n => Tuple.Create(n, new byte[] { 1 })).ToArray());
+            using (var wizard = Choose("Fenlario GO 6470"))
+            {
+                Browse(wizard, package);
+                var region = wizard.Control<ComboBox>("comboBoxNewRegion");
+                Assert.Equal("EMEA/AU/NZ", wizard.Text("comboBoxNewRegion"));
+                Assert.Equal("English (US), German", wizard.Text("labelLanguagesInRegion"));
+                Assert.Equal("English", wizard.Text("comboBoxHeadsetLanguage"));
+                Assert.Contains("Language pack 1.1", Details(wizard, "buttonCurrentFwDetails"));
+                wizard.Ui(() => { region.SelectedIndex = region.Items.Cast<object>().ToList().FindIndex(o => o.ToString() == "Korea"); });
+                Assert.Equal("Korean", wizard.Text("labelLanguagesInRegion"));
+                Assert.Equal(new[] { "Headset firmware 1.5.0", "Language pack 1.3" }, Details(wizard, "buttonNewFwDetails"));
+                wizard.Next();
+                Assert.Contains("will become English", wizard.Answer(DialogResult.Cancel));
+                Assert.IsType<BuildVectorSelectionPage>(wizard.Page);
+            }
+        }
+
+        [Theory]
+        [InlineData("Fenlario PRO 9450", 0x1020, "base/dect headset")]
+        [InlineData("Fenlario MOTION OFFICE", 0x1060, "base/bluecore headset/bluecore")]
+        public void RecoveryReloadsTheStoredPackageAndUpdatesEveryPart(string device, int pid, string parts)
         {
             var doc = new XmlDocument();
             doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
@@ -59,7 +155,7 @@ namespace FenteVel.Tests
                 else
                     d.ParentNode.RemoveChild(d);
             }
-            Settings.Default.RecoveryFirmwareFilename = Package("recover.zip", pid, "3.0.0", part);
+            Settings.Default.RecoveryFirmwareFilename = Package("recover.zip", pid, "3.0.0", parts.Split(' '));
             Settings.Default.RecoveryProductId = pid;
             using (var wizard = Choose(device, doc.OuterXml))
             {
@@ -67,6 +163,7 @@ namespace FenteVel.Tests
                 wizard.WaitFor(() => wizard.Text("textBoxFirmwareFile") == Settings.Default.RecoveryFirmwareFilename);
                 wizard.Next();
                 wizard.WaitForPage<GenericDownloadPage>();
+                Assert.True(wizard.Ui(() => wizard.Form.BuildVector.UpdateHeadsetFirmware && !wizard.Form.BuildVector.UpdateGraphics));
                 wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed");
                 Assert.Equal("3.0.0", Version(wizard, device));
             }

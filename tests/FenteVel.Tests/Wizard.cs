@@ -22,7 +22,11 @@ namespace FenteVel.Tests
             var created = new ManualResetEvent(false);
             uiThread = new Thread(() =>
             {
+                // Mono's WindowsFormsSynchronizationContext posts to a control of the first UI
+                // thread, gone after the first test; BackgroundWorker completions go to this form.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
                 Form = create();
+                SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
                 Form.Shown += (s, e) => created.Set();
                 Application.Run(Form);
             });
@@ -31,6 +35,15 @@ namespace FenteVel.Tests
             uiThread.Start();
             if (!created.WaitOne(30000))
                 throw new TimeoutException("MainForm did not open");
+        }
+
+        private sealed class FormContext : SynchronizationContext
+        {
+            private readonly Form form;
+            public FormContext(Form form) { this.form = form; }
+            public override void Post(SendOrPostCallback d, object state) { form.BeginInvoke(d, state); }
+            public override void Send(SendOrPostCallback d, object state) { form.Invoke(d, state); }
+            public override SynchronizationContext CreateCopy() { return this; }
         }
 
         /// <summary>

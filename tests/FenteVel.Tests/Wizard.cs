@@ -14,6 +14,8 @@ namespace FenteVel.Tests
     /// </summary>
     internal sealed class Wizard : IDisposable
     {
+        private static readonly FieldInfo InvokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+
         public MainForm Form { get; private set; }
         private readonly Thread uiThread;
 
@@ -22,11 +24,7 @@ namespace FenteVel.Tests
             var created = new ManualResetEvent(false);
             uiThread = new Thread(() =>
             {
-                // Mono's WindowsFormsSynchronizationContext posts to a control of the first UI
-                // thread, gone after the first test; BackgroundWorker completions go to this form.
-                WindowsFormsSynchronizationContext.AutoInstall = false;
                 Form = create();
-                SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
                 Form.Shown += (s, e) => created.Set();
                 Application.Run(Form);
             });
@@ -37,15 +35,6 @@ namespace FenteVel.Tests
                 throw new TimeoutException("MainForm did not open");
         }
 
-        private sealed class FormContext : SynchronizationContext
-        {
-            private readonly Form form;
-            public FormContext(Form form) { this.form = form; }
-            public override void Post(SendOrPostCallback d, object state) { form.BeginInvoke(d, state); }
-            public override void Send(SendOrPostCallback d, object state) { form.Invoke(d, state); }
-            public override SynchronizationContext CreateCopy() { return this; }
-        }
-
         /// <summary>
         /// Loads a device set from the stubs/ folder of the output and opens the wizard on it.
         /// </summary>
@@ -53,6 +42,9 @@ namespace FenteVel.Tests
         {
             TestFiles.LoadDeviceSet(deviceSet);
             var wizard = new Wizard(() => new MainForm(skipVersionCheck, allowNoHeadset));
+            // Mono posts the events of BackgroundWorker and WebClient to one static control, made
+            // on the first UI thread of the process; each wizard gets them on its own thread.
+            wizard.Ui(() => InvokeControl.SetValue(null, wizard.Form));
             wizard.WaitFor(() => wizard.PageIndex == 0);
             return wizard;
         }

@@ -2,7 +2,8 @@
 // in this assembly. It loads a device set (plain XML, see devices.xml), keeps which devices are
 // plugged in and in which mode, and moves them between normal mode and firmware update mode.
 // Whatever is on this bus is what every library sees. SimulatedUsb is the control entry for
-// tests: Load a device set, Reset to it, Unplug or PlugIn a device.
+// tests: Load a device set, Reset to it, Unplug or PlugIn a device. By hand, while the program
+// runs, lines appended to a command file do the same (see WatchCommands).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -17,6 +18,9 @@ namespace GNDeviceManager
         /// <summary>Environment variable naming the device set file to load.</summary>
         public const string DeviceSetVariable = "FENLARIO_DEVICE_SET";
 
+        /// <summary>Environment variable naming the command file (default: usb-commands.txt beside the device set).</summary>
+        public const string CommandFileVariable = "FENLARIO_USB_COMMANDS";
+
         /// <summary>Delay between a device leaving one mode and showing up in the other.</summary>
         internal const int ReenumerationDelayMs = 300;
 
@@ -26,6 +30,7 @@ namespace GNDeviceManager
         private static string deviceSetPath;
         private static int epoch;
         private static readonly List<DeviceManager> managers = new List<DeviceManager>();
+        private static Thread commandThread;
 
         /// <summary>Raised on the bus thread when a device in firmware update mode leaves the bus.</summary>
         internal static event Action<SimTarget> TargetLeft;
@@ -51,6 +56,13 @@ namespace GNDeviceManager
                 epoch++;
                 deviceSet = newSet;
                 deviceSetPath = path;
+                if (commandThread == null)
+                {
+                    string commands = Environment.GetEnvironmentVariable(CommandFileVariable);
+                    commands = String.IsNullOrEmpty(commands) ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), "usb-commands.txt") : commands;
+                    commandThread = new Thread(() => WatchCommands(commands)) { IsBackground = true, Name = "Simulated USB commands" };
+                    commandThread.Start();
+                }
                 foreach (SimDevice device in deviceSet.Devices)
                 {
                     device.Plugged = true;
@@ -106,6 +118,44 @@ namespace GNDeviceManager
                 device.Plugged = true;
                 After(ReenumerationDelayMs, () => { lock (Sync) { if (device.Plugged) PowerUp(device); } });
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// Lets a person unplug and plug in devices by hand: runs each line appended to the command
+        /// file after the start, "unplug vid pid" or "plug vid pid" (hex ids, 0x optional).
+        /// </summary>
+        private static void WatchCommands(string path)
+        {
+            for (int position = -1; ; Thread.Sleep(300))
+            {
+                string text = "";
+                try
+                {
+                    using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                    {
+                        text = reader.ReadToEnd();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                int end = text.LastIndexOf('\n') + 1, from = position < 0 ? end : (end < position ? 0 : position);
+                position = end;
+                foreach (string line in text.Substring(from, end - from).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] words = line.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                    try
+                    {
+                        int vid = Convert.ToInt32(words[1], 16), pid = Convert.ToInt32(words[2], 16);
+                        bool done = words[0] == "unplug" ? Unplug(vid, pid) : words[0] == "plug" && PlugIn(vid, pid);
+                        Console.Error.WriteLine("Simulated USB: " + line.Trim() + (done ? ": done" : ": nothing done"));
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.Error.WriteLine("Simulated USB: " + line.Trim() + ": " + ex.Message);
+                    }
+                }
             }
         }
 

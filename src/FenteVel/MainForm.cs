@@ -413,12 +413,13 @@ namespace FenteVel
         /// <summary>
         /// Builds the page list for a device that is already in firmware update mode. The CSR_DFU
         /// and ST_DFU lists therefore skip the mode-switch page. Only the vendor ID, update-mode
-        /// PID and protocol are set; NormalModeUsbProductId and selectedDevice keep their earlier
-        /// values.
+        /// PID and protocol are set; what belonged to an earlier chosen device is cleared.
         /// </summary>
         public void SetDeviceToRecover(RecoverableDevice deviceToRecover, bool checkForLatestFirmware)
         {
             this.deviceToRecover = deviceToRecover;
+            this.selectedDevice = null;
+            this.NormalModeUsbProductId = 0;
             this.SkipFileSelectionPage = false;
             this.UsbVendorId = deviceToRecover.usbVendorId;
             this.FirmwareUpdateModeUsbProductId = deviceToRecover.firmwareUpdateModeUsbProductId;

@@ -31,13 +31,19 @@ namespace FenteVel.Tests
         private static Wizard Choose(string device, string deviceSet = "devices.xml", bool skipVersionCheck = false)
         {
             var wizard = Wizard.Start(deviceSet, skipVersionCheck);
+            Pick(wizard, device);
+            return wizard;
+        }
+
+        /// <summary>Picks the device by name on the selection page and goes to the next page.</summary>
+        private static void Pick(Wizard wizard, string device)
+        {
             var combo = wizard.Control<ComboBox>("comboBoxDevices");
             var check = wizard.Control<CheckBox>("checkBoxCheckForLatestFirmware");
             wizard.WaitFor(() => wizard.Ui(() => combo.Items.Cast<object>().Any(o => o.ToString() == device)));
             wizard.Ui(() => { combo.SelectedItem = combo.Items.Cast<object>().First(o => o.ToString() == device); check.Checked = false; });
             wizard.Next();
             wizard.WaitFor(() => wizard.PageIndex == 1);
-            return wizard;
         }
 
         private static string Version(Wizard wizard, string device)
@@ -142,9 +148,9 @@ namespace FenteVel.Tests
         }
 
         [Theory]
-        [InlineData("Fenlario PRO 9450", 0x1020, "base/dect headset")]
-        [InlineData("Fenlario MOTION OFFICE", 0x1060, "base/bluecore headset/bluecore")]
-        public void RecoveryReloadsTheStoredPackageAndUpdatesEveryPart(string device, int pid, string parts)
+        [InlineData("Fenlario PRO 9450", 0x1020, "base/dect headset", "Fenlario MOTION OFFICE")]
+        [InlineData("Fenlario MOTION OFFICE", 0x1060, "base/bluecore headset/bluecore", "Fenlario PRO 9450")]
+        public void RecoveryAfterAnotherDeviceWasOpenedReloadsTheStoredPackageAndUpdatesEveryPart(string device, int pid, string parts, string other)
         {
             var doc = new XmlDocument();
             doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
@@ -152,13 +158,16 @@ namespace FenteVel.Tests
             {
                 if (d.GetAttribute("name") == device)
                     d.SetAttribute("startsInUpdateMode", "true");
-                else
+                else if (d.GetAttribute("name") != other)
                     d.ParentNode.RemoveChild(d);
             }
             Settings.Default.RecoveryFirmwareFilename = Package("recover.zip", pid, "3.0.0", parts.Split(' '));
             Settings.Default.RecoveryProductId = pid;
-            using (var wizard = Choose(device, doc.OuterXml))
+            using (var wizard = Choose(other, doc.OuterXml))
             {
+                wizard.WaitFor(() => wizard.Text("labelExistingVersion").Trim() != "");
+                wizard.Back();
+                Pick(wizard, device);
                 wizard.WaitForPage<RecoveryBuildVectorSelectionPage>();
                 wizard.WaitFor(() => wizard.Text("textBoxFirmwareFile") == Settings.Default.RecoveryFirmwareFilename);
                 wizard.Next();

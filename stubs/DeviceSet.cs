@@ -241,7 +241,11 @@ namespace GNDeviceManager
             return Parameters.FirstOrDefault(p => p.Name == name);
         }
 
-        /// <summary>The headset is docked when IS_HEADSET_DOCKED says so, or else when a docked headset version is kept.</summary>
+        /// <summary>
+        /// The headset is docked when IS_HEADSET_DOCKED says so; else a base device (one that keeps
+        /// a base component's version) has it when it keeps a docked headset version, and a device
+        /// with no base to dock in is its own headset.
+        /// </summary>
         public bool HeadsetDocked
         {
             get
@@ -251,7 +255,8 @@ namespace GNDeviceManager
                 {
                     return docked.Value == "true";
                 }
-                return FindParameter("DOCKED_HEADSET_FIRMWARE_VERSION") != null;
+                bool isBase = FirmwareComponents.Concat(Parameters.SelectMany(p => p.Components)).Any(c => c.Split('/')[0] == "base");
+                return !isBase || FindParameter("DOCKED_HEADSET_FIRMWARE_VERSION") != null;
             }
         }
 

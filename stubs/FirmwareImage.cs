@@ -21,6 +21,7 @@ namespace GNDeviceManager
         public string Target;
         public string Subtarget;
         public string Version;
+        public int RegionId;
         public long Length;
 
         /// <summary>
@@ -88,6 +89,7 @@ namespace GNDeviceManager
                         case "target": file.Target = child.InnerText.Trim(); break;
                         case "subtarget": file.Subtarget = child.InnerText.Trim(); break;
                         case "version": file.Version = child.InnerText.Trim(); break;
+                        case "regionId": Int32.TryParse(child.InnerText.Trim(), out file.RegionId); break;
                     }
                 }
                 info.Files.Add(file);

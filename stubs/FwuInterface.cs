@@ -207,6 +207,7 @@ namespace FwuInterface
             lock (SimulatedUsb.Sync)
             {
                 files = package.Files.Where(f => !IsHeadsetFile(f) || target.Device.HeadsetDocked || device == null)
+                    .Where(f => f.Component != "langpack" || LanguagePackRegion == 0 || f.RegionId == LanguagePackRegion)
                     .Where(f => !(SkipSubtargetUpdateIfUpToDate && device != null && IsUpToDate(f, package))).ToList();
                 target.Busy = true;
                 if (files.Count > 0)

@@ -3,12 +3,15 @@
 // plugged in and in which mode, and moves them between normal mode and firmware update mode.
 // Whatever is on this bus is what every library sees. SimulatedUsb is the control entry for
 // tests: Load a device set, Reset to it, Unplug or PlugIn a device. By hand, while the program
-// runs, lines appended to a command file do the same (see WatchCommands).
+// runs, lines appended to a command file do the same (see WatchCommands). Windows registered
+// for device notifications get WM_DEVICECHANGE whenever a device arrives or leaves.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace GNDeviceManager
@@ -227,7 +230,7 @@ namespace GNDeviceManager
         {
             foreach (SimTarget target in device.Targets.Where(t => t.Bricked))
             {
-                target.OnBus = true;
+                PutOnBus(target);
             }
             if (!device.MainTarget.Bricked)
             {
@@ -254,6 +257,7 @@ namespace GNDeviceManager
             }
             Device handle = new Device(device);
             device.Handle = handle;
+            NotifyWindows(true);
             foreach (DeviceManager manager in managers)
             {
                 manager.Raise(true, handle);
@@ -269,6 +273,7 @@ namespace GNDeviceManager
                 return;
             }
             device.Handle = null;
+            NotifyWindows(false);
             foreach (DeviceManager manager in managers)
             {
                 manager.Raise(false, handle);
@@ -278,10 +283,45 @@ namespace GNDeviceManager
         private static void RemoveTarget(SimTarget target)
         {
             target.OnBus = false;
+            NotifyWindows(false);
             Action<SimTarget> handler = TargetLeft;
             if (handler != null)
             {
                 Deliver(() => handler(target));
+            }
+        }
+
+        private static void PutOnBus(SimTarget target)
+        {
+            target.OnBus = true;
+            NotifyWindows(true);
+        }
+
+        [DllImport("libfenlariowin.so")]
+        private static extern int GetDeviceNotificationWindows(IntPtr[] windows, int max);
+
+        /// <summary>
+        /// Does Windows' part when a device arrives on the bus or leaves it: posts WM_DEVICECHANGE
+        /// with DBT_DEVICEARRIVAL or DBT_DEVICEREMOVECOMPLETE to each window registered with
+        /// RegisterDeviceNotification (native/winstub.c), through the message queue of Mono's
+        /// System.Windows.Forms, so that it arrives on the window's own message thread.
+        /// </summary>
+        private static void NotifyWindows(bool arrival)
+        {
+            IntPtr[] windows = new IntPtr[64];
+            int count = GetDeviceNotificationWindows(windows, windows.Length);
+            if (count == 0)
+            {
+                return;
+            }
+            Assembly forms = typeof(System.Windows.Forms.Control).Assembly;
+            Type msg = forms.GetType("System.Windows.Forms.Msg");
+            MethodInfo post = forms.GetType("System.Windows.Forms.XplatUI").GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic,
+                null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+            object deviceChange = Enum.ToObject(msg, 0x0219);
+            for (int i = 0; i < count; i++)
+            {
+                post.Invoke(null, new object[] { windows[i], deviceChange, new IntPtr(arrival ? 0x8000 : 0x8004), IntPtr.Zero });
             }
         }
 
@@ -302,7 +342,7 @@ namespace GNDeviceManager
                 {
                     if (device.Plugged)
                     {
-                        target.OnBus = true;
+                        PutOnBus(target);
                     }
                 }
             });
@@ -327,7 +367,7 @@ namespace GNDeviceManager
                     }
                     if (target.Bricked)
                     {
-                        target.OnBus = true;
+                        PutOnBus(target);
                     }
                     else if (target.Main)
                     {

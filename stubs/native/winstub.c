@@ -3,7 +3,7 @@
  * cfgmgr32.dll). Built by gcc into libfenlariowin.so; the program's .exe.config maps the three
  * DLL names to it with Mono dllmaps. Each export answers as Windows does when nothing goes
  * wrong: a console to attach to, the idle timer reset, no driver installs pending, handles
- * that are not null, menu calls that succeed.
+ * that are not null, menu calls that succeed, and device notifications kept for their windows.
  */
 #include <stddef.h>
 #include <stdint.h>
@@ -31,17 +31,50 @@ int CMP_WaitNoPendingInstallEvents(int timeout)
     return 0;
 }
 
-/* user32: every registration gets the same non-null handle; unregistering releases nothing. */
+/* user32: remembers the windows registered for device notifications, as Windows does, so that
+ * the simulated bus (stubs/SimulatedUsb.cs) can send them WM_DEVICECHANGE. The handle returned
+ * is the registration's slot; unregistering frees it. */
+#define MAX_REGISTRATIONS 64
+static void *registrations[MAX_REGISTRATIONS];
+
 void *RegisterDeviceNotification(void *recipient, void *filter, unsigned int flags)
 {
-    static int notification;
-    (void)recipient; (void)filter; (void)flags;
-    return &notification;
+    (void)filter; (void)flags;
+    for (int i = 0; i < MAX_REGISTRATIONS; i++)
+    {
+        if (__sync_bool_compare_and_swap(&registrations[i], NULL, recipient))
+        {
+            return &registrations[i];
+        }
+    }
+    return NULL;
 }
 
 int UnregisterDeviceNotification(void *handle)
 {
-    return handle != NULL;
+    void **slot = handle;
+    if (slot < registrations || slot >= registrations + MAX_REGISTRATIONS || *slot == NULL)
+    {
+        return 0;
+    }
+    *slot = NULL;
+    return 1;
+}
+
+/* Not a Windows export: copies the registered windows into windows (at most max) and returns
+ * how many there are, for the simulated bus. */
+int GetDeviceNotificationWindows(void **windows, int max)
+{
+    int count = 0;
+    for (int i = 0; i < MAX_REGISTRATIONS && count < max; i++)
+    {
+        void *window = registrations[i];
+        if (window != NULL)
+        {
+            windows[count++] = window;
+        }
+    }
+    return count;
 }
 
 /* user32: one system menu handle per window handle is not needed here; any non-null handle

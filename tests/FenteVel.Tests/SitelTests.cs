@@ -64,9 +64,11 @@ namespace FenteVel.Tests
         [Theory]
         [InlineData("Fenlario PRO 9450", 0x1020, "base/dect base/bluecore headset")]
         [InlineData("Fenlario MOTION OFFICE", 0x1060, "base/bluecore base/arm headset/bluecore")]
-        public void GenericUpdaterUpdatesANewerPackage(string device, int pid, string parts)
+        [InlineData("Fenlario BIZ 2300", 0x2300, "headset", "<deviceSet><device name='Fenlario BIZ 2300' vendorId='0x0B0E' usbProductId='0x2301' " +
+            "protocol='SITEL_HID' updatePid='0x2300' firmwareVersion='1.0.0' firmwareComponents='headset'/></deviceSet>")]
+        public void GenericUpdaterUpdatesANewerPackage(string device, int pid, string parts, string deviceSet = "devices.xml")
         {
-            using (var wizard = Choose(device))
+            using (var wizard = Choose(device, deviceSet))
             {
                 // Motion Office refuses while another CSR device is in update mode.
                 GNDeviceManager.SimulatedUsb.Unplug(0x0B0E, 0x090D);
@@ -124,13 +126,18 @@ namespace FenteVel.Tests
         public void RegionAndVoiceChoiceAndVersionDetails()
         {
             string file = "<file name='{0}'><content>{1}</content><target>{2}</target><version>{3}</version>{4}</file>";
-            string package = TestFiles.Package("regions.zip", "<buildVector version='2.0.0'><targetUsbPids><usbPid>0x1001</usbPid></targetUsbPids><regions>" +
+            string package = TestFiles.Package("regions.zip", "<buildVector version='2.0.0'><targetUsbPids><usbPid>0x1020</usbPid></targetUsbPids><regions>" +
                 "<region id='1' name='EMEA'><language id='0x0409'/><language id='0x0407'/></region><region id='5' name='Korea'><language id='0x0412'/></region></regions><files>" +
-                string.Format(file, "lp1", "langpack", "base", "1.2", "<regionId>1</regionId>") + string.Format(file, "lp5", "langpack", "base", "1.3", "<regionId>5</regionId>") +
+                string.Format(file, "lp5", "langpack", "base", "1.3", "<regionId>5</regionId>") + string.Format(file, "lp1", "langpack", "base", "1.2", "<regionId>1</regionId>") +
                 string.Format(file, "hs1", "firmware", "headset", "1.5.0", "<language id='0x0409'>English</language>") +
                 string.Format(file, "hs2", "firmware", "headset", "1.5.0", "<language id='0x0407'>Deutsch</language>") + "</files></buildVector>",
                 new[] { "lp1", "lp5", "hs1", "hs2" }.Select(n => Tuple.Create(n, new byte[] { 1 })).ToArray());
-            using (var wizard = Choose("Fenlario GO 6470"))
+            var doc = new XmlDocument();
+            doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
+            doc.SelectSingleNode("//device[@name='Fenlario PRO 9450']").InnerXml += "<parameter name='LANGUAGE_PACK_VERSION' type='string' value='1.1' components='langpack'/>" +
+                "<parameter name='GRAPHICS_VERSION' type='string' value='1.1'/><parameter name='REGION_CODE' type='integer' value='1'/>" +
+                "<parameter name='LANGUAGE_CODE' type='integer' value='0x0409'/><parameter name='DOCKED_HEADSET_LANGUAGE_CODE' type='integer' value='0x0409'/>";
+            using (var wizard = Choose("Fenlario PRO 9450", doc.OuterXml))
             {
                 Browse(wizard, package);
                 var region = wizard.Control<ComboBox>("comboBoxNewRegion");
@@ -144,6 +151,13 @@ namespace FenteVel.Tests
                 wizard.Next();
                 Assert.Contains("will become English", wizard.Answer(DialogResult.Cancel));
                 Assert.IsType<BuildVectorSelectionPage>(wizard.Page);
+                wizard.Next();
+                wizard.Answer();
+                wizard.WaitForPage<GenericDownloadPage>();
+                wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed");
+                // The device holds the chosen region's language pack, though another came after it.
+                wizard.WaitFor(() => wizard.Ui(() => wizard.Form.GetAvailableDevices().Any(d => d.ProductName == "Fenlario PRO 9450" &&
+                    d.GetStringParameter("LANGUAGE_PACK_VERSION") == "1.3" && d.GetIntegerParameter("REGION_CODE") == 5)));
             }
         }
 
@@ -166,7 +180,9 @@ namespace FenteVel.Tests
             using (var wizard = Choose(other, doc.OuterXml))
             {
                 wizard.WaitFor(() => wizard.Text("labelExistingVersion").Trim() != "");
-                wizard.Back();
+                // Pressed in one call, so that the start page has been shown before the next choice.
+                var back = wizard.Button("buttonBack");
+                wizard.Ui(() => back.PerformClick());
                 Pick(wizard, device);
                 wizard.WaitForPage<RecoveryBuildVectorSelectionPage>();
                 wizard.WaitFor(() => wizard.Text("textBoxFirmwareFile") == Settings.Default.RecoveryFirmwareFilename);

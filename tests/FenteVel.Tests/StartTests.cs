@@ -32,10 +32,11 @@ namespace FenteVel.Tests
                 SimulatedUsb.PlugIn(0x0B0E, 0x0910);
                 wizard.WaitFor(() => Items(wizard).Contains("Fenlario LINK 280"));
 
-                // Refresh lists a device in update mode that came without a device change message.
+                // A device in update mode is followed through WM_DEVICECHANGE.
                 SimulatedUsb.Unplug(0x0B0E, 0x0851);
-                wizard.Back();
                 wizard.WaitFor(() => !Items(wizard).Contains("Fenlario LINK 850"));
+                SimulatedUsb.PlugIn(0x0B0E, 0x0851);
+                wizard.WaitFor(() => Items(wizard).Contains("Fenlario LINK 850"));
             }
         }
 

@@ -162,7 +162,9 @@ namespace FenteVel.Tests
                 // The dialog starts in the folder it remembers, which may be gone; it then refuses.
                 object view = Field<object>(fileDialog, "mwfFileView");
                 view.GetType().GetMethod("ChangeDirectory", new[] { typeof(object), typeof(string) }).Invoke(view, new object[] { null, System.IO.Path.GetDirectoryName(path) });
-                Field<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
+                // The name alone: a text wider than the box makes Mono scroll it (XplatUIX11.ScrollWindow),
+                // which can wait forever for an X event that the device listener's thread has taken.
+                Field<ComboBox>(fileDialog, "fileNameComboBox").Text = System.IO.Path.GetFileName(path);
                 Field<Button>(fileDialog, "openSaveButton").PerformClick();
             });
         }

@@ -22,6 +22,7 @@ namespace GNDeviceManager
         public string Subtarget;
         public string Version;
         public int RegionId;
+        public int LanguageId;
         public long Length;
 
         /// <summary>
@@ -90,6 +91,7 @@ namespace GNDeviceManager
                         case "subtarget": file.Subtarget = child.InnerText.Trim(); break;
                         case "version": file.Version = child.InnerText.Trim(); break;
                         case "regionId": Int32.TryParse(child.InnerText.Trim(), out file.RegionId); break;
+                        case "language": Int32.TryParse(((XmlElement)child).GetAttribute("id").Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out file.LanguageId); break;
                     }
                 }
                 info.Files.Add(file);

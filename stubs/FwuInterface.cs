@@ -208,6 +208,7 @@ namespace FwuInterface
             {
                 files = package.Files.Where(f => !IsHeadsetFile(f) || target.Device.HeadsetDocked || device == null)
                     .Where(f => f.Component != "langpack" || LanguagePackRegion == 0 || f.RegionId == LanguagePackRegion)
+                    .Where(f => !IsHeadsetFile(f) || LanguageCode == 0 || f.LanguageId == 0 || f.LanguageId == LanguageCode)
                     .Where(f => !(SkipSubtargetUpdateIfUpToDate && device != null && IsUpToDate(f, package))).ToList();
                 target.Busy = true;
                 if (files.Count > 0)

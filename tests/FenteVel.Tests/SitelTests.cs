@@ -129,8 +129,8 @@ namespace FenteVel.Tests
             string package = TestFiles.Package("regions.zip", "<buildVector version='2.0.0'><targetUsbPids><usbPid>0x1020</usbPid></targetUsbPids><regions>" +
                 "<region id='1' name='EMEA'><language id='0x0409'/><language id='0x0407'/></region><region id='5' name='Korea'><language id='0x0412'/></region></regions><files>" +
                 string.Format(file, "lp5", "langpack", "base", "1.3", "<regionId>5</regionId>") + string.Format(file, "lp1", "langpack", "base", "1.2", "<regionId>1</regionId>") +
-                string.Format(file, "hs1", "firmware", "headset", "1.5.0", "<language id='0x0409'>English</language>") +
-                string.Format(file, "hs2", "firmware", "headset", "1.5.0", "<language id='0x0407'>Deutsch</language>") + "</files></buildVector>",
+                string.Format(file, "hs1", "firmware", "headset", "3.2.0", "<language id='0x0409'>English</language>") +
+                string.Format(file, "hs2", "firmware", "headset", "3.3.0", "<language id='0x0407'>Deutsch</language>") + "</files></buildVector>",
                 new[] { "lp1", "lp5", "hs1", "hs2" }.Select(n => Tuple.Create(n, new byte[] { 1 })).ToArray());
             var doc = new XmlDocument();
             doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
@@ -147,7 +147,7 @@ namespace FenteVel.Tests
                 Assert.Contains("Language pack 1.1", Details(wizard, "buttonCurrentFwDetails"));
                 wizard.Ui(() => { region.SelectedIndex = region.Items.Cast<object>().ToList().FindIndex(o => o.ToString() == "Korea"); });
                 Assert.Equal("Korean", wizard.Text("labelLanguagesInRegion"));
-                Assert.Equal(new[] { "Headset firmware 1.5.0", "Language pack 1.3" }, Details(wizard, "buttonNewFwDetails"));
+                Assert.Equal(new[] { "Headset firmware 3.3.0", "Language pack 1.3" }, Details(wizard, "buttonNewFwDetails"));
                 wizard.Next();
                 Assert.Contains("will become English", wizard.Answer(DialogResult.Cancel));
                 Assert.IsType<BuildVectorSelectionPage>(wizard.Page);
@@ -155,9 +155,11 @@ namespace FenteVel.Tests
                 wizard.Answer();
                 wizard.WaitForPage<GenericDownloadPage>();
                 wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed");
-                // The device holds the chosen region's language pack, though another came after it.
+                // The device holds the chosen region's language pack and the chosen voice's headset
+                // file, though another of each came after it.
                 wizard.WaitFor(() => wizard.Ui(() => wizard.Form.GetAvailableDevices().Any(d => d.ProductName == "Fenlario PRO 9450" &&
-                    d.GetStringParameter("LANGUAGE_PACK_VERSION") == "1.3" && d.GetIntegerParameter("REGION_CODE") == 5)));
+                    d.GetStringParameter("LANGUAGE_PACK_VERSION") == "1.3" && d.GetIntegerParameter("REGION_CODE") == 5 &&
+                    d.GetStringParameter("DOCKED_HEADSET_FIRMWARE_VERSION") == "3.2.0" && d.GetIntegerParameter("DOCKED_HEADSET_LANGUAGE_CODE") == 0x409)));
             }
         }
 

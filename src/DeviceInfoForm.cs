@@ -54,6 +54,7 @@ public sealed partial class DeviceInfoForm : Form, IDeviceView
         Device device = _mainForm.CheckForNewDevice();
         if (device == null)
         {
+            Application.UseWaitCursor = false;
             MessageBox.Show(Resources.MsgDeviceInvalid(), Resources.MsgTitleError(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             _mainForm.RestartTimer();
             return;
@@ -295,11 +296,13 @@ public sealed partial class DeviceInfoForm : Form, IDeviceView
         catch (Exception ex)
         {
             _mainForm.ReleaseDevice();
+            Application.UseWaitCursor = false;
             MessageBox.Show(ex.Message, Resources.MsgTitleDeviceError(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             _mainForm.SetButtonsEnabled(false);
             btnUpdate.Visible = false;
             return;
         }
+        Application.UseWaitCursor = false;
 
         if (_retryVersions)
         {
@@ -389,10 +392,11 @@ public sealed partial class DeviceInfoForm : Form, IDeviceView
         }
 
         // && binds tighter than ||, so this retries while the USB version is missing and not
-        // unsupported, or while the secondary version is missing.
-        if (_mainForm.GetUsbVersion() == null && !_mainForm.IsUsbVersionUnsupported() || _secondaryVersion == null)
+        // unsupported, or while the secondary version is missing and the device supports it.
+        if (_mainForm.GetUsbVersion() == null && !_mainForm.IsUsbVersionUnsupported() || _secondaryVersion == null && device.IsParameterSupported(StringTable.Get(1390822008)))
         {
             versionTimer.Start();
         }
+        _mainForm.ReleaseDevice();
     }
 }

@@ -209,11 +209,11 @@ public sealed partial class DeviceStatusForm : System.Windows.Forms.Form, IUpdat
                 profile.SetTertiaryVersion(secondaryVersion);
             }
         }
-        // Continues while the secondary version is missing, even for devices that do not support
-        // it.
-        if (wizard.GetAuxVersion() == null && !wizard.IsAuxVersionOptional() || secondaryVersion == null) {
+        // Continues while the secondary version is missing and the device supports it.
+        if (wizard.GetAuxVersion() == null && !wizard.IsAuxVersionOptional() || secondaryVersion == null && device.IsParameterSupported(StringLookup.Get(1748031911))) {
             versionPollTimer.Start();
         }
+        wizard.ReleaseDevice();
     }
 }
 
@@ -490,6 +490,8 @@ public sealed partial class SitelFirmwareUpdateForm : System.Windows.Forms.Form,
         }
         jobCount = jobs.Count;
         if (jobCount == 0) {
+            wizard.EnableBack(true);
+            wizard.EnableNext(true);
             return;
         }
         // The jobs are a stack, so the last pushed runs first: bootloader, then base, settings,
@@ -541,6 +543,10 @@ public sealed partial class SitelFirmwareUpdateForm : System.Windows.Forms.Form,
             while (updateWorker.IsBusy) {
                 System.Windows.Forms.Application.DoEvents();
             }
+            // An ERROR handled while pumping has already cleaned up the API.
+            if (stage == UpdateStage.ERROR) {
+                return;
+            }
             System.Diagnostics.Trace.WriteLine(StringLookup.Get(1748024499) + job.Target.ToString());
             updateWorker.RunWorkerAsync(job);
             return;
@@ -573,6 +579,10 @@ public sealed partial class SitelFirmwareUpdateForm : System.Windows.Forms.Form,
         }
     }
     private void OnProgress(SitelHidFwuWrapper.Status status, int progress) {
+        // ERROR is final, so a late report changes nothing.
+        if (stage == UpdateStage.ERROR) {
+            return;
+        }
         string message = null;
         System.Diagnostics.Trace.WriteLine(string.Format(StringLookup.Get(1748024892), status.ToString(), progress));
         switch (status) {
@@ -715,6 +725,8 @@ public sealed partial class SitelRecoveryUpdateForm : System.Windows.Forms.Form,
         }
         jobCount = jobs.Count;
         if (jobCount == 0) {
+            wizard.EnableBack(true);
+            wizard.EnableNext(true);
             return;
         }
         RecoveryJob job = jobs.Pop();
@@ -762,6 +774,10 @@ public sealed partial class SitelRecoveryUpdateForm : System.Windows.Forms.Form,
             while (updateWorker.IsBusy) {
                 System.Windows.Forms.Application.DoEvents();
             }
+            // An ERROR handled while pumping has already cleaned up the API.
+            if (stage == RecoveryStage.ERROR) {
+                return;
+            }
             System.Diagnostics.Trace.WriteLine(StringLookup.Get(1748024499) + job.Target.ToString());
             updateWorker.RunWorkerAsync(job);
             return;
@@ -792,6 +808,10 @@ public sealed partial class SitelRecoveryUpdateForm : System.Windows.Forms.Form,
         }
     }
     private void OnProgress(SitelHidFwuWrapper.Status status, int progress) {
+        // ERROR is final, so a late report changes nothing.
+        if (stage == RecoveryStage.ERROR) {
+            return;
+        }
         string message = null;
         System.Diagnostics.Trace.WriteLine(string.Format(StringLookup.Get(1748024892), status.ToString(), progress));
         switch (status) {

@@ -68,6 +68,11 @@ public sealed partial class FirmwareUpdateForm : Form, IDeviceView
         _worker.Invoke(handler, new object[] { status, percent });
         return;
       }
+      // ERROR is final, so a late report changes nothing.
+      if (_state == UpdateState.ERROR)
+      {
+        return;
+      }
 
       Trace.WriteLine(string.Format("Firmware Update Status: {0} - {1}%", status.ToString(), percent));
       string txt = null;
@@ -159,7 +164,7 @@ public sealed partial class FirmwareUpdateForm : Form, IDeviceView
           _state == UpdateState.VERIFYING)
       {
         _worker.Invoke(new MethodInvoker(ShowConnectionLost));
-        UpdateState_recover(UpdateState.ERROR);
+        _worker.Invoke(new MethodInvoker(delegate { UpdateState_recover(UpdateState.ERROR); }));
       }
     }
 }

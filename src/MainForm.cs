@@ -27,6 +27,13 @@ public sealed partial class MainForm : Form
                     break;
                 }
             }
+            // Parked under the same lock, so a headset arriving after the scan finds the handler.
+            // Only one handler is kept; a second call made before any device appears replaces the
+            // first one.
+            if (device == null)
+            {
+                m_deviceCallback = handler;
+            }
         }
 
         if (device != null)
@@ -35,12 +42,6 @@ public sealed partial class MainForm : Form
             // BeginInvoke queues the call and returns at once, so the handler never runs inside
             // the lock held above.
             BeginInvoke(handler, args);
-        }
-        else
-        {
-            // Only one handler is kept; a second call made before any device appears replaces the
-            // first one.
-            m_deviceCallback = handler;
         }
     }
 

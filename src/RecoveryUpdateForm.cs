@@ -51,8 +51,9 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
         m_totalRecoveryFiles = m_recoveryFiles.Count;
         if (m_totalRecoveryFiles == 0)
         {
-            // With nothing to flash the method returns with navigation and controls still
-            // disabled.
+            // With nothing to flash the method enables navigation and controls again and returns.
+            m_mainForm.SetNavigationEnabled(true);
+            m_mainForm.SetControlsEnabled(true);
             return;
         }
 
@@ -140,6 +141,12 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
                         Application.DoEvents();
                     }
 
+                    // An ERROR handled while pumping has already cleaned up the API.
+                    if (stage == RecoveryState.ERROR)
+                    {
+                        break;
+                    }
+
                     Trace.WriteLine(@"Start recovery firmware file: " + step.Target.ToString());
 
                     m_recoveryBackgroundWorker.RunWorkerAsync(step);
@@ -172,6 +179,12 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
             return;
         }
 
+        // ERROR is final, so a late report changes nothing.
+        if (stage == RecoveryState.ERROR)
+        {
+            return;
+        }
+
         Trace.WriteLine(string.Format(@"UpdateProgress: {0} {1}%", status.ToString(), progress_percent));
 
         string text = null;
@@ -186,8 +199,9 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
                 }
                 if (progress_percent == 100)
                 {
-                    // 100% in the CHECKING or VERIFYING phase ends the current image.
-                    UpdateProgress(RecoveryState.COMPLETED);
+                    // 100% in the CHECKING or VERIFYING phase ends the current image. The end is
+                    // queued, so this handler returns and the worker waiting in Invoke can finish.
+                    m_mainForm.BeginInvoke(new Action<RecoveryState>(UpdateProgress), RecoveryState.COMPLETED);
                 }
                 break;
             case SitelHidFwuWrapper.Status.ERASING:
@@ -212,7 +226,7 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
                 }
                 if (progress_percent == 100)
                 {
-                    UpdateProgress(RecoveryState.COMPLETED);
+                    m_mainForm.BeginInvoke(new Action<RecoveryState>(UpdateProgress), RecoveryState.COMPLETED);
                 }
                 break;
             case SitelHidFwuWrapper.Status.COMPLETED:
@@ -266,7 +280,7 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
              ((stage == RecoveryState.COMPLETED) && (m_recoveryFiles.Count > 0)))
         {
             m_mainForm.Invoke(method ?? (method = new MethodInvoker(ReleaseMainForm)));
-            UpdateProgress(RecoveryState.ERROR);
+            m_mainForm.Invoke(new MethodInvoker(delegate { UpdateProgress(RecoveryState.ERROR); }));
         }
     }
 }

@@ -69,9 +69,11 @@ public sealed partial class SitelUpdateForm : Form, IUpdateHost
 
 		// Nothing to do
 		m_TotalSteps = m_ProgressSection.Count;
-		// When the list is empty the method returns with the controls still disabled.
+		// When the list is empty the method enables the controls again and returns.
 		if (m_TotalSteps == 0)
 		{
+			SitelController.SetCloseEnabled(true);
+			SitelController.SetEnabled(true);
 			return;
 		}
 
@@ -139,6 +141,11 @@ public sealed partial class SitelUpdateForm : Form, IUpdateHost
 				{
 					Application.DoEvents();
 				}
+				// An ERROR handled while pumping has already cleaned up the API.
+				if (m_StateMachine == UpdatePhase.ERROR)
+				{
+					break;
+				}
 				Trace.WriteLine(StringTable.Get(-1519003334) + pStep.Target.ToString());
 				m_Worker.RunWorkerAsync(pStep);
 				break;
@@ -179,6 +186,11 @@ public sealed partial class SitelUpdateForm : Form, IUpdateHost
 	/// </summary>
 	private void OnProgress(Status eStatus, int iPercent)
 	{
+		// ERROR is final, so a late report changes nothing.
+		if (m_StateMachine == UpdatePhase.ERROR)
+		{
+			return;
+		}
 		string sText = null;
 		Trace.WriteLine(string.Format(StringTable.Get(-1519003465), eStatus.ToString(), iPercent));
 

@@ -64,11 +64,15 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
         {
             _fwStack.Push(new PendingUpdate(Target.SPK_AMP, fwPackage.SpkFilename, "Speaker"));
         }
-        // The total is kept for the overall bar; an empty package returns with the buttons left
-        // disabled.
+        // The total is kept for the overall bar; an empty package re-enables close and the buttons
+        // and returns.
         _fwTotal = _fwStack.Count;
         if (_fwTotal == 0)
+        {
+            _worker.SetCloseEnabled(true);
+            _worker.SetButtonsEnabled(true);
             return;
+        }
 
         // Get first firmware element from stack and reset flags
         PendingUpdate fwElement = _fwStack.Pop();
@@ -138,6 +142,11 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                     {
                         Application.DoEvents();
                     }
+                    // An ERROR handled while pumping has already cleaned up the API.
+                    if (_state == SitelStep.ERROR)
+                    {
+                        break;
+                    }
                     Trace.WriteLine("Starting background thread with file: " + fwElement._target.ToString());
                     _fwuWorker.RunWorkerAsync(fwElement);
                 }
@@ -180,6 +189,11 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
             _worker.Invoke(handler, new object[] { status, percent });
             return;
         }
+        // ERROR is final, so a late report changes nothing.
+        if (_state == SitelStep.ERROR)
+        {
+            return;
+        }
 
         Trace.WriteLine(string.Format("Firmware Update Status: {0} - {1}%", status.ToString(), percent));
         string txt = null;
@@ -194,7 +208,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                 }
                 if (percent == 100)
                 {
-                    UpdateState(SitelStep.COMPLETED);
+                    _worker.BeginInvoke(new Action<SitelStep>(UpdateState), new object[] { SitelStep.COMPLETED });
                 }
                 break;
             case Status.ERASING:
@@ -219,7 +233,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                 }
                 if (percent == 100)
                 {
-                    UpdateState(SitelStep.COMPLETED);
+                    _worker.BeginInvoke(new Action<SitelStep>(UpdateState), new object[] { SitelStep.COMPLETED });
                 }
                 break;
             case Status.COMPLETED:
@@ -266,7 +280,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
             (_state == SitelStep.COMPLETED && _fwStack.Count > 0))
         {
             _worker.Invoke(new MethodInvoker(ShowConnectionLost));
-            UpdateState(SitelStep.ERROR);
+            _worker.Invoke(new MethodInvoker(delegate { UpdateState(SitelStep.ERROR); }));
         }
     }
 }

@@ -42,6 +42,8 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
         totalSteps = pendingSteps.Count;
         if (totalSteps == 0)
         {
+            host.SetBackEnabled(true);
+            host.SetNextEnabled(true);
             return;
         }
         SitelUpdateForm2.FirmwareStep step = pendingSteps.Pop();
@@ -103,6 +105,11 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
                 {
                     System.Windows.Forms.Application.DoEvents();
                 }
+                // An ERROR handled while pumping has already cleaned up the API.
+                if (state == SitelUpdateForm2.UpdateState.ERROR)
+                {
+                    return;
+                }
                 System.Diagnostics.Trace.WriteLine(StringTable.Get(1390833203) + ((object)step.Target).ToString());
                 worker.RunWorkerAsync(step);
                 return;
@@ -160,6 +167,11 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
             mainForm.Invoke(handler, args);
             return;
         }
+        // ERROR is final, so a late report changes nothing.
+        if (state == SitelUpdateForm2.UpdateState.ERROR)
+        {
+            return;
+        }
         System.Diagnostics.Trace.WriteLine(string.Format(StringTable.Get(1390833518), ((object)status).ToString(), percent));
         message = null;
         SitelHidFwuWrapper.Status current = status;
@@ -175,7 +187,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
                 {
                     break;
                 }
-                ChangeState(SitelUpdateForm2.UpdateState.COMPLETED);
+                host.BeginInvoke(new Action<SitelUpdateForm2.UpdateState>(ChangeState), SitelUpdateForm2.UpdateState.COMPLETED);
                 break;
             case SitelHidFwuWrapper.Status.STATUS_ERASING:
                 if (state == SitelUpdateForm2.UpdateState.ERASING)
@@ -203,7 +215,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
                 {
                     break;
                 }
-                ChangeState(SitelUpdateForm2.UpdateState.COMPLETED);
+                host.BeginInvoke(new Action<SitelUpdateForm2.UpdateState>(ChangeState), SitelUpdateForm2.UpdateState.COMPLETED);
                 break;
             case SitelHidFwuWrapper.Status.STATUS_REBOOTING:
                 message = StringTable.Get(1390833602);
@@ -248,7 +260,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
         {
             MainForm mainForm = host;
             mainForm.Invoke(new System.Windows.Forms.MethodInvoker(ReportDeviceLost));
-            ChangeState(SitelUpdateForm2.UpdateState.ERROR);
+            mainForm.Invoke(new System.Windows.Forms.MethodInvoker(delegate { ChangeState(SitelUpdateForm2.UpdateState.ERROR); }));
         }
     }
 }

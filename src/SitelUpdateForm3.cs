@@ -49,7 +49,9 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
         m_totalRecoveryFiles = m_recoveryFiles.Count;
         if (m_totalRecoveryFiles == 0)
         {
-            // With no manifests the method returns with navigation and controls still disabled.
+            // With no manifests the method enables navigation and controls again and returns.
+            m_mainForm.SetNavigationEnabled(true);
+            m_mainForm.SetControlsEnabled(true);
             return;
         }
 
@@ -144,6 +146,12 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
                         Application.DoEvents();
                     }
 
+                    // An ERROR handled while pumping has already cleaned up the API.
+                    if (stage == UpdateState.ERROR)
+                    {
+                        break;
+                    }
+
                     Trace.WriteLine(@"Start recovery firmware file: " + step.Target.ToString());
 
                     m_recoveryBackgroundWorker.RunWorkerAsync(step);
@@ -176,6 +184,12 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
             return;
         }
 
+        // ERROR is final, so a late report changes nothing.
+        if (stage == UpdateState.ERROR)
+        {
+            return;
+        }
+
         Trace.WriteLine(string.Format(@"UpdateProgress: {0} {1}%", status.ToString(), progress_percent));
 
         string text = null;
@@ -191,8 +205,9 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
                 if (progress_percent == 100)
                 {
                     // The CHECKING and VERIFYING phases report 100% as the end of a step, and that
-                    // moves on to the next file or to the final reboot.
-                    UpdateProgress(UpdateState.COMPLETED);
+                    // moves on to the next file or to the final reboot. The move is queued, so this
+                    // handler returns and the worker waiting in Invoke can finish.
+                    m_mainForm.BeginInvoke(new Action<UpdateState>(UpdateProgress), UpdateState.COMPLETED);
                 }
                 break;
             case SitelHidFwuWrapper.Status.ERASING:
@@ -217,7 +232,7 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
                 }
                 if (progress_percent == 100)
                 {
-                    UpdateProgress(UpdateState.COMPLETED);
+                    m_mainForm.BeginInvoke(new Action<UpdateState>(UpdateProgress), UpdateState.COMPLETED);
                 }
                 break;
             case SitelHidFwuWrapper.Status.COMPLETED:
@@ -252,8 +267,8 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
             statusLabel.Text = text;
         }
 
-        // The bar value is set even after an error, so the percentage must stay within 0 to 100 or
-        // the assignment throws.
+        // The bar value is set even when this report ends in an error, so the percentage must stay
+        // within 0 to 100 or the assignment throws.
         progressBar1.Value = progress_percent;
     }
 
@@ -274,7 +289,7 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
              ((stage == UpdateState.COMPLETED) && (m_recoveryFiles.Count > 0))) // First file done OK
         {
             m_mainForm.Invoke(method ?? (method = new MethodInvoker(ReleaseMainForm)));
-            UpdateProgress(UpdateState.ERROR);
+            m_mainForm.Invoke(new MethodInvoker(delegate { UpdateProgress(UpdateState.ERROR); }));
         }
     }
 }

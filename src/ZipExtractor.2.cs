@@ -3,7 +3,7 @@ using System;
 /// <summary>
 /// This class extracts firmware archives
 /// </summary>
-public static class ZipExtractor
+public static partial class ZipExtractor
 {
 	#region Methods
 

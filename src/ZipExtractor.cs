@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 using Ionic.Zip;
 
-public static class ZipExtractor
+public static partial class ZipExtractor
 {
     /// <summary>
     /// Files already in the target folder are overwritten. Any failure, such as a missing or

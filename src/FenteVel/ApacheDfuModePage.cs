@@ -444,7 +444,7 @@ namespace FenteVel
         /// <summary>
         /// Polls one target per tick, in the same order as SwitchNextTargetToDfuMode. When a target
         /// is found it requests the next one. The timer restarts only while something is still
-        /// missing and the retry limit has not been hit.
+        /// missing, the retry limit has not been hit and no request has failed.
         /// </summary>
         private void timerDfuDeviceDetection_Tick(object sender, EventArgs e)
         {
@@ -518,9 +518,15 @@ namespace FenteVel
                         this.labelStatusHeadset.Text = "Fenlario system component " + updateTargetCounter + " of " + totalUpdateTargets + " ready for firmware update";
                         this.pictureBoxHeadset.Image = Resources.Check; // Green check mark icon
 
-                        // The result is not checked. If the next request fails, the missing device
-                        // name keeps AreAllDfuDevicesPresent false and polling continues.
-                        this.SwitchNextTargetToDfuMode();
+                        // If the next request fails, detection gives up as when a device is not
+                        // found, so Cancel is offered instead of polling for a target never switched.
+                        if (!this.SwitchNextTargetToDfuMode())
+                        {
+                            this.owner.RestoreCursor();
+                            this.allowCancel = true;
+                            this.owner.EnableCancelButton(true);
+                            return;
+                        }
                     }
                 }
             }
@@ -564,8 +570,15 @@ namespace FenteVel
                         this.labelStatusStm.Text = "Fenlario system component " + updateTargetCounter + " of " + totalUpdateTargets + " ready for firmware update";
                         this.pictureBoxStm.Image = Resources.Check; // Green check mark icon
 
-                        // This moves on to the Bluetooth target, if one is requested.
-                        this.SwitchNextTargetToDfuMode();
+                        // This moves on to the Bluetooth target, if one is requested; a failed
+                        // request gives up as above.
+                        if (!this.SwitchNextTargetToDfuMode())
+                        {
+                            this.owner.RestoreCursor();
+                            this.allowCancel = true;
+                            this.owner.EnableCancelButton(true);
+                            return;
+                        }
                     }
                 }
             }

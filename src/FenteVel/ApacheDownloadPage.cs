@@ -525,8 +525,11 @@ namespace FenteVel
 			// downloadCount is taken before this target's flag is cleared, so the bar shows
 			// finished targets only. With 5 targets it shows 0% while the first runs and 20% while
 			// the second runs. Both base processor parts show the same value, because that flag is
-			// cleared only when part 2 starts.
-			progressBarTotal.Value = 100 * (totalDownloads - downloadCount) / totalDownloads;
+			// cleared only when part 2 starts. With no targets at all, COMPLETED fills the bar.
+			if (totalDownloads > 0)
+			{
+				progressBarTotal.Value = 100 * (totalDownloads - downloadCount) / totalDownloads;
+			}
 			return true;
 		}
 

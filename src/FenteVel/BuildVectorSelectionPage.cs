@@ -61,9 +61,10 @@ namespace FenteVel
                 return false;
             }
             
-            // Only a visible combo box with a selection overrides the language code. Otherwise
+            // Only a visible combo box with a language of the package selected overrides the
+            // language code (the designer's own entries are plain text). Otherwise
             // NewHeadsetLanguageCode keeps whatever the build vector already holds.
-            if (comboBoxHeadsetLanguage.Visible && comboBoxHeadsetLanguage.SelectedItem != null)
+            if (comboBoxHeadsetLanguage.Visible && comboBoxHeadsetLanguage.SelectedItem is NameIdPair)
             {
                 NameIdPair pair = (NameIdPair)comboBoxHeadsetLanguage.SelectedItem;
                 buildVectorInfo.NewHeadsetLanguageCode = pair.Id;
@@ -787,6 +788,7 @@ namespace FenteVel
             buildVectorInfo.UpdateHeadsetFirmware = false;
             buildVectorInfo.UpdateLanguagePack = false;
             buildVectorInfo.UpdateDongleFirmware = false;
+            buildVectorInfo.UpdateUsbControllerFirmware = false;
             // Clearing the region list resets its selection to none. The selection made below
             // therefore always raises SelectedIndexChanged, and the language list is rebuilt.
             comboBoxNewRegion.Items.Clear();

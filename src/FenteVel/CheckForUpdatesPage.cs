@@ -41,6 +41,11 @@ namespace FenteVel
             if (backgroundWorker1.IsBusy)
             {
                 backgroundWorker1.CancelAsync();
+                // The check cannot stop midway; its end is let through before a new one starts.
+                while (backgroundWorker1.IsBusy)
+                {
+                    Application.DoEvents();
+                }
             }
 
             owner.EnableNextButton(radioButtonManual.Checked);

@@ -13,6 +13,7 @@ namespace FenteVel
         private DeviceMessageWindow window;
         private IntPtr windowHandle;
         private IntPtr deviceNotificationHandle;
+        private ApplicationContext messageLoopContext = new ApplicationContext();
 
         /// <summary>
         /// Event raised when a device is added or removed
@@ -37,8 +38,8 @@ namespace FenteVel
                 // Register for device change messages for all device interface classes
                 deviceNotificationHandle = NativeMethods.RegisterForDeviceNotifications(windowHandle);
 
-                // Run an application message pump to receive window messages
-                Application.Run();
+                // Run an application message pump to receive window messages; Dispose ends it
+                Application.Run(messageLoopContext);
             });
             th_message_loop.Name = "MessagePumpThread";
             // As a background thread, the pump never keeps the process alive after the main form
@@ -63,6 +64,7 @@ namespace FenteVel
                 // Mono cannot destroy a plain NativeWindow; the window ends with its background
                 // message thread.
             }
+            messageLoopContext.ExitThread();
         }
 
         #endregion

@@ -367,6 +367,11 @@ namespace FenteVel
                     // recoverableDevices while this branch exists.
                     RecoverableDevice device = recoverableDevices.First(x => x.firmwareUpdateModeUsbProductId == 4192);
                     comboBoxDevices.Items.Add(device);
+                    if (device == selectedObj)
+                    {
+                        // The selected device is on the list so clear the flag
+                        selectedDeviceAdded = true;
+                    }
                 }
             }
             
@@ -448,8 +453,12 @@ namespace FenteVel
         {
             UpdatePanelDelegate del = UpdatePanel;
             // The timer callback runs on a thread-pool thread. Invoke runs UpdatePanel on the
-            // thread that owns the main form and blocks until it finishes.
-            owner.Invoke(del);
+            // thread that owns the main form and blocks until it finishes; a closed form is left
+            // alone.
+            if (!owner.IsDisposed && owner.IsHandleCreated)
+            {
+                owner.Invoke(del);
+            }
         }
 
         /// <summary>

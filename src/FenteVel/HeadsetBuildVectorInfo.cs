@@ -49,6 +49,7 @@ namespace FenteVel {
             // leaves stale entries.
             bvInfo.FirmwareFiles.Clear();
             bvInfo.FirmwareVersion = null;
+            bvInfo.ExtendedVersionInfo = null;
             bvInfo.MinFirmwareUpdaterVersion = null;
 
             // Delete extraction directory if it exists

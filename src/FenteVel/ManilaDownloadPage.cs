@@ -237,6 +237,12 @@ namespace FenteVel
                             System.Windows.Forms.Application.DoEvents();
                         }
 
+                        // An ERROR handled while pumping has already cleaned up the API.
+                        if (currentState == State.ERROR)
+                        {
+                            break;
+                        }
+
                         Trace.WriteLine("Calling FirmwareUpdate() for target " + targetInfo.targetId);
                         backgroundWorker1.RunWorkerAsync(targetInfo); // triggers API.FirmwareUpdate
                     }
@@ -291,6 +297,11 @@ namespace FenteVel
             else
             {
                 Trace.WriteLine(String.Format("OnProgress: status: {0}, percent: {1}", status.ToString(), percent));
+                // ERROR is final, so a late report changes nothing.
+                if (currentState == State.ERROR)
+                {
+                    return;
+                }
                 // Status text changes only when the phase changes; percent is shown for every
                 // report.
                 string newState = null;

@@ -105,8 +105,8 @@ namespace FenteVel {
         }
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
-            ReturnCode returnCode = (ReturnCode)e.Result;
-            bool hasError = (returnCode != ReturnCode.Success) || e.Cancelled;
+            // A call that threw has no result to read.
+            bool hasError = (e.Error != null) || e.Cancelled || ((ReturnCode)e.Result != ReturnCode.Success);
             if (hasError) {
                 ShowErrorAndAbort("Download failed");
             }

@@ -33,6 +33,10 @@ namespace FenteVel
         /// stays idle until Change is called. Its callback runs off the UI thread.
         /// </summary>
         private System.Threading.Timer scanForDeviceTimer;
+        /// <summary>
+        /// Set by Cancel, so that a scan callback already running does not re-arm the timer.
+        /// </summary>
+        private volatile bool scanCancelled;
 
         private IContainer components;
         private Panel panel1;
@@ -147,6 +151,7 @@ namespace FenteVel
             timerOpenDelay.Stop();
 	        timerOpenDevice.Stop();
 	        timerDevicePresentTimeout.Stop();
+            scanCancelled = true;
             scanForDeviceTimer.Change(Timeout.Infinite, Timeout.Infinite);
             if (showHowToExitDfuModeMessage)
             {
@@ -305,6 +310,7 @@ namespace FenteVel
                     progressBar1.Value = 0;
                     // The first scan runs after 500 ms, then every 250 ms. Each period is
                     // one-shot, so callbacks cannot overlap.
+                    scanCancelled = false;
                     scanForDeviceTimer.Change(500, Timeout.Infinite);
                 }
             }
@@ -312,10 +318,14 @@ namespace FenteVel
 
         /// <summary>
         /// Runs on a thread-pool thread. On detection, the open attempt is marshalled to the UI
-        /// thread and scanning stops because it is not rescheduled.
+        /// thread and scanning stops because it is not rescheduled. After Cancel it does nothing.
         /// </summary>
         private void scanForDeviceTimer_Tick(object state)
         {
+            if (scanCancelled)
+            {
+                return;
+            }
             if (owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId))
             {
                 owner.Invoke(new MethodInvoker(() => timerOpenDevice_Tick(this, new EventArgs())));

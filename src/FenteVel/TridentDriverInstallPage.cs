@@ -49,6 +49,8 @@ namespace FenteVel
             // The page can be shown again, so all state from an earlier visit is reset here.
             labelStatus.Text = "";
             pictureBox1.Visible = false;
+            pictureBox1.Image = global::FenteVel.Properties.Resources.search;
+            labelBottomStatusLine.Text = "The driver installation must be completed before you can proceed.";
             firmwareUpdateDriverLoaded = false;
             owner.EnableNextButton(false);
 

@@ -11,16 +11,17 @@ namespace FenteVel.Tests
     public class GoTests
     {
         /// <summary>
-        /// The ship set with only the GO 6470, its system permission as given, or in firmware
-        /// update mode.
+        /// The ship set with only the GO 6470, its system and display processor permissions as
+        /// given, or in firmware update mode.
         /// </summary>
-        private static string GoSet(string systemPermission = "0", bool inUpdateMode = false)
+        private static string GoSet(string systemPermission = "0", bool inUpdateMode = false, string stmPermission = "0")
         {
             var doc = new XmlDocument();
             doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
             foreach (XmlNode device in doc.SelectNodes("//device[@name!='Fenlario GO 6470']"))
                 device.ParentNode.RemoveChild(device);
             doc.SelectSingleNode("//parameter[@name='SYSTEM_FIRMWARE_UPDATE_PERMISSION']").Attributes["value"].Value = systemPermission;
+            doc.SelectSingleNode("//parameter[@name='BASE_STM32_FIRMWARE_UPDATE_PERMISSION']").Attributes["value"].Value = stmPermission;
             if (inUpdateMode)
                 ((XmlElement)doc.SelectSingleNode("//device")).SetAttribute("startsInUpdateMode", "true");
             return doc.OuterXml;
@@ -109,6 +110,17 @@ namespace FenteVel.Tests
                 wizard.WaitFor(() => !wizard.Button("buttonNext").Enabled);
                 ChoosePackage(wizard);
                 SwitchAndDownload(wizard, () => Assert.Contains("component 3 of 3 ready", wizard.Text("labelStatusBlueCore")));
+            }
+        }
+
+        [Fact]
+        public void ARefusedRequestForTheNextComponentOffersCancel()
+        {
+            using (var wizard = Update(GoSet(stmPermission: "1")))
+            {
+                wizard.WaitForPage<ApacheDfuModePage>();
+                Assert.Equal("Base firmware update request failed", wizard.Answer(timeoutMs: 30000));
+                wizard.WaitFor(() => wizard.Button("buttonCancel").Enabled);
             }
         }
 

@@ -48,10 +48,45 @@ namespace FenteVel.Tests
                 server.Kill();
         }
 
-        private Wizard Start(string device, string extraDevices = "")
+        /// <summary>
+        /// A server on a port of its own that answers every request, after four seconds, with the
+        /// LINK 280's version document; returns the port.
+        /// </summary>
+        private int SlowServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (NetworkStream stream = client.GetStream())
+                    {
+                        try
+                        {
+                            var reader = new StreamReader(stream);
+                            while (reader.ReadLine() != "") { }
+                            System.Threading.Thread.Sleep(4000);
+                            byte[] body = File.ReadAllBytes(Path.Combine(root, "GN0910.xml"));
+                            byte[] head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
+                            stream.Write(head, 0, head.Length);
+                            stream.Write(body, 0, body.Length);
+                        }
+                        catch (IOException)
+                        {
+                            // The wizard has closed the connection.
+                        }
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        private Wizard Start(string device, string extraDevices = "", int serverPort = 0)
         {
             var wizard = Wizard.Start(File.ReadAllText(Path.Combine(TestFiles.OutputDir, "devices.xml"))
-                .Replace("127.0.0.1:8765", "127.0.0.1:" + port).Replace("</deviceSet>", extraDevices + "</deviceSet>"));
+                .Replace("127.0.0.1:8765", "127.0.0.1:" + (serverPort == 0 ? port : serverPort)).Replace("</deviceSet>", extraDevices + "</deviceSet>"));
             var combo = wizard.Control<ComboBox>("comboBoxDevices");
             wizard.WaitFor(() => wizard.Ui(() => combo.Items.Cast<object>().Any(o => o.ToString() == device)));
             wizard.Ui(() => combo.SelectedItem = combo.Items.Cast<object>().First(o => o.ToString() == device));
@@ -112,6 +147,29 @@ namespace FenteVel.Tests
                 wizard.WaitForPage<DfuFileSelectionPage>();
                 Assert.False(wizard.Form.SkipFileSelectionPage);
                 Assert.Null(wizard.Form.DfuFilename);
+            }
+        }
+
+        [Fact]
+        public void ComingBackWhileTheCheckRunsWaitsForItAndChecksAgain()
+        {
+            using (var wizard = Start("Fenlario LINK 280", serverPort: SlowServer()))
+            {
+                wizard.WaitFor(() => wizard.Text("labelFirmwareVersion") == "1.20");
+                wizard.Click("radioButtonManual");
+                // Back checks again, and the manual way keeps Next enabled meanwhile.
+                for (int i = 0; i < 2; i++)
+                {
+                    wizard.WaitFor(() => wizard.Button("buttonNext").Enabled);
+                    wizard.Next();
+                    wizard.WaitForPage<DfuFileSelectionPage>();
+                    wizard.WaitFor(() => !wizard.Button("buttonNext").Enabled);
+                    wizard.Back();
+                    wizard.WaitForPage<CheckForUpdatesPage>();
+                    wizard.WaitFor(() => wizard.Text("labelFirmwareStatus") == "Retrieving firmware info from web server...");
+                }
+                wizard.WaitFor(() => wizard.Text("labelFirmwareStatus") == "Latest firmware for your Contoso device is:");
+                Assert.False(wizard.Ui(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm")));
             }
         }
 

@@ -122,6 +122,31 @@ namespace FenteVel.Tests
             return rows;
         }
 
+        /// <summary>The ship set with the PRO 9450 reporting its region and languages.</summary>
+        private static string LanguageSet()
+        {
+            var doc = new XmlDocument();
+            doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
+            doc.SelectSingleNode("//device[@name='Fenlario PRO 9450']").InnerXml += "<parameter name='LANGUAGE_PACK_VERSION' type='string' value='1.1' components='langpack'/>" +
+                "<parameter name='GRAPHICS_VERSION' type='string' value='1.1'/><parameter name='REGION_CODE' type='integer' value='1'/>" +
+                "<parameter name='LANGUAGE_CODE' type='integer' value='0x0409'/><parameter name='DOCKED_HEADSET_LANGUAGE_CODE' type='integer' value='0x0409'/>";
+            return doc.OuterXml;
+        }
+
+        [Fact]
+        public void APackageWithoutVoicesGoesOnWhateverTheVoiceBoxShows()
+        {
+            using (var wizard = Choose("Fenlario PRO 9450", LanguageSet()))
+            {
+                Browse(wizard, Package("novoice.zip", 0x1020, "4.0.0", "base/dect"));
+                var voice = wizard.Control<ComboBox>("comboBoxHeadsetLanguage");
+                wizard.Ui(() => { voice.SelectedIndex = 0; });
+                wizard.Next();
+                wizard.WaitForPage<GenericDownloadPage>();
+                wizard.WaitFor(() => wizard.Text("labelStatus") == "Firmware update completed");
+            }
+        }
+
         [Fact]
         public void RegionAndVoiceChoiceAndVersionDetails()
         {
@@ -132,12 +157,7 @@ namespace FenteVel.Tests
                 string.Format(file, "hs1", "firmware", "headset", "3.2.0", "<language id='0x0409'>English</language>") +
                 string.Format(file, "hs2", "firmware", "headset", "3.3.0", "<language id='0x0407'>Deutsch</language>") + "</files></buildVector>",
                 new[] { "lp1", "lp5", "hs1", "hs2" }.Select(n => Tuple.Create(n, new byte[] { 1 })).ToArray());
-            var doc = new XmlDocument();
-            doc.Load(Path.Combine(TestFiles.OutputDir, "devices.xml"));
-            doc.SelectSingleNode("//device[@name='Fenlario PRO 9450']").InnerXml += "<parameter name='LANGUAGE_PACK_VERSION' type='string' value='1.1' components='langpack'/>" +
-                "<parameter name='GRAPHICS_VERSION' type='string' value='1.1'/><parameter name='REGION_CODE' type='integer' value='1'/>" +
-                "<parameter name='LANGUAGE_CODE' type='integer' value='0x0409'/><parameter name='DOCKED_HEADSET_LANGUAGE_CODE' type='integer' value='0x0409'/>";
-            using (var wizard = Choose("Fenlario PRO 9450", doc.OuterXml))
+            using (var wizard = Choose("Fenlario PRO 9450", LanguageSet()))
             {
                 Browse(wizard, package);
                 var region = wizard.Control<ComboBox>("comboBoxNewRegion");

@@ -21,14 +21,22 @@ namespace FenteVel.Tests
         [Fact]
         public void StartListsAttachedDevicesAndDevicesInUpdateModeAndFollowsHotPlug()
         {
-            using (var wizard = Wizard.Start())
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(File.ReadAllText(Path.Combine(TestFiles.OutputDir, "devices.xml")));
+            ((System.Xml.XmlElement)doc.SelectSingleNode("//device[@name='Fenlario MOTION OFFICE']")).SetAttribute("startsInUpdateMode", "true");
+            using (var wizard = Wizard.Start(doc.OuterXml))
             {
                 wizard.WaitFor(() => Items(wizard).Contains("Fenlario LINK 280"));
                 Assert.Contains("Fenlario LINK 850", Items(wizard));
                 Assert.Equal("Refresh", wizard.Button("buttonBack").Text);
 
+                // The chosen device stays chosen when the list changes, the MOTION OFFICE in
+                // update mode too.
+                var combo = wizard.Control<ComboBox>("comboBoxDevices");
+                wizard.Ui(() => combo.SelectedItem = combo.Items.Cast<object>().Last(o => o.ToString() == "Fenlario MOTION OFFICE"));
                 SimulatedUsb.Unplug(0x0B0E, 0x0910);
                 wizard.WaitFor(() => !Items(wizard).Contains("Fenlario LINK 280"));
+                Assert.Equal("Fenlario MOTION OFFICE", wizard.Text("comboBoxDevices"));
                 SimulatedUsb.PlugIn(0x0B0E, 0x0910);
                 wizard.WaitFor(() => Items(wizard).Contains("Fenlario LINK 280"));
 

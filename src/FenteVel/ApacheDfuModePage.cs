@@ -589,7 +589,7 @@ namespace FenteVel
                 {
                     this.dfuDeviceDetectionRetryCount++;
 
-                    if (this.dfuDeviceDetectionRetryCount > MAX_RETRY_COUNT)
+                    if (this.dfuDeviceDetectionRetryCount >= MAX_RETRY_COUNT)
                     {
                         MessageBox.Show("Unable to detect base processor in DFU mode.\nDFU driver installation has probably failed.\nClick the Help button for troubleshooting help.",
                             Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -39,6 +39,7 @@ namespace FenteVel {
             bvInfo.NewBluetoothProcessorFirmwareVersion = null;
             bvInfo.UsbControllerFirmwareFilename = null;
             bvInfo.MmiProcessorFirmwareFilename = null;
+            bvInfo.NewMmiProcessorFirmwareVersion = null;
             bvInfo.NewUsbControllerFirmwareVersion = null;
             bvInfo.HeadsetFirmwareFilename = null;
             bvInfo.NewHeadsetFirmwareVersion = null;
@@ -123,11 +124,11 @@ namespace FenteVel {
                 foreach (XmlNode node in nodes) {
                     int val = 0;
                     // Drops a two-character prefix before hex parsing, for example "0x1234" gives
-                    // 0x1234 = 4660. Text shorter than two characters throws.
-                    string valString = node.InnerText.Substring(2);
+                    // 0x1234 = 4660.
+                    string valString = node.InnerText.Length < 2 ? "" : node.InnerText.Substring(2);
 
-                    // Entries that fail to parse are skipped rather than rejected; one matching
-                    // entry is enough.
+                    // Entries that fail to parse or are too short are skipped rather than
+                    // rejected; one matching entry is enough.
                     if (Int32.TryParse(valString, NumberStyles.HexNumber, null, out val) && (val == firmwareModeUsbProductId)) {
                         deviceMatches = true;
                         break;

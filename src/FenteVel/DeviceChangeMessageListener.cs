@@ -14,6 +14,7 @@ namespace FenteVel
         private IntPtr windowHandle;
         private IntPtr deviceNotificationHandle;
         private ApplicationContext messageLoopContext = new ApplicationContext();
+        private ManualResetEvent windowCreated = new ManualResetEvent(false);
 
         /// <summary>
         /// Event raised when a device is added or removed
@@ -38,6 +39,8 @@ namespace FenteVel
                 // Register for device change messages for all device interface classes
                 deviceNotificationHandle = NativeMethods.RegisterForDeviceNotifications(windowHandle);
 
+                windowCreated.Set();
+
                 // Run an application message pump to receive window messages; Dispose ends it
                 Application.Run(messageLoopContext);
             });
@@ -51,10 +54,10 @@ namespace FenteVel
         #region IDisposable Members
 
         /// <summary>
-        /// Dispose assumes the message thread has already created the window; if called too soon
-        /// after Initialize, window and the notification handle may still be unset.
+        /// Dispose waits until the message thread has created the window and registered it.
         /// </summary>
         public void Dispose() {
+            windowCreated.WaitOne();
             //cleanup resources
             NativeMethods.UnregisterDeviceNotification(deviceNotificationHandle);
             try {

@@ -320,7 +320,7 @@ namespace FenteVel
                         {
                             comboBoxDevices.Items.Add(device);
                         }
-                        if (device == selectedObj)
+                        if (!deviceAlreadyAdded && device == selectedObj)
                         {
                             // The selected device is on the list so clear the flag
                             selectedDeviceAdded = true;

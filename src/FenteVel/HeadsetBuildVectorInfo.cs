@@ -114,9 +114,9 @@ namespace FenteVel {
                 foreach (XmlNode targetUsbPidNode in targetUsbPidList) {
                     int targetUsbPid= 0;
                     // The first two characters, such as a "0x" prefix, are dropped before hex
-                    // parsing, so "0x1A2B" parses as 0x1A2B; an entry that fails to parse is
-                    // skipped rather than rejected.
-                    String targetUsbPidStr = targetUsbPidNode.InnerText.Substring(2);
+                    // parsing, so "0x1A2B" parses as 0x1A2B; an entry that fails to parse, or is
+                    // shorter than that prefix, is skipped rather than rejected.
+                    String targetUsbPidStr = targetUsbPidNode.InnerText.Length < 2 ? "" : targetUsbPidNode.InnerText.Substring(2);
                     if (Int32.TryParse(targetUsbPidStr, System.Globalization.NumberStyles.HexNumber, null, out targetUsbPid) && targetUsbPid == firmwareModeUsbProductId) {
                         foundMatchingProductId = true;
                         break;

@@ -268,16 +268,18 @@ namespace FenteVel
                         break;
                     }
                 }
-            }
 
-            if (deviceInFirmwareUpdateMode != null)
-            {
-                // The device exited firmware update mode before we set the event handler, so trigger it now.
-                this.BeginInvoke(eventHandler, new object[] { deviceInFirmwareUpdateMode });
-            }
-            else
-            {
-                this.firmwareUpdateCompletedEventHandler = eventHandler;
+                // The handler is stored under the same lock, so an attach cannot fall between the
+                // check and the assignment.
+                if (deviceInFirmwareUpdateMode != null)
+                {
+                    // The device exited firmware update mode before we set the event handler, so trigger it now.
+                    this.BeginInvoke(eventHandler, new object[] { deviceInFirmwareUpdateMode });
+                }
+                else
+                {
+                    this.firmwareUpdateCompletedEventHandler = eventHandler;
+                }
             }
         }
 

@@ -340,6 +340,10 @@ namespace FenteVel
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                scanForDeviceTimer.Dispose();
+            }
             if (disposing && components != null)
             {
                 components.Dispose();

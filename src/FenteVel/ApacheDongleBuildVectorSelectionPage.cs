@@ -101,7 +101,7 @@ namespace FenteVel {
             else if (csrDevicesFound > 1) {
                 warning = Resources.MultipleDfuDevicesFound;
             }
-            else if (!owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId)) {
+            else if (!owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId)) {
                 warning = Resources.SelectedDfuDeviceNotPresent;
             }
             else if (MessageBox.Show(owner, Resources.ConfirmDfu.Replace('|', '\n'), Resources.MessageBoxTitle,

@@ -418,8 +418,8 @@ namespace FenteVel
 				// All three base processor targets pass the same two numbers and the base
 				// processor device name.
 				StDfuWrapper.ReturnCode ret = owner.StDfuApi.FirmwareUpdate(
-					                                 2830,
-					                                 4098,
+					                                 MainForm.GN_OBROLIN_USB_VENDOR_ID,
+					                                 MainForm.APACHE_BASE_STM32_DFU_USB_PRODUCT_ID,
 					                                 buildVectorInfo.BaseProcessorDfuDeviceName,
 					                                 buildVectorInfo.GraphicsFilename);
 
@@ -438,8 +438,8 @@ namespace FenteVel
 				labelStatus.Text = "";
 
                 StDfuWrapper.ReturnCode ret = owner.StDfuApi.FirmwareUpdate(
-					                                 2830,
-					                                 4098,
+					                                 MainForm.GN_OBROLIN_USB_VENDOR_ID,
+					                                 MainForm.APACHE_BASE_STM32_DFU_USB_PRODUCT_ID,
 					                                 buildVectorInfo.BaseProcessorDfuDeviceName,
 					                                 buildVectorInfo.LanguagePackFilename);
 
@@ -484,8 +484,8 @@ namespace FenteVel
 				labelStatus.Text = "";
 
                 StDfuWrapper.ReturnCode ret = owner.StDfuApi.FirmwareUpdate(
-					                                 2830,
-					                                 4098,
+					                                 MainForm.GN_OBROLIN_USB_VENDOR_ID,
+					                                 MainForm.APACHE_BASE_STM32_DFU_USB_PRODUCT_ID,
 					                                 buildVectorInfo.BaseProcessorDfuDeviceName,
 					                                 filename);
 

@@ -182,23 +182,23 @@ namespace FenteVel
                     // For these product IDs the user can confirm docking by hand. Any other
                     // product ID without a docked headset version is refused outright in the else
                     // branch.
-                    if (owner.FirmwareUpdateModeUsbProductId == 0x1020 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x1040 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x1015 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x101A ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x1036 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x1101)
+                    if (owner.FirmwareUpdateModeUsbProductId == MainForm.DOLPHIN_BASIC_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.DOLPHIN_PERFORMANCE_ADVANCED_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.SCORPIO_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.MANILA_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.RIO_DFU_USB_PRODUCT_ID)
                     {
                         bool isDocked = false;
                         string isDockedText = "headset";
-                        string isDockedText2 = "Headset";
+                        string isDockedTextCapitalized = "Headset";
 
                         // Only the wording of the messages changes for this product ID; the
                         // docking logic is the same.
-                        if (owner.FirmwareUpdateModeUsbProductId == 0x101A)
+                        if (owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID)
                         {
                             isDockedText = "handset";
-                            isDockedText2 = "Handset";
+                            isDockedTextCapitalized = "Handset";
                         }
                     
                         if (device.IsParameterSupported("IS_HEADSET_DOCKED"))
@@ -216,7 +216,7 @@ namespace FenteVel
                                 }
                                 else
                                 {
-                                    MessageBox.Show(String.Format("{0} not detected.\nMake sure {1} is docked in the base.", isDockedText2, isDockedText), 
+                                    MessageBox.Show(String.Format("{0} not detected.\nMake sure {1} is docked in the base.", isDockedTextCapitalized, isDockedText), 
                                         Properties.Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                     timer1.Start();
                                     return false;
@@ -233,7 +233,7 @@ namespace FenteVel
                         // read.
                         if (isDocked == false)
                         {
-                            if (MessageBox.Show(String.Format("{0} not detected.\nMake sure the {1} is docked in the base.\n\nPress OK to confirm that the {1} is docked\nor press Cancel to abort.", isDockedText2, isDockedText),
+                            if (MessageBox.Show(String.Format("{0} not detected.\nMake sure the {1} is docked in the base.\n\nPress OK to confirm that the {1} is docked\nor press Cancel to abort.", isDockedTextCapitalized, isDockedText),
                                 Properties.Resources.MessageBoxTitle, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK)
                             {
                                 // Force update of headset
@@ -255,7 +255,7 @@ namespace FenteVel
                 }
             }
 
-            if (owner.FirmwareUpdateModeUsbProductId == 0x1001 || owner.FirmwareUpdateModeUsbProductId == 0x1060)
+            if (owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_BASE_BC_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MOTION_OFFICE_DFU_USB_PRODUCT_ID)
             {
                 // need to check if device is in DFU mode
 
@@ -311,7 +311,7 @@ namespace FenteVel
                     return false;
                 }
             }
-            else if (owner.FirmwareUpdateModeUsbProductId == 0x1040)
+            else if (owner.FirmwareUpdateModeUsbProductId == MainForm.DOLPHIN_PERFORMANCE_ADVANCED_DFU_USB_PRODUCT_ID)
             {
                 // Check device type parameter to decice if we are the Bluetooth Processor
                 try
@@ -333,7 +333,7 @@ namespace FenteVel
                 {
                 }
             }
-            else if (owner.FirmwareUpdateModeUsbProductId == 0x1015 || owner.FirmwareUpdateModeUsbProductId == 0x101A || owner.FirmwareUpdateModeUsbProductId == 0x1050)
+            else if (owner.FirmwareUpdateModeUsbProductId == MainForm.SCORPIO_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.CHIBA_DFU_USB_PRODUCT_ID)
             {
                 if (secondaryBaseProcessorFirmwareVersion == null)
                 {
@@ -358,7 +358,7 @@ namespace FenteVel
 
             // Permission is requested only after at least one component is known to need an
             // update, so a device with nothing to update is never asked.
-            if (owner.FirmwareUpdateModeUsbProductId == 0x1001)
+            if (owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_BASE_BC_DFU_USB_PRODUCT_ID)
             {
                 // check if device requests system update
                 try
@@ -434,15 +434,15 @@ namespace FenteVel
                 labelLanguagesInRegion.Text = "";
                 // The display name overrides depend on the product ID and are applied only to a
                 // fresh BuildVectorInfo.
-                if (owner.FirmwareUpdateModeUsbProductId == 0x101A)
+                if (owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID)
                 {
                     buildVectorInfo.HeadsetFirmwareName = "Handset firmware";
                 }
-                else if (owner.FirmwareUpdateModeUsbProductId == 0x0309)
+                else if (owner.FirmwareUpdateModeUsbProductId == MainForm.DUBLIN_ADVANCED_DFU_USB_PRODUCT_ID)
                 {
                     buildVectorInfo.HeadsetFirmwareName = "Controller firmware";
                 }
-                if (owner.FirmwareUpdateModeUsbProductId == 0x1050)
+                if (owner.FirmwareUpdateModeUsbProductId == MainForm.CHIBA_DFU_USB_PRODUCT_ID)
                 {
                     buildVectorInfo.BaseProcessorFirmwareName = "Handset firmware";
                 }
@@ -506,7 +506,7 @@ namespace FenteVel
             
             // DFU mode is detected by the presence of a USB device with this vendor and product
             // ID, not by asking the selected device.
-            if (owner.DeviceManager.IsUsbDevicePresent(0x0B0E, 0x1002))
+            if (owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, MainForm.APACHE_BASE_STM32_DFU_USB_PRODUCT_ID))
             {
                 armInDfuMode = true;
             }
@@ -569,7 +569,7 @@ namespace FenteVel
                     }
                 }
 
-                if (owner.FirmwareUpdateModeUsbProductId == 0x1001 || owner.FirmwareUpdateModeUsbProductId == 0x1060)
+                if (owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_BASE_BC_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MOTION_OFFICE_DFU_USB_PRODUCT_ID)
                 {
                     // For these product IDs the main version belongs to the Bluetooth processor
                     // and the secondary version to the base processor.
@@ -583,7 +583,7 @@ namespace FenteVel
                         requiredChildDevicesMissing = true;
                     }
                 }
-                else if (owner.FirmwareUpdateModeUsbProductId == 0x1015 || owner.FirmwareUpdateModeUsbProductId == 0x101A || owner.FirmwareUpdateModeUsbProductId == 0x1050)
+                else if (owner.FirmwareUpdateModeUsbProductId == MainForm.SCORPIO_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.CHIBA_DFU_USB_PRODUCT_ID)
                 {
                     // Here the main version belongs to the base processor and the secondary
                     // version to the USB controller.
@@ -597,15 +597,15 @@ namespace FenteVel
                         requiredChildDevicesMissing = true;
                     }
                 }
-                else if (owner.FirmwareUpdateModeUsbProductId == 0x2300 || owner.FirmwareUpdateModeUsbProductId == 0x0309 || owner.FirmwareUpdateModeUsbProductId == 0x0304 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x2310 || owner.FirmwareUpdateModeUsbProductId == 0x2314 || owner.FirmwareUpdateModeUsbProductId == 0x2318 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x2320 || owner.FirmwareUpdateModeUsbProductId == 0x0842 || owner.FirmwareUpdateModeUsbProductId == 0x0853 ||
-                        owner.FirmwareUpdateModeUsbProductId == 0x2325)
+                else if (owner.FirmwareUpdateModeUsbProductId == MainForm.SAO_PAULO_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.DUBLIN_ADVANCED_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.DUBLIN_BASIC_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.SANTOS_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.SANTANA_BASIC_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.SANTANA_ADVANCED_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.BIZ2400_II_CC_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.LINK_43_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.BUSAN_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.CASABLANCA_DFU_USB_PRODUCT_ID)
                 {
                     // These product IDs report only a headset version.
                     buildVectorInfo.CurrentHeadsetFirmwareVersion = new Version(extendedVersionStr);
                 }
-                else if (owner.FirmwareUpdateModeUsbProductId == 0x1036)
+                else if (owner.FirmwareUpdateModeUsbProductId == MainForm.MANILA_DFU_USB_PRODUCT_ID)
                 {
                     buildVectorInfo.CurrentBluetoothProcessorFirmwareVersion = new Version(extendedVersionStr);
                     if (secondaryBaseProcessorFirmwareVersion != null)
@@ -617,7 +617,7 @@ namespace FenteVel
                         requiredChildDevicesMissing = true;
                     }
                 }
-                else if (owner.FirmwareUpdateModeUsbProductId == 0x1101)
+                else if (owner.FirmwareUpdateModeUsbProductId == MainForm.RIO_DFU_USB_PRODUCT_ID)
                 {
                     buildVectorInfo.CurrentBaseProcessorFirmwareVersion = new Version(extendedVersionStr);
                     // A null secondary version here does not start the retry timer.
@@ -830,7 +830,7 @@ namespace FenteVel
                     ignoreNewRegionComboboxChanges = true;
                     for (int i = 0; i < buildVectorInfo.Regions.Count; i++)
                     {
-                        BuildVectorInfo.Region r = (BuildVectorInfo.Region)buildVectorInfo.Regions[i];
+                        BuildVectorInfo.Region r = buildVectorInfo.Regions[i];
                         // Regions without a language pack file are not offered.
                         if (r.languagePackFilename != null)
                         {
@@ -969,21 +969,21 @@ namespace FenteVel
                 // This follows the OnVisible mapping. The secondary version belongs to the base
                 // processor for these product IDs, to the Bluetooth processor for 0x1040 and to
                 // the USB controller for the last group.
-                if (owner.FirmwareUpdateModeUsbProductId == 0x1001 || owner.FirmwareUpdateModeUsbProductId == 0x1060 || owner.FirmwareUpdateModeUsbProductId == 0x1036)
+                if (owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_BASE_BC_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MOTION_OFFICE_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MANILA_DFU_USB_PRODUCT_ID)
                 {
                     if (buildVectorInfo.CurrentBaseProcessorFirmwareVersion == null)
                     {
                         buildVectorInfo.CurrentBaseProcessorFirmwareVersion = secondaryBaseProcessorFirmwareVersion;
                     }
                 }
-                if (owner.FirmwareUpdateModeUsbProductId == 0x1040)
+                if (owner.FirmwareUpdateModeUsbProductId == MainForm.DOLPHIN_PERFORMANCE_ADVANCED_DFU_USB_PRODUCT_ID)
                 { // port is BT version
                     if (buildVectorInfo.CurrentBluetoothProcessorFirmwareVersion == null)
                     {
                         buildVectorInfo.CurrentBluetoothProcessorFirmwareVersion = secondaryBaseProcessorFirmwareVersion;
                     }
                 }
-                if (owner.FirmwareUpdateModeUsbProductId == 0x1015 || owner.FirmwareUpdateModeUsbProductId == 0x101A || owner.FirmwareUpdateModeUsbProductId == 0x1050)
+                if (owner.FirmwareUpdateModeUsbProductId == MainForm.SCORPIO_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID || owner.FirmwareUpdateModeUsbProductId == MainForm.CHIBA_DFU_USB_PRODUCT_ID)
                 {
                     if (buildVectorInfo.CurrentUsbControllerFirmwareVersion == null)
                     {

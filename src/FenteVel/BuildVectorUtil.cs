@@ -184,7 +184,7 @@ namespace FenteVel {
                     XmlNodeList childNodes = fileNode.ChildNodes;
                     String contentStr = null;
                     String targetStr = null;
-                    String targetStr2 = null;
+                    String subtargetStr = null;
                     String versionStr = null;
                     int regionId = 0;
                     int languageId = 0;
@@ -206,7 +206,7 @@ namespace FenteVel {
                                 targetStr = node.InnerText;
                                 break;
                             case "subtarget":
-                                targetStr2 = node.InnerText;
+                                subtargetStr = node.InnerText;
                                 break;
                             case "version":
                                 versionStr = node.InnerText;
@@ -237,16 +237,16 @@ namespace FenteVel {
                                 if (targetStr.Equals("base")) {
                                     // A base firmware entry without a subtarget is accepted but
                                     // recorded nowhere.
-                                    if (targetStr2 == null) {
+                                    if (subtargetStr == null) {
                                     }
-                                    else if (targetStr2.Equals("dect") || targetStr2.Equals("arm") || targetStr2.Equals("headset")) {
+                                    else if (subtargetStr.Equals("dect") || subtargetStr.Equals("arm") || subtargetStr.Equals("headset")) {
                                         bvInfo.BaseProcessorFirmwareFilename = fileName;
                                         bvInfo.NewBaseProcessorFirmwareVersion = version;
                                     }
-                                    else if (targetStr2.Equals("arm-ext")) {
+                                    else if (subtargetStr.Equals("arm-ext")) {
                                         bvInfo.BaseProcessorExtFlashFirmwareFilename = fileName;
                                     }
-                                    else if (targetStr2.Equals("bluecore")) {
+                                    else if (subtargetStr.Equals("bluecore")) {
                                         bvInfo.BluetoothFirmwareFilename = fileName;
                                         bvInfo.NewBluetoothProcessorFirmwareVersion = version;
                                         // The file was already checked at the top of the loop, so
@@ -256,11 +256,11 @@ namespace FenteVel {
                                             return false;
                                         }
                                     }
-                                    else if (targetStr2.Equals("usb")) {
+                                    else if (subtargetStr.Equals("usb")) {
                                         bvInfo.UsbControllerFirmwareFilename = fileName;
                                         bvInfo.NewUsbControllerFirmwareVersion = version;
                                     }
-                                    else if (targetStr2.Equals("mmi")) {
+                                    else if (subtargetStr.Equals("mmi")) {
                                         bvInfo.MmiProcessorFirmwareFilename = fileName;
                                         bvInfo.NewMmiProcessorFirmwareVersion = version;
                                     }
@@ -281,14 +281,14 @@ namespace FenteVel {
                                     }
                                     // With no subtarget, the file is taken as the main headset
                                     // image. Unknown subtargets are ignored.
-                                    if (targetStr2 != null) {
-                                        if (targetStr2.Equals("bluecore")) {
+                                    if (subtargetStr != null) {
+                                        if (subtargetStr.Equals("bluecore")) {
                                             bvInfo.HeadsetFirmwareFilename = fileName;
                                         }
-                                        else if (targetStr2.Equals("arm")) {
+                                        else if (subtargetStr.Equals("arm")) {
                                             bvInfo.Headset2ndProcessorFilename = fileName;
                                         }
-                                        else if (targetStr2.Equals("dect")) {
+                                        else if (subtargetStr.Equals("dect")) {
                                             bvInfo.HeadsetFirmwareFilename = fileName;
                                         }
                                     }

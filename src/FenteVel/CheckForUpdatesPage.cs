@@ -92,10 +92,10 @@ namespace FenteVel
                     labelFirmwareStatus.Text = "Retrieving firmware info from web server...";
                     firmwareIsABuildVector = (!selectedDevice.GetStringParameter("FIRMWARE_UPDATE_PROTOCOL").Equals("CSR_DFU") &&
                         !selectedDevice.GetStringParameter("FIRMWARE_UPDATE_PROTOCOL").Equals("ST_DFU")) ||
-                        owner.FirmwareUpdateModeUsbProductId == 41793 ||
-                        owner.FirmwareUpdateModeUsbProductId == 2362 ||
-                        owner.FirmwareUpdateModeUsbProductId == 2378 ||
-                        owner.FirmwareUpdateModeUsbProductId == 2402;
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_DONGLE_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.SUPREME_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.MOTION_DFU_USB_PRODUCT_ID ||
+                        owner.FirmwareUpdateModeUsbProductId == MainForm.STEALTH_DFU_USB_PRODUCT_ID;
                     owner.UseWaitCursor = true;
                     // Perform check for new firmware in background task
                     backgroundWorker1.RunWorkerAsync(baseUrl);
@@ -103,11 +103,11 @@ namespace FenteVel
                 else
                 {
                     // No connected headsets
-                    RecoverableDevice recoverableDevice = (RecoverableDevice)owner.GetDeviceToRecover();
+                    RecoverableDevice recoverableDevice = owner.GetDeviceToRecover();
                     if (recoverableDevice != null)
                     {
                         labelCurrentFirmwareVersion.Text = "N/A";
-                        String latestFwUrl = owner.DeviceManager.GetDeviceParameterDefaultValueString("GNA340", "", "4.5", 6);
+                        String latestFwUrl = owner.DeviceManager.GetDeviceParameterDefaultValueString("GNA340", "", "4.5", MainForm.PARM_ID_FIRMWARE_UPDATE_CHECK_URL);
                         if (!String.IsNullOrEmpty(latestFwUrl))
                         {
                             String updateCheckBaseUrl = (String)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Fenlario\Fenlario PC Suite", "FirmwareUpdateCheckBaseUrl", "");
@@ -350,8 +350,8 @@ namespace FenteVel
                 // Need to check if NotFound error is occurring
                 if (e.Error is WebException)
                 {
-                    WebException e2 = (WebException)e.Error;
-                    HttpWebResponse response = (HttpWebResponse) e2.Response;
+                    WebException webException = (WebException)e.Error;
+                    HttpWebResponse response = (HttpWebResponse) webException.Response;
                     if ((response != null) && (response.StatusCode != HttpStatusCode.OK) &&
                         (response.StatusCode == HttpStatusCode.NotFound))
                     {
@@ -514,8 +514,7 @@ namespace FenteVel
             }
             catch (Exception ex)
             {
-                String errorMessage = ex.Message;
-                MessageBox.Show(errorMessage, FenteVel.Properties.Resources.MessageBoxTitle,
+                MessageBox.Show(ex.Message, FenteVel.Properties.Resources.MessageBoxTitle,
                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
@@ -558,8 +557,8 @@ namespace FenteVel
                     try
                     {
                         compVer = device.GetStringParameter("CHILD_ADDRESS_2_FIRMWARE_VERSION");
-                        if ((owner.FirmwareUpdateModeUsbProductId == 4117) ||
-                            (owner.FirmwareUpdateModeUsbProductId == 4122))
+                        if ((owner.FirmwareUpdateModeUsbProductId == MainForm.SCORPIO_DFU_USB_PRODUCT_ID) ||
+                            (owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID))
                         {
                             firmwareVersionInfo.ComponentVersions.Add(FirmwareVersionInfo.ComponentId.HbbHeadset, new Version(compVer));
                         }

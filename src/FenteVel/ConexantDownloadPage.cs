@@ -23,7 +23,7 @@ namespace FenteVel {
         private Label labelProgress;
         private BackgroundWorker backgroundWorker1;
 
-        private delegate void UpdateProgressStatusDelegate(int bytesTotal, int bytesDone, int percent);
+        private delegate void UpdateProgressStatusDelegate(int bytesDone, int bytesTotal, int percent);
 
         public ConexantDownloadPage(MainForm parent, int hidUsagePage) {
             owner = parent;
@@ -73,8 +73,7 @@ namespace FenteVel {
 
         private void OnConexantProgress(int bytesTotal, int bytesDone, int percent) {
             // Runs on the worker thread, so the UI update is marshalled through Invoke, which
-            // waits for it to finish. Arguments go by position in UpdateProgressStatus's order,
-            // bytesDone first, whatever the delegate's parameter names say.
+            // waits for it to finish.
             owner.Invoke(updateProgressDelegate, bytesDone, bytesTotal, percent);
         }
 

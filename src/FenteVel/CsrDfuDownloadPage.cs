@@ -117,11 +117,11 @@ namespace FenteVel
             if (owner.DfuFilename != null)
             {
                 // Firmware images for multiprocessor sold must be updated with code from Build vector.
-                if ((owner.FirmwareUpdateModeUsbProductId == 41793)
-                    || (owner.FirmwareUpdateModeUsbProductId == 41799)
-                    || (owner.FirmwareUpdateModeUsbProductId == 2362)
-                    || (owner.FirmwareUpdateModeUsbProductId == 2378)
-                    || (owner.FirmwareUpdateModeUsbProductId == 2402))
+                if ((owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_DONGLE_DFU_USB_PRODUCT_ID)
+                    || (owner.FirmwareUpdateModeUsbProductId == MainForm.OTTAWA_DFU_USB_PRODUCT_ID)
+                    || (owner.FirmwareUpdateModeUsbProductId == MainForm.SUPREME_DFU_USB_PRODUCT_ID)
+                    || (owner.FirmwareUpdateModeUsbProductId == MainForm.MOTION_DFU_USB_PRODUCT_ID)
+                    || (owner.FirmwareUpdateModeUsbProductId == MainForm.STEALTH_DFU_USB_PRODUCT_ID))
                 {
                     // For these product ids the build vector image is preferred as the recovery
                     // image, and the DFU file is the fallback.
@@ -232,7 +232,7 @@ namespace FenteVel
                         // For product 4096 the sequence ends when the manifest completes. Other
                         // products finish in OnFirmwareUpdateCompleted when the owner's one-shot
                         // trigger fires.
-                        if (owner.FirmwareUpdateModeUsbProductId != 4096)
+                        if (owner.FirmwareUpdateModeUsbProductId != MainForm.APACHE_HEADSET_DFU_USB_PRODUCT_ID)
                         {
                             // Wait for device to restore itself
                             owner.SetFirmwareUpdateCompletedOneShotTrigger(firmwareUpdateCompletedEventHandler);
@@ -247,7 +247,7 @@ namespace FenteVel
                         Properties.Settings.Default.RecoveryProductId = 0;
                         Properties.Settings.Default.Save();
 
-                        if (owner.FirmwareUpdateModeUsbProductId == 4096)
+                        if (owner.FirmwareUpdateModeUsbProductId == MainForm.APACHE_HEADSET_DFU_USB_PRODUCT_ID)
                         {
                             labelStatus.Text = Properties.Resources.FirmwareUpdateCompleted;
                             owner.EnableNextButton(true);
@@ -402,14 +402,14 @@ namespace FenteVel
 
             // For product 2417 only the firmware-update-mode id is polled. The other branch also
             // waits for the normal-mode id to disappear.
-            if (owner.FirmwareUpdateModeUsbProductId == 2417)
+            if (owner.FirmwareUpdateModeUsbProductId == MainForm.DONATELLO_DFU_USB_PRODUCT_ID)
             {
                 do
                 {
                     MessageBox.Show("Please unplug and plug the power cord to\nthe speakerphone to finalize the upgrade.",
                         Properties.Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
-                while (owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId));
+                while (owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId));
             }
             else
             {
@@ -418,7 +418,7 @@ namespace FenteVel
                 {
                     MessageBox.Show("Please unplug the device from the\ncomputer to finalize the upgrade.",
                         Properties.Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                    isStillEnumerated = owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId) || owner.DeviceManager.IsUsbDevicePresent(2830, owner.NormalModeUsbProductId);
+                    isStillEnumerated = owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId) || owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.NormalModeUsbProductId);
                 }
                 while (isStillEnumerated);
             }
@@ -435,7 +435,7 @@ namespace FenteVel
 
         private void ChangePowerTableIfNeeded()
         {
-            if (owner.FirmwareUpdateModeUsbProductId == 2378)
+            if (owner.FirmwareUpdateModeUsbProductId == MainForm.MOTION_DFU_USB_PRODUCT_ID)
             {
                 CsrPsKeyReadWrite.ReturnCode returnCode;
                 CsrPsKeyReadWrite.CsrPsKeyReaderWriter csrPsKeyReaderWriter = new CsrPsKeyReadWrite.CsrPsKeyReaderWriter();
@@ -496,8 +496,7 @@ namespace FenteVel
             // itself on the UI thread.
             if (owner.InvokeRequired)
             {
-                ShowErrorMessageDelegate showErrMsgDelegate = new ShowErrorMessageDelegate(ShowErrorAndAbort);
-                owner.Invoke(showErrMsgDelegate, errorMsg);
+                owner.Invoke(new ShowErrorMessageDelegate(ShowErrorAndAbort), errorMsg);
                 return;
             }
 

@@ -102,7 +102,7 @@ namespace FenteVel
                 createParams.Width = 100;
                 createParams.Height = 100;
                 // WS_CAPTION | WS_THICKFRAME
-                createParams.Style = 0x00C40000;
+                createParams.Style = NativeMethods.WS_CAPTION | NativeMethods.WS_THICKFRAME;
                     
                 CreateHandle(createParams);
             }

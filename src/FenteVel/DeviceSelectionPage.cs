@@ -155,7 +155,7 @@ namespace FenteVel
             // repeat. For example, [4097, 2342, 4097]: 4097 is popped and found in [2342, 4097],
             // so Next is refused. An empty or repeat-free list passes. The list is a fresh one
             // from the API, so consuming it here doesn't affect UpdatePanel.
-            IList<int> pidList = StDfuApi.GetUsbProductIds(2830);
+            IList<int> pidList = StDfuApi.GetUsbProductIds(MainForm.GN_OBROLIN_USB_VENDOR_ID);
             while (pidList.Count > 0)
             {
                 int pid = pidList[0];
@@ -259,13 +259,13 @@ namespace FenteVel
 
             // Filter the list before adding the ST DFU devices based on the VID
             // Retrieve a list of all Fenlario devices in DFU
-            IList<int> pidList = StDfuApi.GetUsbProductIds(2830);
+            IList<int> pidList = StDfuApi.GetUsbProductIds(MainForm.GN_OBROLIN_USB_VENDOR_ID);
             // If the GO 64x0 shows up with both firmware update mode PIDs, remove the CSR DFU only PID
-            if (pidList.Contains(4097) && pidList.Contains(4096))
+            if (pidList.Contains(MainForm.APACHE_BASE_BC_DFU_USB_PRODUCT_ID) && pidList.Contains(MainForm.APACHE_HEADSET_DFU_USB_PRODUCT_ID))
             {
                 // With both PIDs present, only the 4097 entry is listed. Remove drops just the
                 // first occurrence of 4096.
-                pidList.Remove(4096);
+                pidList.Remove(MainForm.APACHE_HEADSET_DFU_USB_PRODUCT_ID);
             }
             // Fill the combobox with the recoverable devices in dfu based on the retrieved filtered list. 
             foreach (int pid in pidList)
@@ -332,7 +332,7 @@ namespace FenteVel
 
             // MOTION OFFICE - special handling of MOTION OFFICE. This section adds the device to the device selection list based on the APPLICATION PID
             // which is 4193 and based on the UPDATER_PID which is 4194.
-            if (pidList.Contains(4193) || pidList.Contains(4194))
+            if (pidList.Contains(MainForm.MOTION_OFFICE_USB_PRODUCT_ID) || pidList.Contains(MainForm.MOTION_OFFICE_MS_USB_PRODUCT_ID))
             {
                 // The motion office is now in the list. Before we can add it we must make sure it has not been added already
                 bool deviceAlreadyAdded = false;
@@ -348,7 +348,7 @@ namespace FenteVel
                         {
                             // Check if the MOTION OFFICE is in the list based on the APPLICATIION PID and the UPDATER PID
                             int devicesInListPid = int.Parse(deviceInList.ProductId.Substring(2), System.Globalization.NumberStyles.HexNumber);
-                            if (devicesInListPid == 4193 || devicesInListPid == 4194)
+                            if (devicesInListPid == MainForm.MOTION_OFFICE_USB_PRODUCT_ID || devicesInListPid == MainForm.MOTION_OFFICE_MS_USB_PRODUCT_ID)
                             {
                                 deviceAlreadyAdded = true;
                                 break;
@@ -365,7 +365,7 @@ namespace FenteVel
                 {
                     // First throws if no table entry has PID 4192, so that entry must stay in
                     // recoverableDevices while this branch exists.
-                    RecoverableDevice device = recoverableDevices.First(x => x.firmwareUpdateModeUsbProductId == 4192);
+                    RecoverableDevice device = recoverableDevices.First(x => x.firmwareUpdateModeUsbProductId == MainForm.MOTION_OFFICE_DFU_USB_PRODUCT_ID);
                     comboBoxDevices.Items.Add(device);
                     if (device == selectedObj)
                     {
@@ -376,7 +376,7 @@ namespace FenteVel
             }
             
             // As last step add the recovery mode devices found on their own USB VID
-            pidList = StDfuApi.GetUsbProductIds(1869);
+            pidList = StDfuApi.GetUsbProductIds(MainForm.MICRONAS_USB_VENDOR_ID);
             // Fill the combobox with the devices currently connected
 
             foreach (int pid in pidList)

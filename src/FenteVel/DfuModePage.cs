@@ -142,7 +142,7 @@ namespace FenteVel
                 return;
             }
 
-            if (owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId))
+            if (owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId))
             {
                 // USB presence alone is not enough: the DFU engine must list a device too. Until
                 // then polling goes on without counting a miss.

@@ -160,8 +160,7 @@ namespace FenteVel
             {
                 // Set main window title
                 this.Text = FenteVel.Properties.Resources.AppTitleDirect;
-                Bitmap hdrImage = FenteVel.Properties.Resources.HeaderDirect;
-                pictureBox1.Image = hdrImage;
+                pictureBox1.Image = FenteVel.Properties.Resources.HeaderDirect;
             }
 
             try
@@ -264,7 +263,7 @@ namespace FenteVel
                 {
                     if (iter.GetIntegerParameter("FIRMWARE_UPDATE_MODE_USB_PID") == FirmwareUpdateModeUsbProductId)
                     {
-                        deviceInFirmwareUpdateMode = iter as GNDeviceManager.Device;
+                        deviceInFirmwareUpdateMode = iter;
                         break;
                     }
                 }

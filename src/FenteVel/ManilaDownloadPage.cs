@@ -217,7 +217,7 @@ namespace FenteVel
                         // Resets the system idle timer once per target so the machine does not
                         // sleep between targets. Without ES_CONTINUOUS this is a one-time reset,
                         // not a held state.
-                        NativeMethods.SetThreadExecutionState(1u); // ES_SYSTEM_REQUIRED
+                        NativeMethods.SetThreadExecutionState(NativeMethods.ES_SYSTEM_REQUIRED);
 
                         progressBarCurrentOperation.Value = 0;
 
@@ -304,14 +304,14 @@ namespace FenteVel
                 }
                 // Status text changes only when the phase changes; percent is shown for every
                 // report.
-                string newState = null;
+                string statusText = null;
 
                 switch (status)
                 {
                     case SitelHidFwuWrapper.Status.CHECKING_FIRMWARE:
                         if (currentState != State.CHECKING)
                         {
-                            newState = "Checking firmware...";
+                            statusText = "Checking firmware...";
                             currentState = State.CHECKING;
                         }
                         if (percent == 100) // 100% ... go to next state
@@ -323,7 +323,7 @@ namespace FenteVel
                     case SitelHidFwuWrapper.Status.ERASING_FIRMWARE:
                         if (currentState != State.ERASING)
                         {
-                            newState = "Erasing flash...";
+                            statusText = "Erasing flash...";
                             currentState = State.ERASING;
                         }
                         break;
@@ -331,7 +331,7 @@ namespace FenteVel
                     case SitelHidFwuWrapper.Status.WRITING_FIRMWARE:
                         if (currentState != State.WRITING)
                         {
-                            newState = "Writing firmware...";
+                            statusText = "Writing firmware...";
                             currentState = State.WRITING;
                         }
                         break;
@@ -339,7 +339,7 @@ namespace FenteVel
                     case SitelHidFwuWrapper.Status.VERIFYING_FIRMWARE:
                         if (currentState != State.VERIFYING)
                         {
-                            newState = "Verifying firmware...";
+                            statusText = "Verifying firmware...";
                             currentState = State.VERIFYING;
                         }
                         // 100 percent while checking or verifying ends the current target.
@@ -350,7 +350,7 @@ namespace FenteVel
                         break;
 
                     case SitelHidFwuWrapper.Status.FINISHED_DOWNLOAD:
-                        newState = "Returned to normal mode";
+                        statusText = "Returned to normal mode";
                         this.EnterStateAsync(State.REBOOTED);
                         break;
 
@@ -360,7 +360,7 @@ namespace FenteVel
                     case SitelHidFwuWrapper.Status.ERR_TARGET_NOT_FOUND:
                     case SitelHidFwuWrapper.Status.ERR_TARGET_TYPE_NOT_SUPPORTED:
                     case SitelHidFwuWrapper.Status.ERR_BAD_FW_VERSION: 
-                        newState= status.ToString();
+                        statusText= status.ToString();
                         this.EnterStateAsync(State.ERROR);
                         break;
 
@@ -377,13 +377,13 @@ namespace FenteVel
                         
                     // Any status not listed above ends the update as an error.
                     default:
-                        newState = status.ToString();
+                        statusText = status.ToString();
                         this.EnterStateAsync(State.ERROR);
                         break;
                 }
-                if (newState!= null)
+                if (statusText!= null)
                 {
-                    labelStatus.Text = newState; // update state immediately
+                    labelStatus.Text = statusText; // update state immediately
                 }
                 // percent must lie in 0..100, or the ProgressBar throws.
                 progressBarCurrentOperation.Value = percent;

@@ -21,7 +21,7 @@ namespace FenteVel {
         private Label labelProgress;
         private BackgroundWorker backgroundWorker1;
 
-        private delegate void UpdateProgressStatusDelegate(int bytesTotal, int bytesDone, int percent);
+        private delegate void UpdateProgressStatusDelegate(int bytesDone, int bytesTotal, int percent);
 
         public NewTridentDownloadPage(MainForm parent) {
             owner = parent;
@@ -77,8 +77,7 @@ namespace FenteVel {
 
         private void OnTridentProgress(int bytesTotal, int bytesDone, int percent) {
             // Runs on the worker thread, so the UI update is marshalled through Invoke, which
-            // waits for it to finish. Arguments go by position in UpdateProgressStatus's order,
-            // bytesDone first, whatever the delegate's parameter names say.
+            // waits for it to finish.
             owner.Invoke(updateProgressDelegate, bytesDone, bytesTotal, percent);
         }
 

@@ -78,7 +78,7 @@ namespace FenteVel
                 {
                     // A single CSR name is not enough: the USB device with the update-mode product
                     // id must also be present.
-                    if (!owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId))
+                    if (!owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId))
                     {
                         MessageBox.Show(Properties.Resources.SelectedDfuDeviceNotPresent.Replace('|', '\n'), 
                             Properties.Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -94,11 +94,11 @@ namespace FenteVel
             }
             else if (owner.FirmwareUpdateProtocol == FirmwareUpdateProtocol.ST_DFU)
             {
-                string filename = owner.StDfuApi.GetUsbDevicePath(2830,
+                string devicePath = owner.StDfuApi.GetUsbDevicePath(MainForm.GN_OBROLIN_USB_VENDOR_ID,
                     owner.FirmwareUpdateModeUsbProductId);
                 // A null path means no matching USB device, and DfuDeviceName is left unchanged.
-                if (filename != null)
-                    owner.DfuDeviceName = filename;
+                if (devicePath != null)
+                    owner.DfuDeviceName = devicePath;
                 else
                 {
                     MessageBox.Show(Properties.Resources.SelectedDfuDeviceNotPresent.Replace('|', '\n'), 

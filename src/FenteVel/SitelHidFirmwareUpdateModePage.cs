@@ -201,7 +201,7 @@ namespace FenteVel
             progressBar1.Value = 100;
             BuildVectorInfo buildVector = owner.BuildVector;
             // For product id 8960 the headset result is ignored and the page always proceeds.
-            if (owner.FirmwareUpdateModeUsbProductId != 8960)
+            if (owner.FirmwareUpdateModeUsbProductId != MainForm.SAO_PAULO_DFU_USB_PRODUCT_ID)
             {
                 if (headsetPresent)
                 {
@@ -221,7 +221,7 @@ namespace FenteVel
                     {
                         owner.RestoreCursor();
                         progressBar1.Value = 0;
-                        string message = owner.FirmwareUpdateModeUsbProductId == 4122 ? 
+                        string message = owner.FirmwareUpdateModeUsbProductId == MainForm.MARVIN_GARDENS_OBROLIN_DFU_USB_PRODUCT_ID ? 
                             "Handset not detected" : "Headset not detected";
                         UpdateStatusMessage(message);
                         MessageBox.Show(message, Properties.Resources.MessageBoxTitle, 
@@ -299,7 +299,7 @@ namespace FenteVel
                 {
                     // Blocks the UI until the device is unplugged, so the scan only sees it again
                     // after it is plugged back in.
-                    while (owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId))
+                    while (owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId))
                     {
                         MessageBox.Show(this, "Please unplug the device",
                             Properties.Resources.MessageBoxTitle, MessageBoxButtons.OK);
@@ -326,7 +326,7 @@ namespace FenteVel
             {
                 return;
             }
-            if (owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId))
+            if (owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId))
             {
                 owner.Invoke(new MethodInvoker(() => timerOpenDevice_Tick(this, new EventArgs())));
             }

@@ -57,7 +57,7 @@ namespace FenteVel
             // Registered here rather than in the constructor, because ApacheDownloadPage registers
             // its own handler on the same StDfuApi.
             owner.StDfuApi.SetProgressHandler(OnProgress);
-            StDfuWrapper.ReturnCode returnCode = owner.StDfuApi.FirmwareUpdate(2830, owner.FirmwareUpdateModeUsbProductId,
+            StDfuWrapper.ReturnCode returnCode = owner.StDfuApi.FirmwareUpdate(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId,
                 owner.DfuDeviceName, owner.DfuFilename);
             if (returnCode != StDfuWrapper.ReturnCode.Success)
             {

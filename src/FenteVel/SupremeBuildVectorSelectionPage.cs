@@ -161,7 +161,7 @@ namespace FenteVel {
                     else if (csrDevicesFound == 1) {
                         // The update-mode device with the expected vendor and product id must also
                         // be present, and the user must confirm, before the wizard goes on.
-                        if (!owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId)) {
+                        if (!owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId)) {
                             MessageBox.Show(Resources.SelectedDfuDeviceNotPresent.Replace('|', '\n'),
                                             Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             return false;

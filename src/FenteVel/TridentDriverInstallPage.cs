@@ -58,7 +58,7 @@ namespace FenteVel
 
             // A headset already in update mode needs no driver install. Vendor 2830 is checked
             // before 1869, and the first one found decides DriverUsbVendorId.
-            int numOldDfuHeadsets = TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(2830, owner.FirmwareUpdateModeUsbProductId);
+            int numOldDfuHeadsets = TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId);
             if (numOldDfuHeadsets > 1)
             {
                 MessageBox.Show("More than one Fenlario device is in firmware update mode.\nMake sure only one Fenlario device is attached.", Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -68,12 +68,12 @@ namespace FenteVel
 
             if (numOldDfuHeadsets == 1)
             {
-                owner.DriverUsbVendorId = 2830;
+                owner.DriverUsbVendorId = MainForm.GN_OBROLIN_USB_VENDOR_ID;
                 owner.GotoNextPageAsync();
                 return;
             }
 
-            int numNewDfuHeadsets = TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(1869, owner.FirmwareUpdateModeUsbProductId);
+            int numNewDfuHeadsets = TridentFwUpdateApi.GetNumberOfTridentDevicesInFirmwareUpdateMode(MainForm.MICRONAS_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId);
             if (numNewDfuHeadsets > 1)
             {
                 MessageBox.Show("More than one Fenlario device is in firmware update mode.\nMake sure only one Fenlario device is attached.", Resources.MessageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -83,7 +83,7 @@ namespace FenteVel
 
             if (numNewDfuHeadsets == 1)
             {
-                owner.DriverUsbVendorId = 1869;
+                owner.DriverUsbVendorId = MainForm.MICRONAS_USB_VENDOR_ID;
                 owner.GotoNextPageAsync();
                 return;                
             }
@@ -98,11 +98,11 @@ namespace FenteVel
                     owner.GotoStartPage();
                     return;
                 }
-                owner.DriverUsbVendorId = 1869;
+                owner.DriverUsbVendorId = MainForm.MICRONAS_USB_VENDOR_ID;
             }
             else
             {
-                owner.DriverUsbVendorId = 2830;
+                owner.DriverUsbVendorId = MainForm.GN_OBROLIN_USB_VENDOR_ID;
             }
 
             // Major version 6 and later (Vista onward) shows a UAC prompt for the install, so the
@@ -125,7 +125,7 @@ namespace FenteVel
             Application.DoEvents();
             string filepath = System.IO.Path.Combine(Application.StartupPath, "DFU Drivers\\Trident\\Old\\FenlarioUac2.inf");
             // Only this product id uses the New driver package. Every other id falls back to Old.
-            if (owner.FirmwareUpdateModeUsbProductId == 13654)
+            if (owner.FirmwareUpdateModeUsbProductId == MainForm.MICRONAS_RECOVERY_USB_PRODUCT_ID)
             {
                 filepath = System.IO.Path.Combine(Application.StartupPath, "DFU Drivers\\Trident\\New\\FenlarioTrident.inf");
             }

@@ -11,12 +11,10 @@ internal sealed partial class DeviceEventListener : System.IDisposable
     {
         protected override void WndProc(ref System.Windows.Forms.Message message)
         {
-            int msg = message.Msg;
-            if (msg == 537)
+            if (message.Msg == 537)
             {
-                System.IntPtr wParam = message.WParam;
                 // Other wParam values of message 537 are ignored.
-                switch (wParam.ToInt32())
+                switch (message.WParam.ToInt32())
                 {
                     case 32768:
                         {

@@ -52,8 +52,7 @@ public sealed partial class DfuUpdateForm2 : System.Windows.Forms.Form, IDeviceV
             return;
         }
         System.Diagnostics.Trace.WriteLine(string.Format(StringTable.Get(1390824552), status, percent));
-        StDfuWrapper.Status current = status;
-        switch (current)
+        switch (status)
         {
             case StDfuWrapper.Status.STATE_ST_DFU_DOWNLOAD_BUSY:
                 statusLabel.Text = StringTable.Get(1390833559);

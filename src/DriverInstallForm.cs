@@ -12,10 +12,10 @@ public sealed partial class DriverInstallForm : Form, IUpdateForm
     {
         _progressTimer.Stop();
         progressBar.Value = 100;
-        _toAddThis.EndOperation();
+        _mainForm.EndOperation();
         Trace.WriteLine(StringLookup.Get(1748024024) + success);
 
-        DeviceProfile profile = _toAddThis.Profile();
+        DeviceProfile profile = _mainForm.Profile();
         if (!success)
         {
             profile.SetUpdateHeadset(false);
@@ -27,9 +27,9 @@ public sealed partial class DriverInstallForm : Form, IUpdateForm
 
         SetStatusText(StringLookup.Get(1748024113));
         progressBar.Visible = false;
-        _toAddThis.EnableNext(true);
+        _mainForm.EnableNext(true);
         // Moves on automatically whatever the result.
-        _toAddThis.GoToNext();
+        _mainForm.GoToNext();
     }
 
     /// <summary>

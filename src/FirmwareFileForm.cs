@@ -16,15 +16,15 @@ public sealed partial class FirmwareFileForm : Form, IUpdateHost
 	{
 		bool bResult = true;
 		string versionNumber = string.Empty;
-		int WriteFlag = 0;
-		int AppFirmwareID = 0;
-		int ChecksumType = 0;
+		int vendorId = 0;
+		int productId = 0;
+		int deviceVersion = 0;
 
 		// A file is only checked when Hardware() is 0. Any other value returns true without any
 		// check.
 		if (DfuController.Hardware() == 0)
 		{
-			if (!DfuController.DfuEngine().IsDFUFileValid(sFilename, ref versionNumber, ref WriteFlag, ref AppFirmwareID, ref ChecksumType))
+			if (!DfuController.DfuEngine().IsDFUFileValid(sFilename, ref versionNumber, ref vendorId, ref productId, ref deviceVersion))
 			{
 				m_FirmwareFileTextBox.Text = string.Empty;
 				m_SelectButton.Visible = false;
@@ -36,20 +36,20 @@ public sealed partial class FirmwareFileForm : Form, IUpdateHost
 			else
 			{
 				Trace.WriteLine(StringTable.Get(-1519019158) + sFilename);
-				Trace.WriteLine(String.Format(StringTable.Get(-1519019109), WriteFlag));
-				Trace.WriteLine(String.Format(StringTable.Get(-1519019073), AppFirmwareID));
+				Trace.WriteLine(String.Format(StringTable.Get(-1519019109), vendorId));
+				Trace.WriteLine(String.Format(StringTable.Get(-1519019073), productId));
 				Trace.WriteLine(StringTable.Get(-1519019068) + versionNumber);
 
 				// correct PID, else update build
-				if (2830 != WriteFlag
-				 || DfuController.ProductId() != AppFirmwareID)
+				if (2830 != vendorId
+				 || DfuController.ProductId() != productId)
 				{
 					MessageBox.Show(MessageTable.ProductIdMessage(), MessageTable.ErrorCaption(), MessageBoxButtons.OK, MessageBoxIcon.Error);
 					bResult = false;
 				}
 				else
 				{
-					bResult = UpdateBuild(AppFirmwareID, versionNumber, m_RecoveryDevNameTextBox.Text);
+					bResult = UpdateBuild(productId, versionNumber, m_RecoveryDevNameTextBox.Text);
 				}
 			}
 		}

@@ -26,7 +26,7 @@ public sealed partial class FirmwareUpdateForm : Form, IDeviceView
           _whap.Cleanup();
           lblOverall.Text = "You may now close this window";
           progressBar.Value = 100;
-          _worker.SetButtonsEnabled(true);
+          _mainForm.SetButtonsEnabled(true);
           _reset = true;
           // Clearing the saved recovery file and product id means a later start will not offer to
           // resume this device; this happens only after a reboot report, not on COMPLETED.
@@ -51,7 +51,7 @@ public sealed partial class FirmwareUpdateForm : Form, IDeviceView
           _whap.Cleanup();
           lblOverall.Text = "Firmware update failed.";
           MessageBox.Show(StringTable.Get(1390833330), Resources.MsgTitleError(), MessageBoxButtons.OK, MessageBoxIcon.Error);
-          _worker.SetButtonsEnabled(true);
+          _mainForm.SetButtonsEnabled(true);
           _reset = true;
           break;
       }
@@ -62,10 +62,10 @@ public sealed partial class FirmwareUpdateForm : Form, IDeviceView
     /// </summary>
     private void UpdateResult(Status status, int percent)
     {
-      if (_worker.InvokeRequired)
+      if (_mainForm.InvokeRequired)
       {
         SitelHidFwUpdateApi.ProgressHandler handler = UpdateResult;
-        _worker.Invoke(handler, new object[] { status, percent });
+        _mainForm.Invoke(handler, new object[] { status, percent });
         return;
       }
       // ERROR is final, so a late report changes nothing.
@@ -163,8 +163,8 @@ public sealed partial class FirmwareUpdateForm : Form, IDeviceView
           _state == UpdateState.WRITING ||
           _state == UpdateState.VERIFYING)
       {
-        _worker.Invoke(new MethodInvoker(ShowConnectionLost));
-        _worker.Invoke(new MethodInvoker(delegate { UpdateState_recover(UpdateState.ERROR); }));
+        _mainForm.Invoke(new MethodInvoker(ShowConnectionLost));
+        _mainForm.Invoke(new MethodInvoker(delegate { UpdateState_recover(UpdateState.ERROR); }));
       }
     }
 }

@@ -11,11 +11,11 @@ public sealed partial class ImageValidationForm : Form, IDeviceView
     {
         bool ok = true;
         string releaseNote = string.Empty;
-        int fileProdId = 0;
-        int fileBcdDevice = 0;
-        int fileSize = 0;
+        int fileVendorId = 0;
+        int fileProductId = 0;
+        int fileVersion = 0;
 
-        if (UpdaterHost.GetDfuApi().IsDFUFileValid(dfuFilePath, ref releaseNote, ref fileProdId, ref fileBcdDevice, ref fileSize) == false)
+        if (UpdaterHost.GetDfuApi().IsDFUFileValid(dfuFilePath, ref releaseNote, ref fileVendorId, ref fileProductId, ref fileVersion) == false)
         {
             MessageBox.Show(Resources.BadDfuFile, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             ok = false;
@@ -23,13 +23,13 @@ public sealed partial class ImageValidationForm : Form, IDeviceView
         else
         {
             Trace.WriteLine(@"  File path:    " + dfuFilePath);
-            Trace.WriteLine(string.Format(@"  PID:          0x{0:x4}", fileProdId));
-            Trace.WriteLine(string.Format(@"  BCD version:  0x{0:x4}", fileBcdDevice));
+            Trace.WriteLine(string.Format(@"  PID:          0x{0:x4}", fileVendorId));
+            Trace.WriteLine(string.Format(@"  BCD version:  0x{0:x4}", fileProductId));
             Trace.WriteLine(@"  Release note: " + releaseNote);
 
-            // The file's product ID must be 2830, and its BCD device field must equal the headset
-            // product ID.
-            if ((2830 != fileProdId) || (UpdaterHost.GetHeadsetProdId() != fileBcdDevice))
+            // The file's vendor ID must be 2830, and its product ID must equal the headset product
+            // ID.
+            if ((2830 != fileVendorId) || (UpdaterHost.GetHeadsetProdId() != fileProductId))
             {
                 MessageBox.Show(Resources.WrongHeadsetVersion, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ok = false;

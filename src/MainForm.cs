@@ -52,13 +52,13 @@ public sealed partial class MainForm : Form
     {
         bool ok = true;
         string releaseNote = string.Empty;
-        int fileProdId = 0;
-        int fileBcdDevice = 0;
-        int fileSize = 0;
+        int fileVendorId = 0;
+        int fileProductId = 0;
+        int fileVersion = 0;
 
         if (GetHeadsetCase() == 0)
         {
-            if (GetDfuApi().IsDFUFileValid(dfuFilePath, ref releaseNote, ref fileProdId, ref fileBcdDevice, ref fileSize) == false)
+            if (GetDfuApi().IsDFUFileValid(dfuFilePath, ref releaseNote, ref fileVendorId, ref fileProductId, ref fileVersion) == false)
             {
                 MessageBox.Show(Resources.BadDfuFile, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 ok = false;
@@ -66,13 +66,13 @@ public sealed partial class MainForm : Form
             else
             {
                 Trace.WriteLine(@"  File path:    " + dfuFilePath);
-                Trace.WriteLine(string.Format(@"  PID:          0x{0:x4}", fileProdId));
-                Trace.WriteLine(string.Format(@"  BCD version:  0x{0:x4}", fileBcdDevice));
+                Trace.WriteLine(string.Format(@"  PID:          0x{0:x4}", fileVendorId));
+                Trace.WriteLine(string.Format(@"  BCD version:  0x{0:x4}", fileProductId));
                 Trace.WriteLine(@"  Release note: " + releaseNote);
 
-                // Both checks must pass: the file's product ID must be 2830, and its BCD device
-                // field must equal the headset's product ID.
-                if ((2830 != fileProdId) || (GetHeadsetProdId() != fileBcdDevice))
+                // Both checks must pass: the file's vendor ID must be 2830, and its product ID must
+                // equal the headset's product ID.
+                if ((2830 != fileVendorId) || (GetHeadsetProdId() != fileProductId))
                 {
                     MessageBox.Show(Resources.WrongHeadsetVersion, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     ok = false;
@@ -153,9 +153,7 @@ public sealed partial class MainForm : Form
         {
             if (m.Msg == 0x112) // WM_SYSCOMMAND
             {
-                IntPtr i = (IntPtr)m.WParam;
-
-                switch (i.ToInt32())
+                switch (m.WParam.ToInt32())
                 {
                     case 0x100:
                         TraceLogDialog form = new TraceLogDialog();

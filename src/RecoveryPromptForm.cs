@@ -6,12 +6,12 @@ public sealed partial class RecoveryPromptForm : System.Windows.Forms.Form, IDev
 {
     public void RefreshView()
     {
-        host.SetNextEnabled(isVisibleState);
-        hintPanel.Visible = isVisibleState;
-        hintPanel2.Visible = isVisibleState;
-        // A hidden state or an empty filename discards any earlier selection and seeds the default
+        host.SetNextEnabled(firmwareFileValid);
+        hintPanel.Visible = firmwareFileValid;
+        hintPanel2.Visible = firmwareFileValid;
+        // An invalid file or an empty filename discards any earlier selection and seeds the default
         // firmware name for the product id. Other ids get no default.
-        if (!isVisibleState || string.IsNullOrEmpty(filenameBox.Text))
+        if (!firmwareFileValid || string.IsNullOrEmpty(filenameBox.Text))
         {
             firmwareSet = new DeviceFirmwareInfo();
             fileList.Items.Clear();
@@ -51,12 +51,12 @@ public sealed partial class RecoveryPromptForm : System.Windows.Forms.Form, IDev
         if (string.IsNullOrEmpty(filenameBox.Text) && host.GetProductId() == FenteVel.Properties.Settings.Default.RecoveryProductId && !string.IsNullOrEmpty(FenteVel.Properties.Settings.Default.RecoveryFirmwareFilename) && FenteVel.Properties.Settings.Default.RecoveryFirmwareFilename.EndsWith(StringTable.Get(1390833141)))
         {
             LoadFirmwareFile(FenteVel.Properties.Settings.Default.RecoveryFirmwareFilename);
-            if (isVisibleState)
+            if (firmwareFileValid)
             {
                 filenameBox.Text = FenteVel.Properties.Settings.Default.RecoveryFirmwareFilename;
                 host.SetFirmwareFile(FenteVel.Properties.Settings.Default.RecoveryFirmwareFilename);
-                host.SetNextEnabled(isVisibleState);
-                hintPanel.Visible = isVisibleState;
+                host.SetNextEnabled(firmwareFileValid);
+                hintPanel.Visible = firmwareFileValid;
             }
         }
     }

@@ -126,7 +126,7 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
                 else
                 {
                     // Keeps the system awake while one image is followed by the next.
-                    NativeMethods.SetThreadExecutionState(1u); // ES_SYSTEM_REQUIRED
+                    NativeMethods.SetThreadExecutionState(NativeMethods.ES_SYSTEM_REQUIRED);
 
                     this.progressBar1.Value = 0;
                     RecoveryStep step = m_recoveryFiles.Pop();
@@ -157,8 +157,7 @@ public sealed partial class RecoveryUpdateForm : Form, IDeviceView
                 m_spiDfu.Cleanup();
                 this.fileLabel.Text = @"Please reconnect the device and try again.";
                 this.warningImage.Visible = false;
-                string mgs = @"The recovery could not be completed.";
-                MessageBox.Show(mgs, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(@"The recovery could not be completed.", Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 m_mainForm.SetControlsEnabled(true);
                 // This flag is set on failure too, so it means the run is over, not that it
                 // succeeded.

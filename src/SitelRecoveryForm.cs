@@ -30,7 +30,7 @@ public sealed partial class SitelRecoveryForm : Form, IUpdateHost
 
 		// register delegates
 		m_ExecutableMain.SetProgressHandler(OnProgress);
-		m_ExecutableMain.SetDeviceAbsentHandler(OnProgress);
+		m_ExecutableMain.SetDeviceAbsentHandler(OnDeviceAbsent);
 
 		// Build list
 		DeviceSettings pInfo = SitelRecoveryController.FileInformation();
@@ -153,8 +153,7 @@ public sealed partial class SitelRecoveryForm : Form, IUpdateHost
 				m_ExecutableMain.Cleanup();
 				m_SectionLabel.Text = StringTable.Get(-1519003260);
 				m_CancelButton.Visible = false;
-				string sMessage = StringTable.Get(-1519003205);
-				MessageBox.Show(sMessage, MessageTable.ErrorCaption(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(StringTable.Get(-1519003205), MessageTable.ErrorCaption(), MessageBoxButtons.OK, MessageBoxIcon.Error);
 				SitelRecoveryController.SetEnabled(true);
 				m_Done = true;
 				break;
@@ -253,7 +252,7 @@ public sealed partial class SitelRecoveryForm : Form, IUpdateHost
 	/// <summary>
 	/// This method handles the removal of the device during the recovery
 	/// </summary>
-	private void OnProgress()
+	private void OnDeviceAbsent()
 	{
 		Trace.WriteLine(StringTable.Get(-1519002798));
 		// Only removal during an active phase is treated as a failure.

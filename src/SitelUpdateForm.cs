@@ -21,24 +21,24 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
     /// </summary>
     public void StartUpdate()
     {
-        _worker.SetCloseEnabled(false);
-        _worker.SetButtonsEnabled(false);
+        _mainForm.SetCloseEnabled(false);
+        _mainForm.SetButtonsEnabled(false);
         progressBar.Value = 0;
         progressBarBig.Value = 0;
         _fwStack.Clear();
         _state = SitelStep.START;
-        _whap = _worker.GetWhAp();
+        _whap = _mainForm.GetWhAp();
         _whap.SetProgressHandler(new SitelHidFwUpdateApi.ProgressHandler(UpdateResult));
         _whap.SetDeviceAbsentHandler(new SitelHidFwUpdateApi.DeviceAbsentHandler(FwTimerTick));
 
         // Get recover firmware image(s) from zip file
-        DeviceFirmwareInfo fwPackage = _worker.GetFwPackage();
+        DeviceFirmwareInfo fwPackage = _mainForm.GetFwPackage();
         Target tgt;
         if (fwPackage.HasDongle)
         {
             // Product 4128 is recovered as a dongle target; every other product with a dongle
             // image uses the product recovery target.
-            if(_worker.GetProductId() == 4128)
+            if(_mainForm.GetProductId() == 4128)
             {
                 tgt = Target.DONGLE_RECOVERY;
             }
@@ -69,8 +69,8 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
         _fwTotal = _fwStack.Count;
         if (_fwTotal == 0)
         {
-            _worker.SetCloseEnabled(true);
-            _worker.SetButtonsEnabled(true);
+            _mainForm.SetCloseEnabled(true);
+            _mainForm.SetButtonsEnabled(true);
             return;
         }
 
@@ -83,10 +83,10 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
         _reset = false;
         // The zip path and product id are saved before flashing so an interrupted recovery can be
         // offered again on the next start.
-        if(_worker.GetZipFilename() != null)
+        if(_mainForm.GetZipFilename() != null)
         {
-            Settings.Default.RecoveryFirmwareFilename = _worker.GetZipFilename();
-            Settings.Default.RecoveryProductId = _worker.GetProductId();
+            Settings.Default.RecoveryFirmwareFilename = _mainForm.GetZipFilename();
+            Settings.Default.RecoveryProductId = _mainForm.GetProductId();
             Settings.Default.Save();
         }
 
@@ -159,7 +159,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                 anim.Visible = false;
                 progressBar.Value = 100;
                 progressBarBig.Value = 100;
-                _worker.SetButtonsEnabled(true);
+                _mainForm.SetButtonsEnabled(true);
                 _reset = true;
                 Settings.Default.RecoveryFirmwareFilename = string.Empty;
                 Settings.Default.RecoveryProductId = 0;
@@ -172,7 +172,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                 anim.Visible = false;
                 string message = "The firmware update failed.\n\nPlease contact Northwind Support at http://support.northwind.example/support\n\nPlease reset the device and re-try the firmware update.";
                 MessageBox.Show(message, Resources.MsgTitleError(), MessageBoxButtons.OK, MessageBoxIcon.Error);
-                _worker.SetButtonsEnabled(true);
+                _mainForm.SetButtonsEnabled(true);
                 _reset = true;
                 break;
         }
@@ -183,10 +183,10 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
     /// </summary>
     private void UpdateResult(Status status, int percent)
     {
-        if (_worker.InvokeRequired)
+        if (_mainForm.InvokeRequired)
         {
             SitelHidFwUpdateApi.ProgressHandler handler = UpdateResult;
-            _worker.Invoke(handler, new object[] { status, percent });
+            _mainForm.Invoke(handler, new object[] { status, percent });
             return;
         }
         // ERROR is final, so a late report changes nothing.
@@ -208,7 +208,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                 }
                 if (percent == 100)
                 {
-                    _worker.BeginInvoke(new Action<SitelStep>(UpdateState), new object[] { SitelStep.COMPLETED });
+                    _mainForm.BeginInvoke(new Action<SitelStep>(UpdateState), new object[] { SitelStep.COMPLETED });
                 }
                 break;
             case Status.ERASING:
@@ -233,7 +233,7 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
                 }
                 if (percent == 100)
                 {
-                    _worker.BeginInvoke(new Action<SitelStep>(UpdateState), new object[] { SitelStep.COMPLETED });
+                    _mainForm.BeginInvoke(new Action<SitelStep>(UpdateState), new object[] { SitelStep.COMPLETED });
                 }
                 break;
             case Status.COMPLETED:
@@ -279,8 +279,8 @@ public sealed partial class SitelUpdateForm : Form, IDeviceView
             _state == SitelStep.VERIFYING ||
             (_state == SitelStep.COMPLETED && _fwStack.Count > 0))
         {
-            _worker.Invoke(new MethodInvoker(ShowConnectionLost));
-            _worker.Invoke(new MethodInvoker(delegate { UpdateState(SitelStep.ERROR); }));
+            _mainForm.Invoke(new MethodInvoker(ShowConnectionLost));
+            _mainForm.Invoke(new MethodInvoker(delegate { UpdateState(SitelStep.ERROR); }));
         }
     }
 }

@@ -58,7 +58,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
             FenteVel.Properties.Settings.Default.RecoveryProductId = host.GetProductId();
             FenteVel.Properties.Settings.Default.Save();
         }
-        System.Diagnostics.Trace.WriteLine(StringTable.Get(1390833203) + ((object)step.Target).ToString());
+        System.Diagnostics.Trace.WriteLine(StringTable.Get(1390833203) + step.Target.ToString());
         worker.RunWorkerAsync(step);
     }
     private void ChangeState(SitelUpdateForm2.UpdateState newState)
@@ -72,8 +72,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
         state = newState;
         SitelUpdateForm2.FirmwareStep step;
         string message;
-        SitelUpdateForm2.UpdateState current = newState;
-        switch (current)
+        switch (newState)
         {
             default:
                 return;
@@ -94,7 +93,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
                     return;
                 }
                 // Flag 1 resets the system idle timer so the machine does not sleep between parts.
-                NativeMethods.SetThreadExecutionState(1u);
+                NativeMethods.SetThreadExecutionState(NativeMethods.ES_SYSTEM_REQUIRED);
                 overallProgress.Value = 0;
                 step = pendingSteps.Pop();
                 stepLabel.Text = step.Description;
@@ -110,7 +109,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
                 {
                     return;
                 }
-                System.Diagnostics.Trace.WriteLine(StringTable.Get(1390833203) + ((object)step.Target).ToString());
+                System.Diagnostics.Trace.WriteLine(StringTable.Get(1390833203) + step.Target.ToString());
                 worker.RunWorkerAsync(step);
                 return;
             case SitelUpdateForm2.UpdateState.REBOOTED:
@@ -172,10 +171,9 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
         {
             return;
         }
-        System.Diagnostics.Trace.WriteLine(string.Format(StringTable.Get(1390833518), ((object)status).ToString(), percent));
+        System.Diagnostics.Trace.WriteLine(string.Format(StringTable.Get(1390833518), status.ToString(), percent));
         message = null;
-        SitelHidFwuWrapper.Status current = status;
-        switch (current)
+        switch (status)
         {
             case SitelHidFwuWrapper.Status.STATUS_CHECKING:
                 if (state != SitelUpdateForm2.UpdateState.CHECKING)
@@ -227,7 +225,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
             case SitelHidFwuWrapper.Status.STATUS_CHECKING_FAILED:
             case SitelHidFwuWrapper.Status.STATUS_WRONG_DATA_CHECKSUM:
             case SitelHidFwuWrapper.Status.STATUS_OVERFLOW_LIMIT:
-                message = ((object)status).ToString();
+                message = status.ToString();
                 ChangeState(SitelUpdateForm2.UpdateState.ERROR);
                 break;
             // Idle, aborted and absent are not errors here, because device loss is handled by
@@ -239,7 +237,7 @@ public sealed partial class SitelUpdateForm2 : System.Windows.Forms.Form, IDevic
             case SitelHidFwuWrapper.Status.STATUS_DEVICE_ABSENT:
                 break;
             default:
-                message = ((object)status).ToString();
+                message = status.ToString();
                 ChangeState(SitelUpdateForm2.UpdateState.ERROR);
                 break;
         }

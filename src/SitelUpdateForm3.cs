@@ -131,7 +131,7 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
                 {
                     // Asks Windows to reset its idle timer so the system does not sleep between
                     // steps.
-                    NativeMethods.SetThreadExecutionState(1u); // ES_SYSTEM_REQUIRED
+                    NativeMethods.SetThreadExecutionState(NativeMethods.ES_SYSTEM_REQUIRED);
 
                     this.progressBar1.Value = 0;
                     UpdateStep step = m_recoveryFiles.Pop();
@@ -162,8 +162,7 @@ public sealed partial class SitelUpdateForm3 : Form, IDeviceView
                 m_spiDfu.Cleanup();
                 this.fileLabel.Text = @"Please reconnect the device and try again.";
                 this.warningImage.Visible = false;
-                string mgs = ProgressMessages.SomethingWentWrong;
-                MessageBox.Show(mgs, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ProgressMessages.SomethingWentWrong, Resources.ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 m_mainForm.SetControlsEnabled(true);
                 // This flag is set on error as well, so it marks that the run has ended rather
                 // than that it succeeded.

@@ -13,14 +13,14 @@ public static partial class ZipExtractor
     {
         try
         {
-            using (ZipFile zip1 = ZipFile.Read(zipToUnpack))
+            using (ZipFile zip = ZipFile.Read(zipToUnpack))
             {
-                zip1.ExtractAll(unpackDirectory, ExtractExistingFileAction.OverwriteSilently);
+                zip.ExtractAll(unpackDirectory, ExtractExistingFileAction.OverwriteSilently);
             }
         }
-        catch (Exception ex1)
+        catch (Exception ex)
         {
-            Trace.WriteLine(@"exception: UnZipFiles: " + ex1.Message);
+            Trace.WriteLine(@"exception: UnZipFiles: " + ex.Message);
         }
     }
 }

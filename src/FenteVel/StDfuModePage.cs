@@ -6,8 +6,8 @@ namespace FenteVel
 {
     /// <summary>
     /// Wizard page that switches the selected ST device to firmware update mode. The poll tick
-    /// (DisplayTimerTick, in DevicePollForm.2.cs) sets owner.DfuDeviceName to the device path the
-    /// ST DFU API gives and enables Next.
+    /// (DisplayTimerTick, in ../StDfuModePage.DisplayTimerTick.cs) sets owner.DfuDeviceName to
+    /// the device path the ST DFU API gives and enables Next.
     /// </summary>
     public partial class StDfuModePage : Form, IWizardPage
     {

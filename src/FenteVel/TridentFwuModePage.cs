@@ -7,7 +7,7 @@ namespace FenteVel
 {
     /// <summary>
     /// Wizard page that switches a GN_TRIDENT device to firmware update mode and waits for it
-    /// there. The poll tick, TimerTick, is in ../TridentWaitForm.cs.
+    /// there. The poll tick, TimerTick, is in ../TridentFwuModePage.TimerTick.cs.
     /// </summary>
     public partial class TridentFwuModePage : Form, IWizardPage
     {

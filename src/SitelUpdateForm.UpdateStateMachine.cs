@@ -30,8 +30,7 @@ public sealed partial class SitelUpdateForm : Form, IUpdateHost
 
 		// register delegates
 		m_ExecutableMain.SetProgressHandler(OnProgress);
-		// One overload handles progress and the no-argument overload handles device removal.
-		m_ExecutableMain.SetDeviceAbsentHandler(OnProgress);
+		m_ExecutableMain.SetDeviceAbsentHandler(OnDeviceAbsent);
 
 		// Build list
 		DeviceSettings pInfo = SitelController.FileInformation();
@@ -172,8 +171,7 @@ public sealed partial class SitelUpdateForm : Form, IUpdateHost
 				m_ExecutableMain.Cleanup();
 				m_SectionLabel.Text = StringTable.Get(-1519003260);
 				m_CancelButton.Visible = false;
-				string sMessage = StringTable.Get(-1519003205);
-				MessageBox.Show(sMessage, MessageTable.ErrorCaption(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(StringTable.Get(-1519003205), MessageTable.ErrorCaption(), MessageBoxButtons.OK, MessageBoxIcon.Error);
 				SitelController.SetEnabled(true);
 				m_Done = true;
 				break;
@@ -272,7 +270,7 @@ public sealed partial class SitelUpdateForm : Form, IUpdateHost
 	/// <summary>
 	/// This method handles the removal of the device during the update
 	/// </summary>
-	private void OnProgress()
+	private void OnDeviceAbsent()
 	{
 		Trace.WriteLine(StringTable.Get(-1519002798));
 		// A removal only counts as an error during the active phases; removal after a reboot is

@@ -79,7 +79,7 @@ public sealed partial class DfuUpdateForm : Form, IUpdateForm
             // instead.
             device.SendCommand("DFU:boot_firmware");
 
-            _toAddThis.EnableNext(true);
+            _mainForm.EnableNext(true);
             _finished = true;
             
             toolStripStatusLabel1.Text = Resources.wait_until_led_slow_blink_red;

@@ -23,8 +23,7 @@ public sealed partial class MainForm : Form
 
             if (m.Msg == WM_SYSCOMMAND)
             {
-                var i = m.WParam;
-                switch (i.ToInt32())
+                switch (m.WParam.ToInt32())
                 {
                     case IDM_ABOUT:
                         {

@@ -19,9 +19,9 @@ public partial class StDfuModePage : Form, IWizardPage
         if (!MainPanel.Visible || !MainPanel.IsHandleCreated || !owner.IsCurrentPage(this))
             return;
 
-        if (owner.DeviceManager.IsUsbDevicePresent(2830, owner.FirmwareUpdateModeUsbProductId))
+        if (owner.DeviceManager.IsUsbDevicePresent(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId))
         {
-            string devicePath = owner.StDfuApi.GetUsbDevicePath(2830, owner.FirmwareUpdateModeUsbProductId);
+            string devicePath = owner.StDfuApi.GetUsbDevicePath(MainForm.GN_OBROLIN_USB_VENDOR_ID, owner.FirmwareUpdateModeUsbProductId);
             // A present device with no path yet is polled again instead of being reported.
             if (devicePath != null)
             {

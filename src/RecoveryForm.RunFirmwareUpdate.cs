@@ -12,25 +12,25 @@ public sealed partial class RecoveryForm : Form, IUpdateForm
     public void RunFirmwareUpdate()
     {
         Trace.WriteLine(StringLookup.Get(1748018273));
-        Trace.WriteLine(StringLookup.Get(1748018365) + _toAddThis.GetDevicePath());
-        Trace.WriteLine(StringLookup.Get(1748041280) + _toAddThis.FirmwareFilename());
+        Trace.WriteLine(StringLookup.Get(1748018365) + _mainForm.GetDevicePath());
+        Trace.WriteLine(StringLookup.Get(1748041280) + _mainForm.FirmwareFilename());
 
         commentLabel.Text = string.Empty;
         progressBar.Value = 0;
-        _toAddThis.EnableNext(false);
-        _toAddThis.EnableBack(false);
+        _mainForm.EnableNext(false);
+        _mainForm.EnableBack(false);
         _finished = false;
         statusLabel.Text = Messages.UpdatingHeadset();
 
         // With no filename, the previous recovery settings stay as they were.
-        if (_toAddThis.FirmwareFilename() != null)
+        if (_mainForm.FirmwareFilename() != null)
         {
-            Settings.Default.RecoveryFirmwareFilename = _toAddThis.FirmwareFilename();
-            Settings.Default.RecoveryProductId = _toAddThis.ProductId();
+            Settings.Default.RecoveryFirmwareFilename = _mainForm.FirmwareFilename();
+            Settings.Default.RecoveryProductId = _mainForm.ProductId();
             Settings.Default.Save();
         }
 
-        StDfuWrapper.ReturnCode returnCode = _toAddThis.StDfuApi().FirmwareUpdate(2830, _toAddThis.ProductId(), _toAddThis.GetDevicePath(), _toAddThis.FirmwareFilename());
+        StDfuWrapper.ReturnCode returnCode = _mainForm.StDfuApi().FirmwareUpdate(2830, _mainForm.ProductId(), _mainForm.GetDevicePath(), _mainForm.FirmwareFilename());
         if (returnCode != StDfuWrapper.ReturnCode.Success)
         {
             Trace.WriteLine(string.Format(StringLookup.Get(1748018341), returnCode));
@@ -69,7 +69,7 @@ public sealed partial class RecoveryForm : Form, IUpdateForm
                 // Blocks the UI thread for half a second before BootNormal is called.
                 Thread.Sleep(500);
 
-                StDfuWrapper.ReturnCode returnCode = _toAddThis.StDfuApi().BootNormal();
+                StDfuWrapper.ReturnCode returnCode = _mainForm.StDfuApi().BootNormal();
                 if (returnCode != StDfuWrapper.ReturnCode.Success)
                 {
                     // On a boot failure, _finished stays false and Next stays disabled.
@@ -77,7 +77,7 @@ public sealed partial class RecoveryForm : Form, IUpdateForm
                     break;
                 }
 
-                _toAddThis.EnableNext(true);
+                _mainForm.EnableNext(true);
                 _finished = true;
                 break;
             }

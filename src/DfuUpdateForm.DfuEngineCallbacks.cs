@@ -110,7 +110,7 @@ public sealed partial class DfuUpdateForm : Form, IUpdateForm
                     if (m_GnrdUpdateLogic == GnrdUpdateLogic.UPDATING_BASE_BLUECORE)
                     {
                             path = _modelFile.GetBlueCoreFirmwareFilename();
-                            if (!_toAddThis.DfuEngine().StartDownload(path))
+                            if (!_mainForm.DfuEngine().StartDownload(path))
                             {
                                 ProceedToFailed(Resources.starting_update_of_firmware_failed);
                             }
@@ -122,7 +122,7 @@ public sealed partial class DfuUpdateForm : Form, IUpdateForm
                         path = _modelFile.GetDfuFirmwareFilename();
                         if (path != null)
                         {
-                            if (!_toAddThis.DfuEngine().StartDownload(path))
+                            if (!_mainForm.DfuEngine().StartDownload(path))
                             {
                                 ProceedToFailed(Resources.starting_update_of_firmware_failed);
                             }
@@ -133,7 +133,7 @@ public sealed partial class DfuUpdateForm : Form, IUpdateForm
                             // manifest case.
                             m_Mode = DfuMode.UPDATE_BLUECORE_MANIFEST;
 
-                            if (!_toAddThis.DfuEngine().StartManifest())
+                            if (!_mainForm.DfuEngine().StartManifest())
                             {
                                 ProceedToFailed(Resources.starting_update_of_headset_firmware_failed);
                             }
@@ -153,13 +153,13 @@ public sealed partial class DfuUpdateForm : Form, IUpdateForm
                     switch (m_GnrdUpdateLogic)
                     {
                         case GnrdUpdateLogic.UPDATING_BASE_BLUECORE:
-                            if (!_toAddThis.DfuEngine().StartManifest())
+                            if (!_mainForm.DfuEngine().StartManifest())
                             {
                                 ProceedToFailed(Resources.starting_update_of_headset_firmware_failed);
                             }
                             break;
                         case GnrdUpdateLogic.UPDATING_HEADSET:
-                            if (!_toAddThis.DfuEngine().StartManifest())
+                            if (!_mainForm.DfuEngine().StartManifest())
                             {
                                 ProceedToFailed(Resources.starting_update_of_headset_firmware_failed);
                             }
